@@ -1,0 +1,10 @@
+namespace SnowDay
+{
+  internal enum OldKind : byte
+  {
+    Below,
+    Lowered,
+    Held,
+    NotNorth
+  }
+}
