@@ -1,0 +1,353 @@
+// Stand-in for the game's characters, items and databases: Character, Humanoid and Player (the local
+// player, who places pieces from the hammer's table: the ghost's deep-snow check, the cost paid from
+// the inventory, the placed piece told), the inventory, item drops with their shared data, the object
+// database (items and terrain ops), Game, Utils and the camera.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public static class Utils
+{
+    /// <summary>The object's name without the "(Clone)" the copy got.</summary>
+    public static string GetPrefabName(GameObject go) => GetPrefabName(go.name);
+    public static string GetPrefabName(string name)
+    {
+        int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        return (i >= 0 ? name.Substring(0, i) : name).Trim();
+    }
+    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static int m_worldLevel;
+    public float m_worldLevelPieceHPMultiplier = 1f;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+public class Character : MonoBehaviour
+{
+    private static readonly List<Character> s_characters = new List<Character>();
+    public string m_name = "";
+    public bool m_flying;
+    public float m_walkSpeed = 2f;
+    public float m_speed = 4f;
+    public float m_deepSnowSlowMax = 0.5f;
+    public float m_deepSnowSlowStartHeight = 0.5f;
+    public float m_deepSnowSlowMaxHeight = 2.1f;
+    public GameObject m_deepSnowWalkObj;
+    public float m_deepSnowWalkObjDist = 1f;
+    protected ZNetView m_nview;
+    protected Heightmap.Biome m_lastBiome;
+    protected Collider m_lastGroundCollider;
+    protected float m_lastGroundTouch;
+    protected Heightmap m_lastHeightmap;
+    protected Vector3 m_lastGroundHeight;
+    protected bool m_groundContact;
+    protected Collider m_lowestContactCollider;
+    protected float m_maxAirAltitude;
+
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+    public virtual bool IsPlayer() => false;
+    public bool HaveRider() => false;
+    public bool IsOnHeightmap() => m_lastHeightmap != null;
+    public Collider GetLastGroundCollider() => m_lastGroundCollider;
+}
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    public Inventory GetInventory() => m_inventory;
+}
+
+public class Player : Humanoid
+{
+    public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits, MoreSnow }
+
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+    public Transform m_eye;
+    public float m_deepSnowBuildHeight = 0.3f;
+    private GameObject m_placementGhost;
+    private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
+    private bool m_noPlacementCost;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        if (m_eye == null) m_eye = transform;
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    public static List<Player> GetAllPlayers() => s_players;
+    public override bool IsPlayer() => true;
+    public void SetNoPlacementCost(bool on) => m_noPlacementCost = on;
+    public PlacementStatus GetPlacementStatus() => m_placementStatus;
+
+    /// <summary>
+    /// Builds as the hammer does: the ghost of the piece is put at the spot and checked, then the
+    /// piece is placed and its cost paid. False when the ghost says no or the cost can't be paid.
+    /// </summary>
+    public bool TryPlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        if (m_placementGhost != null) Destroy(m_placementGhost);
+        m_placementGhost = Instantiate(piece.gameObject, pos, rot);
+        m_placementGhost.name = piece.gameObject.name;
+        UpdatePlacementGhost(false);
+        Destroy(m_placementGhost);
+        m_placementGhost = null;
+        if (m_placementStatus != PlacementStatus.Valid) return false;
+        if (!m_noPlacementCost && !HaveRequirements(piece)) return false;
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources);
+        PlacePiece(piece, pos, rot, true);
+        return true;
+    }
+
+    /// <summary>The ghost's checks: its biome, its station, and the snow under it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
+        Piece ghost = m_placementGhost.GetComponent<Piece>();
+        Vector3 p = m_placementGhost.transform.position;
+        m_placementStatus = PlacementStatus.Valid;
+        if (ghost == null || !ghost.m_enabled) m_placementStatus = PlacementStatus.Invalid;
+        else if (ghost.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(p) & ghost.m_onlyInBiome) == 0) m_placementStatus = PlacementStatus.WrongBiome;
+        else if (ghost.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(ghost.m_craftingStation.m_name, p) == null) m_placementStatus = PlacementStatus.ExtensionMissingStation;
+        else if (!ghost.m_allowedInDeepSnow && Heightmap.FindHeightmap(p) is Heightmap hm && hm.GetCultivationMask(p) > m_deepSnowBuildHeight) m_placementStatus = PlacementStatus.MoreSnow;
+    }
+
+    public bool HaveRequirements(Piece piece)
+        => piece.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+
+    private void ConsumeResources(Piece.Requirement[] requirements)
+    {
+        foreach (Piece.Requirement r in requirements)
+            if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+    }
+
+    /// <summary>Puts the piece into the world and tells its parts that they were placed.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        GameObject go = Instantiate(piece.gameObject, pos, rot);
+        Piece placed = go.GetComponent<Piece>();
+        placed?.SetCreator(ZDOMan.GetSessionID());
+        foreach (IPlaced p in go.GetComponentsInChildren<IPlaced>()) p.OnPlaced();
+        placed?.m_placeEffect?.Create(pos, rot);
+    }
+
+    /// <summary>The hammer takes a piece down: it is told, its cost dropped, and it goes.</summary>
+    public bool RemovePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        foreach (IRemoved r in piece.GetComponentsInChildren<IRemoved>()) r.OnRemoved();
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Destroy(null, false);
+        else { piece.DropResources(); ZNetScene.instance.Destroy(piece.gameObject); }
+        return true;
+    }
+}
+
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    private readonly string m_name;
+    private readonly int m_width, m_height;
+
+    public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
+
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+    public int NrOfItems() => m_inventory.Count;
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
+
+    /// <summary>Adds what fits: onto stacks of the same item, then into empty slots. False when none fits.</summary>
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        int left = item.m_stack;
+        foreach (ItemDrop.ItemData had in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_stack < i.m_shared.m_maxStackSize))
+        {
+            int put = Math.Min(left, had.m_shared.m_maxStackSize - had.m_stack);
+            had.m_stack += put;
+            left -= put;
+            if (left == 0) return true;
+        }
+        if (GetEmptySlots() <= 0) { item.m_stack = left; return left < item.m_stack; }
+        ItemDrop.ItemData copy = item.Clone();
+        copy.m_stack = left;
+        m_inventory.Add(copy);
+        return true;
+    }
+
+    /// <summary>Makes the item from its prefab and adds as much of amount as fits; the added part, or null.</summary>
+    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
+    {
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = amount;
+        int before = CountItems(item.m_shared.m_name);
+        AddItem(item);
+        return CountItems(item.m_shared.m_name) > before ? item : null;
+    }
+
+    public void RemoveItem(string name, int amount)
+    {
+        foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
+        {
+            int take = Math.Min(amount, i.m_stack);
+            i.m_stack -= take;
+            amount -= take;
+            if (i.m_stack <= 0) m_inventory.Remove(i);
+            if (amount <= 0) return;
+        }
+    }
+
+    public void RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    [Serializable]
+    public class ItemData
+    {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+
+        [Serializable]
+        public class SharedData
+        {
+            public string m_name = "";
+            public string m_description = "";
+            public ItemType m_itemType = ItemType.Material;
+            public Sprite[] m_icons = new Sprite[0];
+            public int m_maxStackSize = 1;
+            public float m_weight = 1f;
+            public int m_maxQuality = 1;
+            public bool m_useDurability;
+            public float m_maxDurability = 100f;
+            public float m_durabilityPerLevel = 50f;
+            public bool m_canBeReparied = true;
+            public bool m_teleportable = true;
+            public float m_movementModifier;
+            public int m_value;
+            public float m_armor;
+            public float m_armorPerLevel;
+            public float m_equipDuration = 1f;
+        }
+
+        public int m_stack = 1;
+        public float m_durability = 100f;
+        public int m_quality = 1;
+        public int m_variant;
+        public bool m_equipped;
+        public SharedData m_shared = new SharedData();
+        public GameObject m_dropPrefab;
+
+        public ItemData Clone()
+        {
+            ItemData copy = (ItemData)MemberwiseClone();
+            return copy;
+        }
+        public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        public bool IsEquipable() => m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Chest || m_shared.m_itemType == ItemType.Helmet
+            || m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon;
+    }
+
+    public ItemData m_itemData = new ItemData();
+
+    private void Awake()
+    {
+        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null) m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+    }
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
+    public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+    private readonly Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+
+    private void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void UpdateRegisters()
+    {
+        m_itemByHash.Clear();
+        foreach (GameObject item in m_items) m_itemByHash[item.name.GetStableHashCode()] = item;
+        foreach (TerrainOp op in m_terrainOps) m_terrainOpsByHash[op.gameObject.name.GetStableHashCode()] = op;
+    }
+
+    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
+    public GameObject GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject item) ? item : null;
+    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
+    public bool TryGetTerrainOp(string name, out TerrainOp op) => m_terrainOpsByHash.TryGetValue(name.GetStableHashCode(), out op);
+    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public LayerMask m_blockCameraMask;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+public class FootStep : MonoBehaviour
+{
+    public enum GroundMaterial { None = 0, Default = 1, Water = 2, Stone = 4, Wood = 8, Snow = 16, Mud = 32, Grass = 64, GenericGround = 128, Metal = 256, Tar = 512, Ashlands = 1024, Lava = 2048 }
+}
+
+public class FootStepCollider : MonoBehaviour
+{
+    public FootStep.GroundMaterial m_material;
+}
+
+/// <summary>The creatures' navigation mesh; building a tile reads the colliders around it.</summary>
+public class Pathfinding : MonoBehaviour
+{
+    public static Pathfinding instance;
+    public LayerMask m_layers;
+    private void Awake() => instance = this;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void BuildTile() { }
+}

@@ -1,0 +1,89 @@
+// Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
+// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, the
+// hammer and its piece table), made as plain objects under an inactive holder, as the game's assets are.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class Vanilla
+{
+    private static GameObject s_holder;
+
+    /// <summary>Makes the game's prefabs into the scene's and the database's lists.</summary>
+    public static void Make(ZNetScene scene, ObjectDB db)
+    {
+        s_holder = new GameObject("_VanillaPrefabs");
+        s_holder.SetActive(false);
+
+        scene.m_prefabs.Add(Networked(TerrainComp.PrefabName, ZDO.ObjectType.Terrain, typeof(TerrainComp)));
+
+        foreach ((string name, float radius, float strength) in new[] { ("snow_walk", 0.6f, -0.25f), ("snow_walk_medium", 0.9f, -0.3f),
+            ("snow_walk_big", 1.3f, -0.35f), ("snow_walk_huge", 2f, -0.4f), ("snow_land", 1f, -0.3f), ("snow_tree", 2.5f, -0.5f), ("snow_fire_melt", 3f, -0.05f) })
+        {
+            GameObject go = Prefab(name);
+            TerrainOp op = go.AddComponent<TerrainOp>();
+            op.m_settings = new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = radius, m_paintStrength = strength, m_paintExp = 1f };
+            scene.m_prefabs.Add(go);
+            db.m_terrainOps.Add(op);
+        }
+
+        GameObject workbench = Piece("piece_workbench", new Vector3(1.5f, 1f, 1f), WearNTear.MaterialType.Wood);
+        workbench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+        scene.m_prefabs.Add(workbench);
+
+        GameObject fire = Piece("fire_pit", new Vector3(1.6f, 0.4f, 1.6f), WearNTear.MaterialType.Stone);
+        Fireplace place = fire.AddComponent<Fireplace>();
+        place.m_name = "$piece_firepit";
+        place.m_snowMelter = scene.m_prefabs.Find(p => p.name == "snow_fire_melt");
+        GameObject heat = new GameObject("FireWarmth");
+        heat.transform.SetParent(fire.transform, false);
+        EffectArea area = heat.AddComponent<EffectArea>();
+        area.m_type = EffectArea.Type.Heat | EffectArea.Type.Fire;
+        area.m_radius = 3f;
+        scene.m_prefabs.Add(fire);
+
+        GameObject ice = Piece("piece_icecube", Vector3.one, WearNTear.MaterialType.Ice);
+        ice.GetComponent<Piece>().m_allowedInDeepSnow = true;
+        scene.m_prefabs.Add(ice);
+        scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.25f, 2f), WearNTear.MaterialType.Wood));
+
+        GameObject hammer = Prefab("Hammer");
+        ItemDrop drop = hammer.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = "$item_hammer";
+        drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+        GameObject table = new GameObject("_HammerPieceTable");
+        table.transform.SetParent(hammer.transform, false);
+        PieceTable pieces = table.AddComponent<PieceTable>();
+        pieces.m_pieces.AddRange(new[] { workbench, fire, ice, scene.m_prefabs.Find(p => p.name == "wood_floor") });
+        db.m_items.Add(hammer);
+        scene.m_prefabs.Add(hammer);
+    }
+
+    private static GameObject Prefab(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_holder.transform, false);
+        return go;
+    }
+
+    private static GameObject Networked(string name, ZDO.ObjectType type, params System.Type[] components)
+    {
+        GameObject go = Prefab(name);
+        ZNetView view = go.AddComponent<ZNetView>();
+        view.m_persistent = true;
+        view.m_type = type;
+        foreach (System.Type t in components) go.AddComponent(t);
+        return go;
+    }
+
+    private static GameObject Piece(string name, Vector3 size, WearNTear.MaterialType material)
+    {
+        GameObject go = Networked(name, ZDO.ObjectType.Solid, typeof(Piece));
+        go.layer = LayerMask.NameToLayer("piece");
+        go.GetComponent<Piece>().m_name = "$piece_" + name;
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = new Vector3(0f, size.y * 0.5f, 0f);
+        go.AddComponent<WearNTear>().m_materialType = material;
+        return go;
+    }
+}
