@@ -79,6 +79,8 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
     public Transform m_eye;
     public float m_deepSnowBuildHeight = 0.3f;
+    public GameObject m_snowShovelDefault;
+    public GameObject m_snowShovelStrong;
     private GameObject m_placementGhost;
     private PlacementStatus m_placementStatus = PlacementStatus.Invalid;
     private bool m_noPlacementCost;
@@ -98,6 +100,19 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+
+    /// <summary>This frame's controls from the player's input: what is held now and what was pressed.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun)
+    {
+        m_moveDir = movedir;
+        m_attack = attack; m_attackHold = attackHold;
+        m_secondaryAttack = secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
+        m_blocking = blockHold;
+    }
+
+    private Vector3 m_moveDir;
+    private bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blocking;
     public override bool IsPlayer() => true;
     public void SetNoPlacementCost(bool on) => m_noPlacementCost = on;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
@@ -269,6 +284,10 @@ public class ItemDrop : MonoBehaviour
             ItemData copy = (ItemData)MemberwiseClone();
             return copy;
         }
+        /// <summary>The item's tooltip text.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool showWeight)
+            => item.m_shared.m_description + "\n$item_durability: " + Mathf.RoundToInt(item.m_durability) + "/" + Mathf.RoundToInt(item.GetMaxDurability());
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public bool IsEquipable() => m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Chest || m_shared.m_itemType == ItemType.Helmet
