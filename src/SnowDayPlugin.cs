@@ -46,6 +46,7 @@ namespace SnowDay
 
             m_harmony = new Harmony(Guid);
             HouseSnow.Apply(m_harmony);
+            SnowItem.Apply();
 
             CommandManager.Instance.AddConsoleCommand(new SnowDayCommand());
             Logs.Always("Snow Day " + Version + " started.");

@@ -208,11 +208,16 @@ public class Inventory
             left -= put;
             if (left == 0) return true;
         }
-        if (GetEmptySlots() <= 0) { item.m_stack = left; return left < item.m_stack; }
-        ItemDrop.ItemData copy = item.Clone();
-        copy.m_stack = left;
-        m_inventory.Add(copy);
-        return true;
+        int start = left;
+        while (left > 0 && GetEmptySlots() > 0)
+        {
+            ItemDrop.ItemData copy = item.Clone();
+            copy.m_stack = Math.Min(left, item.m_shared.m_maxStackSize);
+            m_inventory.Add(copy);
+            left -= copy.m_stack;
+        }
+        item.m_stack = left;
+        return left < start;
     }
 
     /// <summary>Makes the item from its prefab and adds as much of amount as fits; the added part, or null.</summary>

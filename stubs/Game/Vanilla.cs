@@ -1,6 +1,6 @@
 // Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
-// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, the
-// hammer and its piece table), made as plain objects under an inactive holder, as the game's assets are.
+// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, a stone,
+// the hammer and its piece table), made as plain objects under an inactive holder, as the game's assets are.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -45,6 +45,13 @@ public static class Vanilla
         ice.GetComponent<Piece>().m_allowedInDeepSnow = true;
         scene.m_prefabs.Add(ice);
         scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.25f, 2f), WearNTear.MaterialType.Wood));
+
+        GameObject stone = Prefab("Stone");
+        ItemDrop.ItemData.SharedData rock = stone.AddComponent<ItemDrop>().m_itemData.m_shared;
+        rock.m_name = "$item_stone";
+        rock.m_maxStackSize = 50;
+        db.m_items.Add(stone);
+        scene.m_prefabs.Add(stone);
 
         GameObject hammer = Prefab("Hammer");
         ItemDrop drop = hammer.AddComponent<ItemDrop>();
