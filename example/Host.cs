@@ -56,7 +56,6 @@ namespace SnowDay.Example
             for (int zx = -1; zx <= 1; zx++)
                 for (int zz = -1; zz <= 1; zz++)
                     new GameObject("Heightmap").AddComponent<Heightmap>().transform.position = new Vector3(zx * 64f, 0f, zz * 64f);
-            foreach (Heightmap hm in Heightmap.GetAllHeightmaps()) hm.Regenerate();
             ZNetScene.instance.CreateObjects();
             GameObject body = new GameObject("Player");
             body.transform.position = new Vector3(0f, WorldGenerator.GroundHeight, 0f);
