@@ -253,7 +253,7 @@ namespace SnowDay
         internal static bool DropsWhole(PlacedSnowFall how, VolumeOp op)
         {
             return how == PlacedSnowFall.AllDropWhole
-                || (how == PlacedSnowFall.Auto && op == VolumeOp.AddBox);
+                || (how == PlacedSnowFall.SquaresDropWholeRestSettles && op == VolumeOp.AddBox);
         }
 
         internal static long ColKey(int gx, int gz)

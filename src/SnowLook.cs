@@ -238,7 +238,7 @@ namespace SnowDay
             int scale = mode == Mode.Plain ? 1 : mode == Mode.Hires2 ? 2 : 4;
             int fine = size * scale;
             int radius = Radius(mode);
-            Kernel kernel = mode == Mode.Blur ? Kernel.Blur : Kernel.Curved;
+            Kernel kernel = mode == Mode.Blur ? Kernel.BSpline : Kernel.CatmullRom;
 
             s_in = mask.GetPixels32();
             if (s_src == null || s_src.Length != size * size * 4)

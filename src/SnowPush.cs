@@ -322,7 +322,7 @@ namespace SnowDay
             PushFrom src = PushMath.SourceOf(s_ctx.What, s_ctx.Player, s_ctx.Collects);
             if (b == "snow_tree") TreeWells.TellTreeOp(__instance.transform.position, src.ToString());
             if (src == PushFrom.None) { s_minCollectSwings++; return; }    // a collect stroke: the game's own rule, untouched
-            if (PushMath.Decide(On.Value, b, src, s_from) == SnowDay.BankRule.None
+            if (PushMath.Decide(On.Value, b, src, s_from) == PushFrom.None
                 && !(together && src == PushFrom.Creatures)) return;
             if (!s_clones.TryGetValue(PushMath.CloneName(src, b), out Clone c) || !Registered(c))
             {
@@ -679,7 +679,7 @@ namespace SnowDay
                     case BankSave.Carried:
                         s_done.Add(tc); s_minCarried++;        // the game's own save carried it
                         break;
-                    case BankSave.Send:
+                    case BankSave.Now:
                         s_done.Add(tc);
                         Vector3 mid = new Vector3((st.MinX + st.MaxX) * .5f, tc.transform.position.y, (st.MinZ + st.MaxZ) * .5f);
                         float rr = .5f * Mathf.Sqrt((st.MaxX - st.MinX) * (st.MaxX - st.MinX) + (st.MaxZ - st.MinZ) * (st.MaxZ - st.MinZ)) + 1.5f;

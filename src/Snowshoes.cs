@@ -278,8 +278,8 @@ namespace SnowDay
         /// <summary>The recipe to start with, in case the item is made before the recipe can be set (it is set at once as soon as the items are registered).</summary>
         private static RequirementConfig[] StartRequirements()
         {
-            List<KeyValuePair<string, int>> cost = SnowmanMath.ParseCost(RecipeText.Value);
-            if (cost.Count == 0) cost = SnowmanMath.ParseCost(DefaultRecipe);
+            List<KeyValuePair<string, int>> cost = SnowmanMath.ParseCost(RecipeText.Value, null);
+            if (cost.Count == 0) cost = SnowmanMath.ParseCost(DefaultRecipe, null);
             return cost.Select(e => new RequirementConfig { Item = e.Key, Amount = e.Value, AmountPerLevel = 0, Recover = true }).ToArray();
         }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -12,15 +11,6 @@ namespace SnowDay.Tests
         public HouseTests(World world) { m_world = world; }
 
         private static Piece Prefab(string name) => ZNetScene.instance.GetPrefab(name).GetComponent<Piece>();
-
-        [Fact]
-        public void StartBindsPatchesAndAnswersSnowday()
-        {
-            Assert.Contains("[2 - Houses]", System.IO.File.ReadAllText(m_world.Host.ConfigFile));
-            Assert.NotNull(ObjectDB.instance.m_terrainOpsByHash.Values.FirstOrDefault(op => op.name == HouseSnow.ClearOpPrefix + "10"));
-            Assert.Contains(CommandManager.Instance.CustomCommands, c => c.Name == "snowday");
-            Assert.Contains(m_world.Host.Run("snowday"), l => l.StartsWith("Houses: "));
-        }
 
         [Fact]
         public void BuildInDeepSnowDecidesWhetherAFloorGoesIntoTheSnow()

@@ -23,6 +23,7 @@ public class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
+    public static float m_durabilityRate = 1f;
     public float m_worldLevelPieceHPMultiplier = 1f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -49,6 +50,9 @@ public class Character : MonoBehaviour
     protected bool m_groundContact;
     protected Collider m_lowestContactCollider;
     protected float m_maxAirAltitude;
+    protected float m_health = 100f;
+    protected Vector3 m_lastDeepSnowWalkPos;
+    protected Vector3 m_currentVel;
 
     protected virtual void Awake()
     {
@@ -58,9 +62,30 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateWalking(float dt) { }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateGroundContact(float dt) { }
+
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
     public bool HaveRider() => false;
+    public bool IsDead() => m_health <= 0f;
+    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
+    public float GetHeight() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.height : 1.8f;
+    public float GetRadius() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.radius : 0.5f;
+    public Vector3 GetVelocity() => m_currentVel;
+    public bool IsOnGround() => m_groundContact;
+    public bool IsAttached() => false;
+    public bool IsRiding() => false;
+    public bool InWater() => false;
+    public bool IsSwimming() => false;
+    public bool IsDebugFlying() => false;
+    public bool IsTeleporting() => false;
+    public bool InCutscene() => false;
+    public bool InIntro() => false;
+    public bool IsSleeping() => false;
     public bool IsOnHeightmap() => m_lastHeightmap != null;
     public Collider GetLastGroundCollider() => m_lastGroundCollider;
 }
@@ -68,7 +93,13 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_legItem;
     public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
+    public bool IsBlocking() => m_blocking;
+    public float GetAttackSpeedFactorMovement() => 1f;
+    public bool IsCrouching() => m_crouch;
+    protected bool m_blocking, m_crouch;
 }
 
 public class Player : Humanoid
@@ -76,6 +107,9 @@ public class Player : Humanoid
     public enum PlacementStatus { Valid, Invalid, BlockedbyPlayer, NoBuildZone, PrivateZone, MoreSpace, NoTeleportArea, ExtensionMissingStation, WrongBiome, NeedCultivated, NeedDirt, NotInDungeon, NoRayHits, MoreSnow }
 
     public static Player m_localPlayer;
+    public static bool m_debugMode;
+    public float m_maxPlaceDistance = 5f;
+    public string m_playerName = "Player";
     private static readonly List<Player> s_players = new List<Player>();
     public Transform m_eye;
     public float m_deepSnowBuildHeight = 0.3f;
@@ -109,11 +143,17 @@ public class Player : Humanoid
         m_attack = attack; m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
         m_blocking = blockHold;
+        m_crouch = crouch;
     }
 
     private Vector3 m_moveDir;
-    private bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blocking;
+    private bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
     public override bool IsPlayer() => true;
+    public string GetPlayerName() => m_playerName;
+    public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
+    public bool InPlaceMode() => false;
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool queued = false)
+        => MessageHud.Messages.Add(msg);
     public void SetNoPlacementCost(bool on) => m_noPlacementCost = on;
     public PlacementStatus GetPlacementStatus() => m_placementStatus;
 
@@ -193,7 +233,7 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
-    public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
     public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
@@ -232,7 +272,7 @@ public class Inventory
         return CountItems(item.m_shared.m_name) > before ? item : null;
     }
 
-    public void RemoveItem(string name, int amount)
+    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (ItemDrop.ItemData i in m_inventory.Where(i => i.m_shared.m_name == name).ToList())
         {
@@ -274,6 +314,11 @@ public class ItemDrop : MonoBehaviour
             public float m_armor;
             public float m_armorPerLevel;
             public float m_equipDuration = 1f;
+            public string m_setName = "";
+            public int m_setSize;
+            public StatusEffect m_setStatusEffect;
+            public StatusEffect m_equipStatusEffect;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
         }
 
         public int m_stack = 1;
@@ -348,12 +393,66 @@ public class ObjectDB : MonoBehaviour
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
+/// <summary>The camera behind the local player: pulled in by what blocks it, and lifted off the Deep North's snow.</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public LayerMask m_blockCameraMask;
-    private void Awake() => instance = this;
+    public float m_zoomSens = 10f;
+    public float m_raycastWidth = 0.35f;
+    public float m_nearClipPlaneMin = 0.1f;
+    public float m_nearClipPlaneMax = 0.5f;
+    public float m_heightCheckDist = 0.3f;
+    public float m_snowAvoidanceInertia = 0.1f;
+    private Camera m_camera;
+    private bool m_freeFly;
+    private float m_distance = 4f;
+    private float m_snowDistTarget, m_snowDist;
+
+    private void Awake()
+    {
+        instance = this;
+        m_camera = GetComponent<Camera>();
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
+    private void LateUpdate() => UpdateCamera(Time.deltaTime);
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateCamera(float dt)
+    {
+        Player p = Player.m_localPlayer;
+        if (p == null || m_freeFly) return;
+        Vector3 eye = p.m_eye.position, back = -p.m_eye.forward;
+        float distance = RayTestPoint(eye, eye + Vector3.up * m_heightCheckDist, back, m_distance, out float d) ? d : m_distance;
+        transform.position = eye + back * distance;
+        transform.rotation = Quaternion.LookRotation(-back);
+    }
+
+    /// <summary>How far back the camera can go: three sphere casts and a ray, then the Deep North's snow along the way.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private bool RayTestPoint(Vector3 point, Vector3 offsetedPoint, Vector3 dir, float maxDist, out float distance)
+    {
+        distance = maxDist;
+        if (Physics.SphereCast(offsetedPoint, m_raycastWidth, dir, out RaycastHit hit, maxDist, m_blockCameraMask)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.SphereCast(point, m_raycastWidth, dir, out hit, maxDist, m_blockCameraMask)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.SphereCast(point, m_raycastWidth * 0.5f, dir, out hit, maxDist, m_blockCameraMask)) distance = Mathf.Min(distance, hit.distance);
+        if (Physics.Raycast(point, dir, out hit, maxDist, m_blockCameraMask)) distance = Mathf.Min(distance, hit.distance);
+        m_snowDistTarget = 0f;
+        for (float at = 0.5f; at <= distance; at += 0.5f)
+        {
+            Vector3 q = point + dir * at;
+            Heightmap hm = Heightmap.FindHeightmap(q);
+            if (hm == null || !hm.GetWorldHeight(q, out float ground) || q.y > ground + hm.GetCultivationMask(q) * 2f) continue;
+            m_snowDistTarget = at;
+            break;
+        }
+        if (m_snowDistTarget != 0f)
+        {
+            m_snowDist += (m_snowDistTarget - m_snowDist) * m_snowAvoidanceInertia;
+            distance = m_snowDist;
+        }
+        return distance < maxDist;
+    }
 }
 
 public class FootStep : MonoBehaviour

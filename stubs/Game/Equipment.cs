@@ -164,6 +164,8 @@ public class KeyHints : MonoBehaviour
 public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center }
+    /// <summary>What the player was told, in order.</summary>
+    public static readonly List<string> Messages = new List<string>();
 }
 
 public static class ZInput

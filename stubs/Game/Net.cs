@@ -170,6 +170,14 @@ public class ZDO
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 }
 
+/// <summary>How many zones around a sector count as near, and as distant.</summary>
+public struct SimulationDistance
+{
+    public int m_area, m_distantArea;
+    public bool m_distant;
+    public SimulationDistance(int area, int distantArea, bool distant) { m_area = area; m_distantArea = distantArea; m_distant = distant; }
+}
+
 public class ZDOMan
 {
     public static ZDOMan instance;
@@ -205,8 +213,9 @@ public class ZDOMan
     }
 
     /// <summary>The ZDOs of the zones within area of sector (near), and within distantArea beyond that (distant).</summary>
-    public void FindSectorObjects(Vector2i sector, int area, int distantArea, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
+    public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
     {
+        int area = distance.m_area, distantArea = distance.m_distantArea;
         foreach (ZDO z in m_objectsByID.Values)
         {
             Vector2i s = z.GetSector();

@@ -24,7 +24,13 @@ public interface Hoverable
     string GetHoverName();
 }
 
-public class Piece : MonoBehaviour
+public class StaticTarget : MonoBehaviour
+{
+    public bool m_primaryTarget;
+    public bool m_randomTarget = true;
+}
+
+public class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Max = 5, All = 100 }
     public enum ComfortGroup { None }
@@ -47,6 +53,8 @@ public class Piece : MonoBehaviour
     public bool m_enabled = true;
     public PieceCategory m_category;
     public bool m_allowedInDeepSnow;
+    public bool m_canBeRemoved = true;
+    public float m_returnResourceHeightOffset = 1f;
     public Heightmap.Biome m_onlyInBiome;
     public bool m_groundPiece;
     public bool m_groundOnly;
@@ -72,7 +80,7 @@ public class Piece : MonoBehaviour
     public void SetCreator(long uid) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
 
     /// <summary>Drops what building it cost, at its place (the hammer's removal does this).</summary>
-    public void DropResources()
+    public void DropResources(HitData hitData = null)
     {
         foreach (Requirement r in m_resources)
         {
@@ -178,6 +186,7 @@ public class WearNTear : MonoBehaviour
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     public float m_health = 100f;
     public MaterialType m_materialType;
+    public float m_snowBuildup;
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;
@@ -269,6 +278,12 @@ public class WearNTear : MonoBehaviour
 
 public class HitData
 {
+    public struct DamageModPair
+    {
+        public int m_type;
+        public int m_modifier;
+    }
+
     public float m_damage;
     public Vector3 m_point;
 }

@@ -42,4 +42,18 @@ public class Console : Terminal
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => false;
     public void Print(string text) => AddString(text);
+    public bool IsCheatsEnabled() => m_cheat;
+}
+
+public class Chat : Terminal
+{
+    public static Chat instance;
+    public bool HasFocus() => false;
+    public bool IsChatDialogWindowVisible() => false;
+}
+
+/// <summary>The game's graphics settings; none without a screen.</summary>
+public class GraphicsSettingsManager : MonoBehaviour
+{
+    public static GraphicsSettingsManager Instance;
 }

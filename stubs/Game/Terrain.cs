@@ -19,6 +19,7 @@ public class WorldGenerator
 
     public static bool IsDeepnorth(float x, float z) => x < WarmFromX;
     public Heightmap.Biome GetBiome(Vector3 p) => GetBiome(p.x, p.z);
+    public BiomeSector GetBiomeSector(Vector3 p) => new BiomeSector(null, GetBiome(p));
     public Heightmap.Biome GetBiome(float x, float z) => IsDeepnorth(x, z) ? Heightmap.Biome.DeepNorth : Heightmap.Biome.Meadows;
     public float GetHeight(float x, float z) => GroundHeight;
     public float GetHeight(float x, float z, out Color mask)

@@ -148,7 +148,7 @@ namespace Jotunn.Entities
     public class CustomLocalization
     {
         private readonly Dictionary<string, Dictionary<string, string>> m_texts = new Dictionary<string, Dictionary<string, string>>();
-        public void AddTranslation(string language, Dictionary<string, string> texts)
+        public void AddTranslation(in string language, Dictionary<string, string> texts)
         {
             if (!m_texts.TryGetValue(language, out Dictionary<string, string> had)) m_texts[language] = had = new Dictionary<string, string>();
             foreach (KeyValuePair<string, string> kv in texts) had[kv.Key] = kv.Value;

@@ -96,6 +96,7 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
     }
 
     public struct Vector2Int
@@ -285,6 +286,10 @@ namespace UnityEngine
                 }
             return r;
         }
+
+        public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
 
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],

@@ -81,6 +81,17 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Vulkan;
     }
 
+    public static class ImageConversion
+    {
+        /// <summary>Takes a PNG's size from its header; the pixels stay blank (nothing is drawn here).</summary>
+        public static bool LoadImage(Texture2D tex, byte[] data)
+        {
+            if (data == null || data.Length < 24 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G') return false;
+            tex.Reinitialize(data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19], data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23]);
+            return true;
+        }
+    }
+
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.OfType<T>().ToArray();

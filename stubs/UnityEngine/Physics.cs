@@ -65,6 +65,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
         public float mass { get; set; } = 1f;
     }
 
@@ -173,6 +174,8 @@ namespace UnityEngine
             hit = all.FirstOrDefault();
             return all.Length > 0;
         }
+        public static bool Raycast(Vector3 origin, Vector3 dir, out RaycastHit hit, float max, int mask)
+            => Raycast(origin, dir, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Ray ray, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers)
             => Raycast(ray.origin, ray.direction, out hit, max, mask);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 dir, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -187,6 +190,8 @@ namespace UnityEngine
             hit = all.FirstOrDefault();
             return all.Length > 0;
         }
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 dir, out RaycastHit hit, float max, int mask)
+            => SphereCast(origin, radius, dir, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 dir, RaycastHit[] results, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(origin, radius, dir, max, mask, q), results);
 
