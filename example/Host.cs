@@ -45,6 +45,7 @@ namespace SnowDay.Example
             main.AddComponent<ZNet>();
             main.AddComponent<ZoneSystem>();
             main.AddComponent<Game>();
+            Vanilla.Weather(main.AddComponent<EnvMan>());
             main.AddComponent<Console>();
             WorldGenerator.instance = new WorldGenerator();
             main.SetActive(true);

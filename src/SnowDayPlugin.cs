@@ -60,6 +60,7 @@ namespace SnowDay
             SnowCamera.Bind(Config);
 
             m_harmony = new Harmony(Guid);
+            Apply("deep snow", SnowDepth.Apply);
             Apply("build-up", SnowBuildup.Apply);
             Apply("banks", SnowPush.Apply);
             Apply("wading", Wading.Apply);
@@ -97,6 +98,7 @@ namespace SnowDay
         {
             float dt = Time.deltaTime;
             SnowBuildup.Tick(dt);
+            SnowDepth.Tick(dt);
             SnowPush.Tick(dt);
             Wading.Tick(dt);
             ShovelPlow.Tick(dt);

@@ -22,6 +22,8 @@ public class WorldGenerator
     public BiomeSector GetBiomeSector(Vector3 p) => new BiomeSector(null, GetBiome(p));
     public Heightmap.Biome GetBiome(float x, float z) => IsDeepnorth(x, z) ? Heightmap.Biome.DeepNorth : Heightmap.Biome.Meadows;
     public float GetHeight(float x, float z) => GroundHeight;
+    /// <summary>The ground's height and its paint (green: the game's own snow).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public float GetHeight(float x, float z, out Color mask)
     {
         mask = new Color(0f, IsDeepnorth(x, z) ? DeepNorthSnow : 0f, 0f, 0f);

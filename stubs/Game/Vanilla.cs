@@ -1,6 +1,6 @@
 // Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
-// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, a stone,
-// the hammer and its piece table), made as plain objects under an inactive holder, as the game's assets are.
+// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, a tree,
+// a stone, the hammer and its piece table) and its weather, made as plain objects under an inactive holder, as the game's assets are.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -46,6 +46,9 @@ public static class Vanilla
         scene.m_prefabs.Add(ice);
         scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.25f, 2f), WearNTear.MaterialType.Wood));
 
+        GameObject tree = Networked("Pinetree_01", ZDO.ObjectType.Default, typeof(TreeBase));
+        scene.m_prefabs.Add(tree);
+
         GameObject stone = Prefab("Stone");
         ItemDrop.ItemData.SharedData rock = stone.AddComponent<ItemDrop>().m_itemData.m_shared;
         rock.m_name = "$item_stone";
@@ -63,6 +66,21 @@ public static class Vanilla
         pieces.m_pieces.AddRange(new[] { workbench, fire, ice, scene.m_prefabs.Find(p => p.name == "wood_floor") });
         db.m_items.Add(hammer);
         scene.m_prefabs.Add(hammer);
+    }
+
+    /// <summary>The game's weather: the Deep North snows in two of its three environments.</summary>
+    public static void Weather(EnvMan env)
+    {
+        EnvSetup clear = new EnvSetup { m_name = "Clear" };
+        EnvSetup snow = new EnvSetup { m_name = "Snow", m_snowBuildup = 1f, m_isFreezing = true };
+        EnvSetup storm = new EnvSetup { m_name = "SnowStorm", m_snowBuildup = 1f, m_isFreezing = true };
+        env.m_environments.AddRange(new[] { clear, snow, storm });
+        env.m_biomes[Heightmap.Biome.DeepNorth] = new List<EnvEntry>
+        {
+            new EnvEntry { m_environment = "Clear", m_env = clear }, new EnvEntry { m_environment = "Snow", m_env = snow },
+            new EnvEntry { m_environment = "SnowStorm", m_env = storm },
+        };
+        env.m_biomes[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_environment = "Clear", m_env = clear } };
     }
 
     private static GameObject Prefab(string name)

@@ -9,15 +9,15 @@ namespace UnityEngine
 {
     public static class Time
     {
-        private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; } = 0.02f;
         public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        internal static void Step(float dt) { deltaTime = dt; time += dt; frameCount++; }
+        /// <summary>The frames' own clock: each frame takes its step, however long it ran.</summary>
+        public static float realtimeSinceStartup { get; private set; }
+        internal static void Step(float dt) { deltaTime = dt; time += dt; realtimeSinceStartup += dt; frameCount++; }
     }
 
     public static class Random
