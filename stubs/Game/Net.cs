@@ -335,10 +335,11 @@ public class ZNetView : MonoBehaviour
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
     private ZDO m_zdo;
-    private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
+    private Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     private void Awake()
     {
+        m_functions = new Dictionary<int, Action<long, ZPackage>>();  // a copy's own, not its prefab's
         if (ZDOMan.instance == null) return;
         if (s_initZDO != null) { m_zdo = s_initZDO; s_initZDO = null; }
         else

@@ -1,6 +1,7 @@
 // Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
-// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, a floor, a stone,
-// the hammer and its piece table), made as plain objects under an inactive holder, as the game's assets are.
+// compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, the snow lantern,
+// a floor, a stone, the water splash, the hammer and its piece table), made as plain objects under an
+// inactive holder, as the game's assets are. Their materials are blank, named as the plug-in looks them up.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,7 +44,12 @@ public static class Vanilla
 
         GameObject ice = Piece("piece_icecube", Vector3.one, WearNTear.MaterialType.Ice);
         ice.GetComponent<Piece>().m_allowedInDeepSnow = true;
+        Model(ice, "ice");
         scene.m_prefabs.Add(ice);
+        GameObject lantern = Prefab("piece_snowlantern");
+        Model(lantern, "snowlantern_mat");
+        scene.m_prefabs.Add(lantern);
+        scene.m_prefabs.Add(Prefab("fx_land_water"));
         scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.25f, 2f), WearNTear.MaterialType.Wood));
 
         GameObject stone = Prefab("Stone");
@@ -70,6 +76,14 @@ public static class Vanilla
         GameObject go = new GameObject(name);
         go.transform.SetParent(s_holder.transform, false);
         return go;
+    }
+
+    private static void Model(GameObject go, string material)
+    {
+        GameObject model = new GameObject("model");
+        model.transform.SetParent(go.transform, false);
+        model.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+        model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
     }
 
     private static GameObject Networked(string name, ZDO.ObjectType type, params System.Type[] components)
