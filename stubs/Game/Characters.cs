@@ -424,11 +424,16 @@ public class GameCamera : MonoBehaviour
         if (p == null || m_freeFly) return;
         Vector3 eye = p.m_eye.position, back = -p.m_eye.forward;
         float distance = RayTestPoint(eye, eye + Vector3.up * m_heightCheckDist, back, m_distance, out float d) ? d : m_distance;
+        if (m_snowDistTarget != 0f)
+        {
+            m_snowDist += (m_snowDistTarget - m_snowDist) * m_snowAvoidanceInertia;
+            distance = Mathf.Min(distance, m_snowDist);
+        }
         transform.position = eye + back * distance;
         transform.rotation = Quaternion.LookRotation(-back);
     }
 
-    /// <summary>How far back the camera can go: three sphere casts and a ray, then the Deep North's snow along the way.</summary>
+    /// <summary>How far back the camera can go: three sphere casts and a ray; then where the Deep North's snow along the way begins, which UpdateCamera eases the camera to.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private bool RayTestPoint(Vector3 point, Vector3 offsetedPoint, Vector3 dir, float maxDist, out float distance)
     {
@@ -445,11 +450,6 @@ public class GameCamera : MonoBehaviour
             if (hm == null || !hm.GetWorldHeight(q, out float ground) || q.y > ground + hm.GetCultivationMask(q) * 2f) continue;
             m_snowDistTarget = at;
             break;
-        }
-        if (m_snowDistTarget != 0f)
-        {
-            m_snowDist += (m_snowDistTarget - m_snowDist) * m_snowAvoidanceInertia;
-            distance = m_snowDist;
         }
         return distance < maxDist;
     }

@@ -209,9 +209,14 @@ public class Location : MonoBehaviour
     private void OnDestroy() => s_allLocations.Remove(this);
 }
 
+/// <summary>The game's grass; nothing is drawn or held here, so each spot is decided when it is asked about.</summary>
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
     private void Awake() => instance = this;
     public void ResetGrass(Vector3 center, float radius) { }
+
+    /// <summary>Whether grass grows at a spot: on any loaded ground.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public bool IsGrassAt(Vector3 p) => Heightmap.FindHeightmap(p) != null;
 }

@@ -1,0 +1,44 @@
+using UnityEngine;
+using Xunit;
+
+namespace SnowDay.Tests
+{
+    [Collection("world")]
+    public sealed class CameraTests
+    {
+        private readonly World m_world;
+        public CameraTests(World world) { m_world = world; }
+
+        [Fact]
+        public void SmoothCameraEasesInAndStaysAboveDeepSnow()
+        {
+            Assert.Contains(m_world.Host.Log, l => l.Contains("3 of its sphere casts and 1 ray swapped"));
+            // Eyes 1.8 m up looking a little up, so the game's camera, 4 m behind, goes down into the snow.
+            Player player = m_world.Host.Player;
+            Transform eye = new GameObject("Eye").transform;
+            eye.position = player.transform.position + Vector3.up * 1.8f;
+            eye.rotation = Quaternion.Euler(-20f, 0f, 0f);
+            player.m_eye = eye;
+            GameObject cam = new GameObject("Main Camera");
+            cam.AddComponent<Camera>();
+            cam.AddComponent<GameCamera>();
+            float Distance() => (cam.transform.position - eye.position).magnitude;
+            float top = WorldGenerator.GroundHeight + SnowMath.HeightOfG(World.G(Vector3.zero));
+
+            m_world.Host.Frames(1);
+            Assert.InRange(Distance(), 3.5f, 3.9f);
+            m_world.Host.Frames(60);
+            Assert.InRange(Distance(), 1f, 2f);
+            Assert.True(cam.transform.position.y > top + 0.3f);
+
+            // Off: the game's own snow check eases the camera in, and leaves it in the snow.
+            SnowCamera.Smooth.Value = false;
+            m_world.Host.Frames(60);
+            Assert.True(cam.transform.position.y < top);
+            SnowCamera.Smooth.Value = true;
+            Object.DestroyImmediate(cam);
+            Object.DestroyImmediate(eye.gameObject);
+            player.m_eye = player.transform;
+        }
+    }
+}
