@@ -55,9 +55,9 @@ namespace SnowDay.Tests
             EnvMan.instance.m_debugEnv = "Snow";
             try
             {
-                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 150d);
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 150d);   // and 12 s of frames
                 m_world.Host.Frames(600);
-                Assert.InRange(SnowBuildup.Amount, 0.25f, 0.27f);
+                Assert.InRange(SnowBuildup.Amount, 0.25f, 0.28f);
                 Assert.StartsWith("Build-up: 2", m_world.Host.Run("snowday buildup")[0]);
 
                 // a new session of the same world reads it back from the world's object
@@ -66,7 +66,7 @@ namespace SnowDay.Tests
                 main.AddComponent<ZNet>();
                 EnvMan.instance.m_debugEnv = "Clear";
                 m_world.Host.Frames(100);
-                Assert.InRange(SnowBuildup.Amount, 0.25f, 0.27f);
+                Assert.InRange(SnowBuildup.Amount, 0.25f, 0.28f);
 
                 // a client takes the host's
                 ZNet.s_isServer = false;
