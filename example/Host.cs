@@ -58,10 +58,7 @@ namespace SnowDay.Example
                 for (int zz = -1; zz <= 1; zz++)
                     new GameObject("Heightmap").AddComponent<Heightmap>().transform.position = new Vector3(zx * 64f, 0f, zz * 64f);
             ZNetScene.instance.CreateObjects();
-            GameObject body = new GameObject("Player");
-            body.transform.position = new Vector3(0f, WorldGenerator.GroundHeight, 0f);
-            body.AddComponent<ZNetView>();
-            host.Player = body.AddComponent<Player>();
+            host.Player = Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, WorldGenerator.GroundHeight, 0f), Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = host.Player;
 
             host.Frames(50);

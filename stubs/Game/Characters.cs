@@ -50,6 +50,9 @@ public class Character : MonoBehaviour
     protected bool m_groundContact;
     protected Collider m_lowestContactCollider;
     protected float m_maxAirAltitude;
+    protected Vector3 m_moveDir;
+    private float m_fallSpeed;
+    private static int s_groundMask;
     protected float m_health = 100f;
     protected Vector3 m_lastDeepSnowWalkPos;
     protected Vector3 m_currentVel;
@@ -62,11 +65,78 @@ public class Character : MonoBehaviour
 
     protected virtual void OnDestroy() => s_characters.Remove(this);
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UpdateWalking(float dt) { }
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
+    /// <summary>The physics step, then the game's own: what the character stands on, a landing, then walking.</summary>
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        Fall(dt);
+        UpdateGroundContact(dt);
+        UpdateWalking(dt);
+    }
+
+    // Falls, and stands on the highest of the terrain and the colliders under its feet (a half-metre step up).
+    private void Fall(float dt)
+    {
+        if (s_groundMask == 0) s_groundMask = LayerMask.GetMask("Default", "static_solid", "piece", "terrain", "blocker");
+        Vector3 p = transform.position;
+        m_lastHeightmap = Heightmap.FindHeightmap(p);
+        m_lastBiome = Heightmap.FindBiome(p);
+        float ground = m_lastHeightmap != null && m_lastHeightmap.GetWorldHeight(p, out float h) ? h : float.NegativeInfinity;
+        Collider under = null;
+        if (Physics.Raycast(p + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 100f, s_groundMask) && hit.point.y >= ground)
+        {
+            ground = hit.point.y;
+            under = hit.collider;
+        }
+        m_fallSpeed += 9.81f * dt;
+        float y = p.y - m_fallSpeed * dt;
+        m_groundContact = y <= ground;
+        if (m_groundContact)
+        {
+            y = ground;
+            m_fallSpeed = 0f;
+            m_lowestContactCollider = m_lastGroundCollider = under;
+            m_lastGroundHeight = new Vector3(p.x, ground, p.z);
+        }
+        else m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y);
+        transform.position = new Vector3(p.x, y, p.z);
+    }
+
+    /// <summary>A landing in deep snow after a fall of more than 0.8 m leaves the deep-snow walk object.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UpdateGroundContact(float dt) { }
+    private void UpdateGroundContact(float dt)
+    {
+        m_lastGroundTouch = m_groundContact ? 0f : m_lastGroundTouch + dt;
+        if (!m_groundContact) return;
+        Vector3 p = transform.position;
+        if (m_maxAirAltitude - p.y > 0.8f && m_lastBiome == Heightmap.Biome.DeepNorth && m_deepSnowSlowMax > 0f && m_deepSnowWalkObj != null && SnowDepth(p) > m_deepSnowSlowStartHeight)
+        {
+            Instantiate(m_deepSnowWalkObj, p, Quaternion.identity);
+            m_lastDeepSnowWalkPos = p;
+        }
+        m_maxAirAltitude = p.y;
+    }
+
+    /// <summary>Walks along the move direction; deep snow slows by its depth over the feet and leaves the walk object along the way.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void UpdateWalking(float dt)
+    {
+        float slow = 0f;
+        if (m_lastBiome == Heightmap.Biome.DeepNorth && m_lastGroundTouch < 0.2f && m_lastHeightmap != null)
+            slow = Mathf.Min(1f, Mathf.Clamp01((SnowDepth(transform.position) - m_deepSnowSlowStartHeight) / (m_deepSnowSlowMaxHeight - m_deepSnowSlowStartHeight)) * m_deepSnowSlowMax);
+        m_currentVel = m_moveDir * m_speed * (1f - slow);
+        transform.position += m_currentVel * dt;
+        if (slow > 0f && m_deepSnowWalkObj != null && Vector3.Distance(m_lastDeepSnowWalkPos, transform.position) > m_deepSnowWalkObjDist)
+        {
+            Instantiate(m_deepSnowWalkObj, transform.position, Quaternion.identity);
+            m_lastDeepSnowWalkPos = transform.position;
+        }
+    }
+
+    // How deep the feet are under the snow's top.
+    private float SnowDepth(Vector3 p) => m_lastGroundHeight.y + m_lastHeightmap.GetCultivationMask(p) * m_deepSnowSlowMaxHeight - p.y;
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
@@ -96,6 +166,33 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_legItem;
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
+
+    /// <summary>Legs go into the legs slot, anything else into the right hand; the look follows.</summary>
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Legs) { UnequipItem(m_legItem); m_legItem = item; }
+        else { UnequipItem(m_rightItem); m_rightItem = item; }
+        item.m_equipped = true;
+        SetVisual();
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_legItem == item) m_legItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        SetVisual();
+    }
+
+    private void SetVisual()
+    {
+        VisEquipment vis = GetComponent<VisEquipment>();
+        if (vis == null) return;
+        vis.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+        vis.SetLegItem(m_legItem?.m_dropPrefab != null ? m_legItem.m_dropPrefab.name : "");
+    }
     public bool IsBlocking() => m_blocking;
     public float GetAttackSpeedFactorMovement() => 1f;
     public bool IsCrouching() => m_crouch;
@@ -146,7 +243,6 @@ public class Player : Humanoid
         m_crouch = crouch;
     }
 
-    private Vector3 m_moveDir;
     private bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_playerName;

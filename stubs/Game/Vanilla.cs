@@ -1,6 +1,6 @@
 // Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
 // compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, the snow lantern,
-// a floor, a tree, a stone, the water splash, the hammer and its piece table) and its weather, made as plain
+// a floor, the player, a wolf, a tree, a stone, the shovel, trousers, wood, leather scraps, the water splash, the hammer and its piece table) and its weather, made as plain
 // objects under an inactive holder, as the game's assets are. Their materials are blank, named as the plug-in
 // looks them up.
 using System.Collections.Generic;
@@ -53,6 +53,27 @@ public static class Vanilla
         scene.m_prefabs.Add(Prefab("fx_land_water"));
         scene.m_prefabs.Add(Piece("wood_floor", new Vector3(2f, 0.25f, 2f), WearNTear.MaterialType.Wood));
 
+        GameObject player = Networked("Player", ZDO.ObjectType.Default, typeof(Player));
+        player.layer = LayerMask.NameToLayer("character");
+        player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+        Player p = player.GetComponent<Player>();
+        p.m_name = "Human";
+        p.m_deepSnowWalkObj = scene.m_prefabs.Find(o => o.name == "snow_walk");
+        GameObject eye = new GameObject("EyePos");
+        eye.transform.SetParent(player.transform, false);
+        eye.transform.localPosition = new Vector3(0f, 1.7f, 0f);
+        p.m_eye = eye.transform;
+        player.AddComponent<VisEquipment>();
+        scene.m_prefabs.Add(player);
+
+        // a creature the game gives no trail of its own
+        GameObject wolf = Networked("Wolf", ZDO.ObjectType.Default, typeof(Character));
+        wolf.layer = LayerMask.NameToLayer("character");
+        wolf.AddComponent<CapsuleCollider>().center = new Vector3(0f, 0.5f, 0f);
+        wolf.GetComponent<Character>().m_name = "$enemy_wolf";
+        wolf.GetComponent<Character>().m_deepSnowSlowMax = 0f;
+        scene.m_prefabs.Add(wolf);
+
         GameObject tree = Networked("Pinetree_01", ZDO.ObjectType.Default, typeof(TreeBase));
         scene.m_prefabs.Add(tree);
 
@@ -62,6 +83,14 @@ public static class Vanilla
         rock.m_maxStackSize = 50;
         db.m_items.Add(stone);
         scene.m_prefabs.Add(stone);
+
+        Item(scene, db, "Shovel", "$item_shovel", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+        ItemDrop.ItemData.SharedData legs = Item(scene, db, "ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 1);
+        legs.m_useDurability = true;
+        legs.m_maxDurability = 1000f;
+        legs.m_armor = 2f;
+        Item(scene, db, "Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50);
+        Item(scene, db, "LeatherScraps", "$item_leatherscraps", ItemDrop.ItemData.ItemType.Material, 50);
 
         GameObject hammer = Prefab("Hammer");
         ItemDrop drop = hammer.AddComponent<ItemDrop>();
@@ -88,6 +117,18 @@ public static class Vanilla
             new EnvEntry { m_environment = "SnowStorm", m_env = storm },
         };
         env.m_biomes[Heightmap.Biome.Meadows] = new List<EnvEntry> { new EnvEntry { m_environment = "Clear", m_env = clear } };
+    }
+
+    private static ItemDrop.ItemData.SharedData Item(ZNetScene scene, ObjectDB db, string name, string token, ItemDrop.ItemData.ItemType type, int stack)
+    {
+        GameObject go = Prefab(name);
+        ItemDrop.ItemData.SharedData shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_name = token;
+        shared.m_itemType = type;
+        shared.m_maxStackSize = stack;
+        db.m_items.Add(go);
+        scene.m_prefabs.Add(go);
+        return shared;
     }
 
     private static GameObject Prefab(string name)

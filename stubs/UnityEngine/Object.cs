@@ -417,7 +417,7 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => Matrix4x4.Inverse(position, rotation, lossyScale);
     }
 
-    /// <summary>Plays frames: the time step, then Start, Update and LateUpdate on every live behaviour.</summary>
+    /// <summary>Plays frames: the time step, then Start, FixedUpdate, Update and LateUpdate on every live behaviour.</summary>
     public static class Frames
     {
         public static void Run(float dt)
@@ -427,6 +427,7 @@ namespace UnityEngine
                 .SelectMany(g => g.m_components.OfType<MonoBehaviour>()).ToArray();
             foreach (MonoBehaviour b in all)
                 if (b.isActiveAndEnabled && !b.m_started) { b.m_started = true; b.Send("Start"); }
+            foreach (MonoBehaviour b in all) if (b.isActiveAndEnabled) b.Send("FixedUpdate");
             foreach (MonoBehaviour b in all) if (b.isActiveAndEnabled) b.Send("Update");
             foreach (MonoBehaviour b in all) if (b.isActiveAndEnabled) b.Send("LateUpdate");
         }
