@@ -63,6 +63,7 @@ namespace SnowDay
             Apply("deep snow", SnowDepth.Apply);
             Apply("build-up", SnowBuildup.Apply);
             Apply("banks", SnowPush.Apply);
+            Apply("refill", SnowRefill.Apply);
             Apply("wading", Wading.Apply);
             Apply("snowshoes", Snowshoes.Apply);
             Apply("houses", HouseSnow.Apply);
@@ -99,6 +100,7 @@ namespace SnowDay
             float dt = Time.deltaTime;
             SnowBuildup.Tick(dt);
             SnowDepth.Tick(dt);
+            SnowRefill.Tick(dt);
             SnowPush.Tick(dt);
             Wading.Tick(dt);
             ShovelPlow.Tick(dt);
@@ -121,7 +123,7 @@ namespace SnowDay
         {
             IEnumerable<string>[] parts =
             {
-                SnowBuildup.Status(), SnowPush.Status(), Wading.Status(), HouseSnow.Status(), ShovelPlow.Status(),
+                SnowBuildup.Status(), SnowRefill.Status(), SnowPush.Status(), Wading.Status(), HouseSnow.Status(), ShovelPlow.Status(),
                 ShovelCollect.Status(), new[] { SnowShaping.StatusText() }, Snowshoes.Status(), SnowBlocks.Status(),
                 SnowLook.Status(), SnowCamera.Status(),
             };

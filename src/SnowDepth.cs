@@ -81,15 +81,15 @@ namespace SnowDay
         private static void AfterGetHeight(WorldGenerator __instance, float x, float z, ref Color mask)
         {
             if (s_gameOwn || On == null || !On.Value || !WorldGenerator.IsDeepnorth(x, z) || __instance.GetBiome(x, z) != Heightmap.Biome.DeepNorth) return;
-            mask.g = Target(x, z, mask.g);
+            mask.g = Target(x, z, mask.g, SnowBuildup.Level);
         }
 
-        /// <summary>The untouched snow there, from the game's own g there.</summary>
-        internal static float Target(float x, float z, float gameG)
+        /// <summary>The untouched snow there at a step of the build-up, from the game's own g there.</summary>
+        internal static float Target(float x, float z, float gameG, int level)
         {
             if (gameG <= 0f) return gameG;
             SnowMath.Rule(Height.Value, Height.Value - SnowMath.HeightOfG(FullFromG), out float top, out float range);
-            float g = Mathf.Lerp(gameG, SnowMath.RemapUntouched(gameG, top, range), SnowBuildup.Level / 50f);
+            float g = Mathf.Lerp(gameG, SnowMath.RemapUntouched(gameG, top, range), level / 50f);
             if (SnowBuildup.RoofRule && UnderRoof.At(x, z) == RoofState.Roofed) g = gameG;
             if (TreeWells.Active)
             {

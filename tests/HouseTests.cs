@@ -31,6 +31,7 @@ namespace SnowDay.Tests
             float before = World.G(spot);
             HouseSnow.FiresMelt.Value = false;
             Assert.True(m_world.Host.Player.TryPlacePiece(Prefab("fire_pit"), spot, Quaternion.identity));
+            m_world.Host.Frames(1);
             // The pit is 1.6 m across: cleared to its edge plus the 0.5 m margin, the snow slopes back beyond.
             Assert.Equal(0f, World.G(spot));
             Assert.Equal(0f, World.G(spot + new Vector3(1.2f, 0f, 0f)));

@@ -55,6 +55,7 @@ namespace SnowDay.Tests
             Assert.True(clutter.IsGrassAt(spot));
             GrassSnow.On.Value = true;
             Clear(spot, 1.5f);
+            m_world.Host.Frames(1);
             Assert.True(clutter.IsGrassAt(spot));
         }
     }

@@ -263,7 +263,7 @@ public class Player : Humanoid
         m_placementGhost = Instantiate(piece.gameObject, pos, rot);
         m_placementGhost.name = piece.gameObject.name;
         UpdatePlacementGhost(false);
-        Destroy(m_placementGhost);
+        ZNetScene.instance.Destroy(m_placementGhost);
         m_placementGhost = null;
         if (m_placementStatus != PlacementStatus.Valid) return false;
         if (!m_noPlacementCost && !HaveRequirements(piece)) return false;

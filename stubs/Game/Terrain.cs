@@ -146,8 +146,20 @@ public class Heightmap : MonoBehaviour
         m_materialInstance.SetTexture("_ClearedMaskTex", m_paintMask);
     }
 
-    public void Poke(int frames, bool delayed) => Regenerate();
-    public void Poke(bool delayed) => Regenerate();
+    /// <summary>Asks for a rebuild: at the end of the frame when delayed, else now.</summary>
+    public void Poke(int frames, bool delayed) => Poke(delayed);
+    public void Poke(bool delayed)
+    {
+        if (delayed) m_doLateUpdate = 1;
+        else Regenerate();
+    }
+
+    private void LateUpdate()
+    {
+        if (m_doLateUpdate == 0) return;
+        m_doLateUpdate = 0;
+        Regenerate();
+    }
 
     internal Vector3 VertexWorld(int x, int y)
         => transform.position + new Vector3((x - m_width / 2) * m_scale, 0f, (y - m_width / 2) * m_scale);
@@ -317,6 +329,7 @@ public class TerrainComp : MonoBehaviour
     private float m_lastOpRadius;
     private uint m_lastDataRevision = uint.MaxValue;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void Awake()
     {
         s_instances.Add(this);
@@ -378,7 +391,7 @@ public class TerrainComp : MonoBehaviour
         m_lastOpPoint = pos;
         m_lastOpRadius = modifier.GetRadius();
         Save(true);
-        m_hmap.Regenerate();
+        m_hmap.Poke(true);
     }
 
     private void Paint(Vector3 pos, TerrainOp.Settings s)
