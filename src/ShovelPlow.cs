@@ -358,7 +358,7 @@ internal static class ShovelPlow
         {
             if (s_budget < 1f) break;
             Vector3 gp = new(ox + spot.I * scale, 0f, oz + spot.J * scale);
-            long key = ((long)Mathf.RoundToInt(gp.x / scale) << 32) | (uint)Mathf.RoundToInt(gp.z / scale);
+            long key = ((long)Mathf.FloorToInt(gp.x / scale) << 32) | (uint)Mathf.FloorToInt(gp.z / scale);
             float depth = SnowAt(gp);
             if (depth < 0.03f) continue; // no snow here
             bool seen = s_sent.TryGetValue(key, out Sent last);
@@ -421,7 +421,7 @@ internal static class ShovelPlow
     {
         scale = hm.m_scale;
         Vector3 c = hm.transform.position;
-        int r = (hm.m_width + 1) / 2;
+        float r = (hm.m_width + 1) / 2f;
         ox = c.x - r * scale;
         oz = c.z - r * scale;
     }

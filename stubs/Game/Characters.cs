@@ -83,7 +83,7 @@ public class Character : MonoBehaviour
         Vector3 p = transform.position;
         m_lastHeightmap = Heightmap.FindHeightmap(p);
         m_lastBiome = Heightmap.FindBiome(p);
-        float ground = m_lastHeightmap != null && m_lastHeightmap.GetWorldHeight(p, out float h) ? h : float.NegativeInfinity;
+        float ground = m_lastHeightmap != null && m_lastHeightmap.GetWorldHeight(p, out float h) ? h : float.NegativeInfinity, terrain = ground;
         Collider under = null;
         if (Physics.Raycast(p + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 100f, s_groundMask) && hit.point.y >= ground)
         {
@@ -98,7 +98,7 @@ public class Character : MonoBehaviour
             y = ground;
             m_fallSpeed = 0f;
             m_lowestContactCollider = m_lastGroundCollider = under;
-            m_lastGroundHeight = new Vector3(p.x, ground, p.z);
+            m_lastGroundHeight = new Vector3(p.x, m_lastHeightmap != null ? terrain : ground, p.z);
         }
         else m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y);
         transform.position = new Vector3(p.x, y, p.z);
@@ -126,7 +126,7 @@ public class Character : MonoBehaviour
         float slow = 0f;
         if (m_lastBiome == Heightmap.Biome.DeepNorth && m_lastGroundTouch < 0.2f && m_lastHeightmap != null)
             slow = Mathf.Min(1f, Mathf.Clamp01((SnowDepth(transform.position) - m_deepSnowSlowStartHeight) / (m_deepSnowSlowMaxHeight - m_deepSnowSlowStartHeight)) * m_deepSnowSlowMax);
-        m_currentVel = m_moveDir * m_speed * (1f - slow);
+        m_currentVel = m_moveDir * m_speed * GetAttackSpeedFactorMovement() * (1f - slow);
         transform.position += m_currentVel * dt;
         if (slow > 0f && m_deepSnowWalkObj != null && Vector3.Distance(m_lastDeepSnowWalkPos, transform.position) > m_deepSnowWalkObjDist)
         {
@@ -137,6 +137,8 @@ public class Character : MonoBehaviour
 
     // How deep the feet are under the snow's top.
     private float SnowDepth(Vector3 p) => m_lastGroundHeight.y + m_lastHeightmap.GetCultivationMask(p) * m_deepSnowSlowMaxHeight - p.y;
+
+    public virtual float GetAttackSpeedFactorMovement() => 1f;
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
@@ -194,7 +196,21 @@ public class Humanoid : Character
         vis.SetLegItem(m_legItem?.m_dropPrefab != null ? m_legItem.m_dropPrefab.name : "");
     }
     public bool IsBlocking() => m_blocking;
-    public float GetAttackSpeedFactorMovement() => 1f;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public override float GetAttackSpeedFactorMovement() => 1f;
+
+    /// <summary>A swing of the weapon in hand: its attack (or secondary attack) strikes at once.</summary>
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        Attack attack = weapon == null ? null : secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        if (attack == null) return false;
+        attack = attack.Clone();
+        attack.m_character = this;
+        attack.m_weapon = weapon;
+        attack.DoMeleeAttack();
+        return true;
+    }
     public bool IsCrouching() => m_crouch;
     protected bool m_blocking, m_crouch;
 }
@@ -241,6 +257,7 @@ public class Player : Humanoid
         m_secondaryAttack = secondaryAttack; m_secondaryAttackHold = secondaryAttackHold;
         m_blocking = blockHold;
         m_crouch = crouch;
+        if (attack || secondaryAttack) StartAttack(null, secondaryAttack);
     }
 
     private bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
@@ -363,6 +380,7 @@ public class Inventory
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
+        item.m_durability = item.GetMaxDurability();
         int before = CountItems(item.m_shared.m_name);
         AddItem(item);
         return CountItems(item.m_shared.m_name) > before ? item : null;
@@ -415,6 +433,8 @@ public class ItemDrop : MonoBehaviour
             public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
+            public Attack m_attack;
+            public Attack m_secondaryAttack;
         }
 
         public int m_stack = 1;

@@ -17,6 +17,8 @@ public class Attack
     public bool m_snowShovelStrong;
     public float m_attackRange = 2f;
 
+    public Attack Clone() => (Attack)MemberwiseClone();
+
     /// <summary>Where the stroke meets the ground in front of the attacker.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Vector3 GetSnowShovelPoint()

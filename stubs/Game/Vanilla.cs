@@ -1,9 +1,10 @@
 // Stand-in for the game's own prefabs: the few that the plug-in looks up or builds from (the terrain
 // compiler, the snow terrain ops, a workbench, a fire pit that melts snow, the ice cube, the snow lantern,
-// a floor, the player, a wolf, a tree, a stone, the shovel, trousers, wood, leather scraps, the water splash, the hammer and its piece table) and its weather, made as plain
+// a floor, the player (its skeleton and shovel strokes), a wolf, a tree, a stone, the shovel, trousers, wood, leather scraps, the water splash, the hammer and its piece table) and its weather, made as plain
 // objects under an inactive holder, as the game's assets are. Their materials are blank, named as the plug-in
 // looks them up.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public static class Vanilla
@@ -19,7 +20,7 @@ public static class Vanilla
         scene.m_prefabs.Add(Networked(TerrainComp.PrefabName, ZDO.ObjectType.Terrain, typeof(TerrainComp)));
 
         foreach ((string name, float radius, float strength) in new[] { ("snow_walk", 0.6f, -0.25f), ("snow_walk_medium", 0.9f, -0.3f),
-            ("snow_walk_big", 1.3f, -0.35f), ("snow_walk_huge", 2f, -0.4f), ("snow_land", 1f, -0.3f), ("snow_tree", 2.5f, -0.5f), ("snow_fire_melt", 3f, -0.05f) })
+            ("snow_walk_big", 1.3f, -0.35f), ("snow_walk_huge", 2f, -0.4f), ("snow_land", 1f, -0.3f), ("snow_tree", 2.5f, -0.5f), ("snow_fire_melt", 3f, -0.05f), ("snow_shovel", 2f, -0.5f) })
         {
             GameObject go = Prefab(name);
             TerrainOp op = go.AddComponent<TerrainOp>();
@@ -63,7 +64,8 @@ public static class Vanilla
         eye.transform.SetParent(player.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.7f, 0f);
         p.m_eye = eye.transform;
-        player.AddComponent<VisEquipment>();
+        p.m_snowShovelDefault = p.m_snowShovelStrong = scene.m_prefabs.Find(o => o.name == "snow_shovel");
+        player.AddComponent<VisEquipment>().m_bodyModel = Body(player);
         scene.m_prefabs.Add(player);
 
         // a creature the game gives no trail of its own
@@ -84,7 +86,9 @@ public static class Vanilla
         db.m_items.Add(stone);
         scene.m_prefabs.Add(stone);
 
-        Item(scene, db, "Shovel", "$item_shovel", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+        Item(scene, db, "Shovel", "$item_shovel", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1).m_attack = new Attack { m_snowShovel = true };
+        // the shovel's model: a blank shape 1.4 m long, the blade end ahead
+        Model(scene.m_prefabs.Find(o => o.name == "Shovel"), "shovel").GetComponent<MeshFilter>().sharedMesh.vertices = new[] { new Vector3(0f, 0f, -0.2f), new Vector3(0f, 0f, 1.2f) };
         ItemDrop.ItemData.SharedData legs = Item(scene, db, "ArmorLeatherLegs", "$item_legs_leather", ItemDrop.ItemData.ItemType.Legs, 1);
         legs.m_useDurability = true;
         legs.m_maxDurability = 1000f;
@@ -138,12 +142,40 @@ public static class Vanilla
         return go;
     }
 
-    private static void Model(GameObject go, string material)
+    private static GameObject Model(GameObject go, string material)
     {
         GameObject model = new GameObject("model");
         model.transform.SetParent(go.transform, false);
         model.AddComponent<MeshFilter>().sharedMesh = new Mesh();
         model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = material };
+        return model;
+    }
+
+    /// <summary>The player's look: a humanoid skeleton (bones named as the animator finds them) and a blank body skinned to it.</summary>
+    private static SkinnedMeshRenderer Body(GameObject player)
+    {
+        GameObject visual = new GameObject("Visual");
+        visual.transform.SetParent(player.transform, false);
+        visual.AddComponent<Animator>();
+        List<Transform> bones = new List<Transform>();
+        Transform Bone(string name, Transform parent, float x, float y)
+        {
+            Transform t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.localPosition = new Vector3(x, y, 0f);
+            bones.Add(t);
+            return t;
+        }
+        Transform hips = Bone("Hips", visual.transform, 0f, 1f), spine = Bone("Spine", hips, 0f, 0.2f);
+        foreach ((string side, float x) in new[] { ("Left", -1f), ("Right", 1f) })
+        {
+            Bone(side + "Hand", Bone(side + "LowerArm", Bone(side + "UpperArm", spine, x * 0.2f, 0.3f), 0f, -0.3f), 0f, -0.25f);
+            Bone(side + "Foot", Bone(side + "LowerLeg", Bone(side + "UpperLeg", hips, x * 0.1f, -0.05f), 0f, -0.45f), 0f, -0.4f);
+        }
+        SkinnedMeshRenderer body = visual.AddComponent<SkinnedMeshRenderer>();
+        body.sharedMesh = new Mesh { bindposes = bones.Select(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray() };
+        body.bones = bones.ToArray();
+        return body;
     }
 
     private static GameObject Networked(string name, ZDO.ObjectType type, params System.Type[] components)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's physics: colliders answer queries by their world boxes (axis-aligned bounds
-// of their shape under the transform), the layers are the game's, and the ray, sphere, box and capsule
-// queries test those boxes.
+// of their shape under the transform), a ray meets a non-convex mesh collider's triangles, the layers are the game's,
+// and the ray, sphere, box and capsule queries test those boxes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -127,6 +127,7 @@ namespace UnityEngine
         {
             hit = default;
             dir = dir.normalized;
+            if (c is MeshCollider m && !m.convex && m.sharedMesh != null && radius == 0f) return HitMesh(m, origin, dir, max, out hit);
             Bounds b = c.bounds;
             b.Expand(radius * 2f);
             float tMin = 0f, tMax = max;
@@ -149,6 +150,28 @@ namespace UnityEngine
             n[axis] = dir[axis] > 0f ? -1f : 1f;
             hit = new RaycastHit { collider = c, distance = tMin, point = origin + dir * tMin - n * radius, normal = n };
             return true;
+        }
+
+        /// <summary>A ray against a mesh collider's triangles (Möller–Trumbore), the nearest one hit.</summary>
+        private static bool HitMesh(MeshCollider c, Vector3 origin, Vector3 dir, float max, out RaycastHit hit)
+        {
+            hit = default;
+            Vector3[] v = c.sharedMesh.vertices;
+            int[] t = c.sharedMesh.triangles;
+            for (int i = 0; i < v.Length; i++) v[i] = c.transform.TransformPoint(v[i]);
+            float best = max;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, q = Vector3.Cross(dir, e2);
+                float det = Vector3.Dot(e1, q);
+                if (Mathf.Abs(det) < 1e-8f) continue;
+                Vector3 s = origin - a, r = Vector3.Cross(s, e1);
+                float u = Vector3.Dot(s, q) / det, w = Vector3.Dot(dir, r) / det, d = Vector3.Dot(e2, r) / det;
+                if (u < 0f || w < 0f || u + w > 1f || d < 0f || d > best) continue;
+                best = d;
+                hit = new RaycastHit { collider = c, distance = d, point = origin + dir * d, normal = Vector3.Cross(e1, e2).normalized };
+            }
+            return hit.collider != null;
         }
 
         private static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q)
