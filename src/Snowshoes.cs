@@ -303,6 +303,7 @@ namespace SnowDay
 
                 List<string> left = new List<string>();
                 List<KeyValuePair<string, int>> cost = SnowmanMath.ParseCost(RecipeText.Value, left);
+                if (cost.Count == 0 && left.Count > 0) cost = SnowmanMath.ParseCost(DefaultRecipe, null); // a recipe that fails to read keeps the default
                 List<Piece.Requirement> built = new List<Piece.Requirement>();
                 foreach (KeyValuePair<string, int> e in cost)
                 {

@@ -98,7 +98,7 @@ public class Character : MonoBehaviour
             y = ground;
             m_fallSpeed = 0f;
             m_lowestContactCollider = m_lastGroundCollider = under;
-            m_lastGroundHeight = new Vector3(p.x, m_lastHeightmap != null ? terrain : ground, p.z);
+            m_lastGroundHeight = new Vector3(p.x, float.IsNegativeInfinity(terrain) ? ground : terrain, p.z);   // the terrain's, which the snow lies on
         }
         else m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y);
         transform.position = new Vector3(p.x, y, p.z);
