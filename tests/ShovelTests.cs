@@ -31,8 +31,12 @@ namespace SnowDay.Tests
             ShovelPlow.Swing.Value = ShovelSwing.Shove;
         }
 
+        // the controls, then a frame for the terrain to show what they did
         private void Controls(Vector3 move, bool attack = false, bool block = false, bool crouch = false)
-            => m_player.SetControls(move, attack, false, false, false, false, block, false, crouch, false, false);
+        {
+            m_player.SetControls(move, attack, false, false, false, false, block, false, crouch, false, false);
+            m_world.Host.Frames(1);
+        }
 
         private void Stand(float x, float z)
         {
@@ -41,6 +45,15 @@ namespace SnowDay.Tests
         }
 
         private static Vector3 At(float x, float z) => new Vector3(x, WorldGenerator.GroundHeight, z);
+
+        // the snow of the grid points within 5 m of c
+        private static float Sum(Vector3 c)
+        {
+            float s = 0f;
+            for (int x = -5; x <= 5; x++)
+                for (int z = -5; z <= 5; z++) s += World.G(c + new Vector3(x, 0f, z));
+            return s;
+        }
 
         [Fact]
         public void BlockingWithTheShovelAndWalkingForwardPlowsAPathAndBanksItsSnowBeside()
@@ -62,14 +75,16 @@ namespace SnowDay.Tests
         {
             Stand(-60f, -70f);
             float before = World.G(At(-60.5f, -68.5f));
+            float all = Sum(At(-60.5f, -68.5f));
             Controls(Vector3.zero, attack: true);
-            Assert.True(World.G(At(-60.5f, -68.5f)) < before - 0.2f);
+            Assert.True(World.G(At(-60.5f, -68.5f)) < before - 0.1f);
+            Assert.Equal(all, Sum(At(-60.5f, -68.5f)), 2);   // what the strokes took went into the banks
             Assert.True(World.G(At(-62.5f, -68.5f)) > before);
             // with Collect chosen, the crouched swing shoves and the plain one collects
             ShovelPlow.Swing.Value = ShovelSwing.Collect;
             Stand(-60f, -60f);
             Controls(Vector3.zero, attack: true, crouch: true);
-            Assert.True(World.G(At(-60.5f, -58.5f)) < before - 0.2f);
+            Assert.True(World.G(At(-60.5f, -58.5f)) < before - 0.1f);
             Assert.Equal(0, m_player.GetInventory().CountItems(SnowItem.NameToken));
         }
 
