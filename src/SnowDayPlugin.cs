@@ -69,6 +69,7 @@ namespace SnowDay
             Apply("plow", ShovelPlow.Apply);
             Apply("collect", ShovelCollect.Apply);
             Apply("shaping", h => h.PatchAll(typeof(SnowShaping)));
+            Apply("solid snow", SolidSnow.Apply);
             Apply("snow blocks", SnowBlocks.Apply);
             Apply("melting", Melting.Apply);
             Apply("look", SnowLook.Apply);
@@ -103,6 +104,7 @@ namespace SnowDay
             Wading.Tick(dt);
             ShovelPlow.Tick(dt);
             SnowShaping.Tick(dt);
+            SolidSnow.Tick(dt);
             Snowshoes.Tick(dt);
             Melting.Tick(dt);
             SnowLook.Tick(dt);
@@ -122,7 +124,7 @@ namespace SnowDay
             IEnumerable<string>[] parts =
             {
                 SnowBuildup.Status(), SnowPush.Status(), Wading.Status(), HouseSnow.Status(), ShovelPlow.Status(),
-                ShovelCollect.Status(), new[] { SnowShaping.StatusText() }, Snowshoes.Status(), SnowBlocks.Status(),
+                ShovelCollect.Status(), new[] { SnowShaping.StatusText() }, SolidSnow.Status(), Snowshoes.Status(), SnowBlocks.Status(),
                 SnowLook.Status(), SnowCamera.Status(),
             };
             foreach (IEnumerable<string> part in parts)

@@ -92,7 +92,7 @@ namespace SnowDay
             op == VolumeOp.Dig || op == VolumeOp.Clear || op == VolumeOp.DigBox || op == VolumeOp.DigPile;
         internal static bool Directed(VolumeOp op) =>
             op == VolumeOp.Flatten || op == VolumeOp.AddBox || op == VolumeOp.DigBox;
-        internal static bool Known(VolumeOp op) => op >= VolumeOp.Add && op <= VolumeOp.DigBox && op != VolumeOp.Union;
+        internal static bool Known(VolumeOp op) => op >= VolumeOp.Add && op <= VolumeOp.DigPile && op != VolumeOp.Union;
         internal static void Extent(VolumeOp op, float r, out float side, out float down, out float up)
         {
             float v = Voxel;
