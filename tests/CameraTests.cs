@@ -10,11 +10,12 @@ namespace SnowDay.Tests
         public CameraTests(World world) { m_world = world; }
 
         [Fact]
-        public void SmoothCameraEasesInAndStaysAboveDeepSnow()
+        public void SmoothCameraEasesInStaysAboveDeepSnowAndOutOfSolidSnow()
         {
             Assert.Contains(m_world.Host.Log, l => l.Contains("3 of its sphere casts and 1 ray swapped"));
             // Eyes 1.8 m up looking a little up, so the game's camera, 4 m behind, goes down into the snow.
             Player player = m_world.Host.Player;
+            Transform was = player.m_eye;
             Transform eye = new GameObject("Eye").transform;
             eye.position = player.transform.position + Vector3.up * 1.8f;
             eye.rotation = Quaternion.Euler(-20f, 0f, 0f);
@@ -36,9 +37,19 @@ namespace SnowDay.Tests
             m_world.Host.Frames(60);
             Assert.True(cam.transform.position.y < top);
             SnowCamera.Smooth.Value = true;
+
+            // Looking level, solid snow where the camera would be: it is kept out of it
+            eye.rotation = Quaternion.identity;
+            m_world.Host.Frames(60);
+            Assert.Equal(4f, Distance(), 2);
+            SolidSnow.Do(VolumeOp.Add, eye.position - eye.forward * 4f, 1.5f, 1f, Vector3.up, out _);
+            m_world.Host.Frames(30);
+            Assert.True(SolidSnow.DensityAt(cam.transform.position) < 107.5f);
+            Assert.InRange(Distance(), 1.5f, 2.5f);
+            foreach (SnowChunk chunk in System.Linq.Enumerable.ToList(SolidSnow.Chunks.Values)) ZNetScene.instance.Destroy(chunk.gameObject);
             Object.DestroyImmediate(cam);
             Object.DestroyImmediate(eye.gameObject);
-            player.m_eye = player.transform;
+            player.m_eye = was;
         }
     }
 }
