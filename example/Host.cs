@@ -61,8 +61,24 @@ namespace SnowDay.Example
             host.Player = Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, WorldGenerator.GroundHeight, 0f), Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = host.Player;
 
+            // The game's HUD: the crosshair's hover name, and the key hints (a row of hints, each a text and its key).
+            GameObject hud = new GameObject("_GameHud", typeof(RectTransform));
+            hud.AddComponent<Hud>().m_hoverName = Ui("HoverName", hud).AddComponent<TMPro.TMP_Text>();
+            GameObject hints = Ui("CombatHints", hud);
+            GameObject attack = Ui("PrimaryAttack", Ui("Keyboard", hints));
+            Ui("Text", attack).AddComponent<TMPro.TMP_Text>();
+            Ui("Key", attack).AddComponent<TMPro.TMP_Text>();
+            hud.AddComponent<KeyHints>().m_combatHints = hints;
+
             host.Frames(50);
             return host;
+        }
+
+        private static GameObject Ui(string name, GameObject parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent.transform, false);
+            return go;
         }
 
         /// <summary>Plays frames: the game's clock and every object's update, the plug-in's among them.</summary>

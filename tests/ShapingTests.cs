@@ -53,6 +53,9 @@ namespace SnowDay.Tests
             player.EquipItem(shovel);
             Press(KeyCode.G);
             Assert.True(SnowShaping.Active);
+            m_world.Host.Frames(5);   // the hint by the crosshair, and the shaping keys in place of the combat hints
+            Assert.NotEmpty(Hud.instance.m_hoverName.text);
+            Assert.False(KeyHints.instance.m_combatHints.activeSelf);
 
             // Without Snow the pile is refused; with it, the ball falls onto the deep snow and is paid for.
             Stroke(false);

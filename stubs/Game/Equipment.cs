@@ -149,8 +149,14 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public TMP_Text m_hoverName;
     private void Awake() => instance = this;
+    private void Update() => UpdateCrosshair(Player.m_localPlayer, 0f);
+
+    /// <summary>The name of what the crosshair is on: nothing is hovered here.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UpdateCrosshair(Player player, float bowDrawPercentage) { }
+    private void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+        if (m_hoverName != null) m_hoverName.text = "";
+    }
 }
 
 public class KeyHints : MonoBehaviour
@@ -159,8 +165,14 @@ public class KeyHints : MonoBehaviour
     public GameObject m_combatHints;
     private bool m_enabled = true;
     private void Awake() => instance = this;
+    private void Update() => UpdateHints();
+
+    /// <summary>The combat hints show while the player holds a weapon.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void UpdateHints() { }
+    private void UpdateHints()
+    {
+        if (m_combatHints != null) m_combatHints.SetActive(m_enabled && Player.m_localPlayer != null && Player.m_localPlayer.GetCurrentWeapon() != null);
+    }
 }
 
 public class MessageHud : MonoBehaviour
