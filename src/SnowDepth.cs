@@ -99,7 +99,8 @@ namespace SnowDay
             return g;
         }
 
-        private static bool North(Heightmap hm)
+        /// <summary>Whether any of the terrain lies in the Deep North.</summary>
+        internal static bool North(Heightmap hm)
         {
             Vector3 p = hm.transform.position;
             float half = hm.m_width * hm.m_scale * 0.5f;

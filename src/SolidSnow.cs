@@ -368,7 +368,7 @@ namespace SnowDay {
     // A chunk's samples changed within box: drawn again with the neighbours
     // the change reaches, and saved by its owner, or removed once empty.
     internal static void Changed(SnowChunk chunk, SampleBox box) {
-      SnowVoxel.Touched(box, (dx, dy, dz) => s_redraw.Add(SnowVoxel.Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz)));
+      Redraw(chunk, box);
       if (!chunk.Owned) return;
       if (SnowVoxel.Removable(chunk.D)) {
         s_removed++;
@@ -377,6 +377,10 @@ namespace SnowDay {
       }
       chunk.Save();
     }
+
+    // The chunk and the neighbours a change within box reaches are drawn again.
+    private static void Redraw(SnowChunk chunk, SampleBox box)
+      => SnowVoxel.Touched(box, (dx, dy, dz) => s_redraw.Add(SnowVoxel.Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz)));
 
     // A chunk loaded; a second copy of one (two players made it at once)
     // gives its snow to the first, and its owner removes it.
@@ -389,13 +393,13 @@ namespace SnowDay {
         return;
       }
       Chunks[chunk.Key] = chunk;
-      SnowVoxel.Touched(Whole(), (dx, dy, dz) => s_redraw.Add(SnowVoxel.Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz)));
+      Redraw(chunk, Whole());
     }
 
     internal static void Left(SnowChunk chunk) {
       if (!Chunks.TryGetValue(chunk.Key, out SnowChunk had) || !ReferenceEquals(had, chunk)) return;
       Chunks.Remove(chunk.Key);
-      SnowVoxel.Touched(Whole(), (dx, dy, dz) => s_redraw.Add(SnowVoxel.Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz)));
+      Redraw(chunk, Whole());
     }
 
     private static void Send(ZPackage pkg) {

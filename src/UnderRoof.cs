@@ -45,8 +45,7 @@ namespace SnowDay
             s_testIn -= dt;
             if (s_testIn > 0f) return;
             s_testIn = TestEvery;
-            List<Heightmap> all = Heightmap.GetAllHeightmaps().Where(hm => hm != null && !hm.IsDistantLod
-                && WorldGenerator.IsDeepnorth(hm.transform.position.x, hm.transform.position.z)).ToList();
+            List<Heightmap> all = Heightmap.GetAllHeightmaps().Where(hm => hm != null && !hm.IsDistantLod && SnowDepth.North(hm)).ToList();
             if (all.Count == 0) return;
             Heightmap next = all[s_next++ % all.Count];
             if (Test(next)) SnowDepth.Invalidate("roofs at " + Snow.Pos(next.transform.position));

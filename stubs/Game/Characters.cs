@@ -112,10 +112,7 @@ public class Character : MonoBehaviour
         if (!m_groundContact) return;
         Vector3 p = transform.position;
         if (m_maxAirAltitude - p.y > 0.8f && m_lastBiome == Heightmap.Biome.DeepNorth && m_deepSnowSlowMax > 0f && m_deepSnowWalkObj != null && SnowDepth(p) > m_deepSnowSlowStartHeight)
-        {
-            Instantiate(m_deepSnowWalkObj, p, Quaternion.identity);
-            m_lastDeepSnowWalkPos = p;
-        }
+            LeaveTrail(p);
         m_maxAirAltitude = p.y;
     }
 
@@ -129,10 +126,13 @@ public class Character : MonoBehaviour
         m_currentVel = m_moveDir * m_speed * GetAttackSpeedFactorMovement() * (1f - slow);
         transform.position += m_currentVel * dt;
         if (slow > 0f && m_deepSnowWalkObj != null && Vector3.Distance(m_lastDeepSnowWalkPos, transform.position) > m_deepSnowWalkObjDist)
-        {
-            Instantiate(m_deepSnowWalkObj, transform.position, Quaternion.identity);
-            m_lastDeepSnowWalkPos = transform.position;
-        }
+            LeaveTrail(transform.position);
+    }
+
+    private void LeaveTrail(Vector3 p)
+    {
+        Instantiate(m_deepSnowWalkObj, p, Quaternion.identity);
+        m_lastDeepSnowWalkPos = p;
     }
 
     // How deep the feet are under the snow's top.
