@@ -12,7 +12,7 @@ namespace SnowDay.Example
 {
     /// <summary>
     /// The host's part: a small stand-in world (a server with its local player in Deep North terrain
-    /// around the origin, game time running), the plug-in started as BepInEx starts it, Jotunn's events
+    /// around the origin, the camera behind the player, grass, game time running), the plug-in started as BepInEx starts it, Jotunn's events
     /// raised in the game's order, frames run and console lines typed. Tests start it the same way.
     /// </summary>
     public sealed class Host : ILogListener
@@ -56,10 +56,20 @@ namespace SnowDay.Example
             // The terrain around the origin and the local player standing on its snow.
             for (int zx = -1; zx <= 1; zx++)
                 for (int zz = -1; zz <= 1; zz++)
-                    new GameObject("Heightmap").AddComponent<Heightmap>().transform.position = new Vector3(zx * 64f, 0f, zz * 64f);
+                {
+                    GameObject zone = new GameObject("Heightmap");
+                    zone.transform.position = new Vector3(zx * 64f, 0f, zz * 64f);
+                    zone.AddComponent<Heightmap>();
+                }
             ZNetScene.instance.CreateObjects();
             host.Player = Object.Instantiate(scene.GetPrefab("Player"), new Vector3(0f, WorldGenerator.GroundHeight, 0f), Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = host.Player;
+
+            // The scene's camera behind the player, and its grass.
+            GameObject camera = new GameObject("Main Camera");
+            camera.AddComponent<Camera>();
+            camera.AddComponent<GameCamera>();
+            new GameObject("_Clutter").AddComponent<ClutterSystem>();
 
             // The game's HUD: the crosshair's hover name, and the key hints (a row of hints, each a text and its key).
             GameObject hud = new GameObject("_GameHud", typeof(RectTransform));

@@ -524,11 +524,12 @@ namespace SnowDay
         /// <summary>True when this spell's picked environment (in any loaded sector) lists snow.</summary>
         private static bool SpellSnows(long spell)
         {
-            if (s_spells.TryGetValue(spell, out bool hit)) return hit;
             EnvMan env = EnvMan.instance;
+            bool isForced = !string.IsNullOrEmpty(env.m_debugEnv);
+            if (!isForced && s_spells.TryGetValue(spell, out bool hit)) return hit;
             bool snows = false;
             string name = "";
-            if (!string.IsNullOrEmpty(env.m_debugEnv)) // forced environment
+            if (isForced) // forced environment
             {
                 EnvSetup forced = env.m_environments.FirstOrDefault(e => e != null && e.m_name == env.m_debugEnv);
                 snows = forced != null && forced.m_snowBuildup > 0f;
@@ -544,7 +545,7 @@ namespace SnowDay
                 }
             }
             if (s_spells.Count > 16) { s_spells.Clear(); s_spellEnv.Clear(); }
-            s_spells[spell] = snows;
+            if (!isForced) s_spells[spell] = snows;
             s_spellEnv[spell] = name.Length > 0 ? name : "none";
             return snows;
         }

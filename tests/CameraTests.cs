@@ -20,9 +20,7 @@ namespace SnowDay.Tests
             eye.position = player.transform.position + Vector3.up * 1.8f;
             eye.rotation = Quaternion.Euler(-20f, 0f, 0f);
             player.m_eye = eye;
-            GameObject cam = new GameObject("Main Camera");
-            cam.AddComponent<Camera>();
-            cam.AddComponent<GameCamera>();
+            GameObject cam = GameCamera.instance.gameObject;
             float Distance() => (cam.transform.position - eye.position).magnitude;
             float top = WorldGenerator.GroundHeight + SnowMath.HeightOfG(World.G(Vector3.zero));
 
@@ -47,7 +45,6 @@ namespace SnowDay.Tests
             Assert.True(SolidSnow.DensityAt(cam.transform.position) < 107.5f);
             Assert.InRange(Distance(), 1.5f, 2.5f);
             foreach (SnowChunk chunk in System.Linq.Enumerable.ToList(SolidSnow.Chunks.Values)) ZNetScene.instance.Destroy(chunk.gameObject);
-            Object.DestroyImmediate(cam);
             Object.DestroyImmediate(eye.gameObject);
             player.m_eye = was;
         }

@@ -51,11 +51,11 @@ namespace SnowDay.Tests
             Assert.Contains("cheat", m_world.Host.Run("snowday buildup 50%")[0]);
             Terminal.m_cheat = true;
             m_world.Host.Run("snowday buildup 0");
-            SnowBuildup.Days.Value = 0.5f;   // 600 s of snowfall to full with the stand-in's 1200 s days
+            SnowBuildup.Days.Value = 0.5f;   // 900 s of snowfall to full with the game's 1800 s days
             EnvMan.instance.m_debugEnv = "Snow";
             try
             {
-                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 150d);   // and 12 s of frames
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 225d);   // and 12 s of frames
                 m_world.Host.Frames(600);
                 Assert.InRange(SnowBuildup.Amount, 0.25f, 0.28f);
                 Assert.StartsWith("Build-up: 2", m_world.Host.Run("snowday buildup")[0]);

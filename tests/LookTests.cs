@@ -48,7 +48,7 @@ namespace SnowDay.Tests
         [Fact]
         public void GrassIsLeftOutUnderDeepSnowAndShowsWhereItIsShovelled()
         {
-            ClutterSystem clutter = ClutterSystem.instance ?? new GameObject("_Clutter").AddComponent<ClutterSystem>();
+            ClutterSystem clutter = ClutterSystem.instance;
             Vector3 spot = new Vector3(-50.5f, WorldGenerator.GroundHeight, 50.5f);
             Assert.False(clutter.IsGrassAt(spot));
             GrassSnow.On.Value = false;

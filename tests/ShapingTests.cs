@@ -46,9 +46,6 @@ namespace SnowDay.Tests
             eye.rotation = Quaternion.Euler(-20f, 0f, 0f);
             player.m_eye = eye;
             SnowCamera.Smooth.Value = false;   // the camera stays on the line from the eyes
-            GameObject cam = new GameObject("Main Camera");
-            cam.AddComponent<Camera>();
-            cam.AddComponent<GameCamera>();
             ItemDrop.ItemData shovel = player.GetInventory().AddItem(ZNetScene.instance.GetPrefab("Shovel"), 1);
             player.EquipItem(shovel);
             Press(KeyCode.G);
@@ -87,7 +84,6 @@ namespace SnowDay.Tests
             player.GetInventory().RemoveItem(shovel.m_shared.m_name, 1);
             player.GetInventory().RemoveItem(SnowItem.NameToken, 1000);
             RemoveChunks();
-            Object.DestroyImmediate(cam);
             SnowCamera.Smooth.Value = true;
             Object.DestroyImmediate(eye.gameObject);
             player.m_eye = oldEye;

@@ -529,6 +529,7 @@ public class GameCamera : MonoBehaviour
     {
         instance = this;
         m_camera = GetComponent<Camera>();
+        m_blockCameraMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");   // the ground, rocks, trees and building pieces
     }
     private void OnDestroy() { if (instance == this) instance = null; }
     private void LateUpdate() => UpdateCamera(Time.deltaTime);

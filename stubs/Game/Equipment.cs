@@ -101,8 +101,8 @@ public class BiomeSector : IEquatable<BiomeSector>
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public long m_dayLengthSec = 1200;
-    public long m_environmentDuration = 666;
+    public long m_dayLengthSec = 1800;
+    public long m_environmentDuration = 1200;
     public string m_debugEnv = "";
     public List<EnvSetup> m_environments = new List<EnvSetup>();
     public Dictionary<Heightmap.Biome, List<EnvEntry>> m_biomes = new Dictionary<Heightmap.Biome, List<EnvEntry>>();

@@ -19,12 +19,13 @@ public static class Vanilla
 
         scene.m_prefabs.Add(Networked(TerrainComp.PrefabName, ZDO.ObjectType.Terrain, typeof(TerrainComp)));
 
-        foreach ((string name, float radius, float strength) in new[] { ("snow_walk", 0.6f, -0.25f), ("snow_walk_medium", 0.9f, -0.3f),
-            ("snow_walk_big", 1.3f, -0.35f), ("snow_walk_huge", 2f, -0.4f), ("snow_land", 1f, -0.3f), ("snow_tree", 2.5f, -0.5f), ("snow_fire_melt", 3f, -0.05f), ("snow_shovel", 2f, -0.5f) })
+        foreach ((string name, float radius, float strength) in new[] { ("snow_walk", 0.6f, -1f), ("snow_walk_medium", 0.9f, -1f),
+            ("snow_walk_big", 1.3f, -1f), ("snow_walk_huge", 2f, -1f), ("snow_land", 1f, -0.3f), ("snow_tree", 2.5f, -0.5f), ("snow_fire_melt", 3f, -0.05f), ("snow_shovel", 2f, -0.5f) })
         {
+            // the walk ops clear the snow in their radius down to the ground; the others fade out to their edge
             GameObject go = Prefab(name);
             TerrainOp op = go.AddComponent<TerrainOp>();
-            op.m_settings = new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = radius, m_paintStrength = strength, m_paintExp = 1f };
+            op.m_settings = new TerrainOp.Settings { m_paintCleared = true, m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = radius, m_paintStrength = strength, m_paintExp = name.StartsWith("snow_walk") ? 0f : 1f };
             scene.m_prefabs.Add(go);
             db.m_terrainOps.Add(op);
         }
