@@ -45,6 +45,15 @@ namespace SnowDay.Tests
             Assert.True(SolidSnow.DensityAt(cam.transform.position) < 107.5f);
             Assert.InRange(Distance(), 1.5f, 2.5f);
             foreach (SnowChunk chunk in System.Linq.Enumerable.ToList(SolidSnow.Chunks.Values)) ZNetScene.instance.Destroy(chunk.gameObject);
+
+            // Where the snow is shovelled off, looking steeply up: the ground behind stops the camera, as in the game.
+            Vector3 bare = new Vector3(85.5f, WorldGenerator.GroundHeight, 85.5f);
+            TerrainComp.GetAndCreate(Heightmap.FindHeightmap(bare)).DoOperation(bare, Vector3.zero, new TerrainOp.Settings
+                { m_paintType = TerrainModifier.PaintType.Cultivate, m_paintRadius = 6f, m_paintStrength = -1f, m_paintExp = 0f });
+            eye.position = bare + Vector3.up * 1.8f;
+            eye.rotation = Quaternion.Euler(-60f, 0f, 0f);
+            m_world.Host.Frames(60);
+            Assert.InRange(Distance(), 1.5f, 2.1f);
             Object.DestroyImmediate(eye.gameObject);
             player.m_eye = was;
         }

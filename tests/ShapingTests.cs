@@ -54,9 +54,15 @@ namespace SnowDay.Tests
             Assert.NotEmpty(Hud.instance.m_hoverName.text);
             Assert.False(KeyHints.instance.m_combatHints.activeSelf);
 
-            // Without Snow the pile is refused; with it, the ball falls onto the deep snow and is paid for.
+            // Without Snow the pile is refused (aimed at the ground, the brush goes onto the deep snow over it);
+            // with Snow, the ball falls onto the deep snow and is paid for.
+            eye.rotation = Quaternion.Euler(35f, 0f, 0f);
+            m_world.Host.Frames(1);
             Stroke(false);
             Assert.Contains(m_world.Host.Log, l => l.Contains("refused") && l.Contains("Not enough Snow"));
+            Assert.Contains(m_world.Host.Log, l => l.Contains("the view met deep snow") && l.Contains("onto the deep snow"));
+            eye.rotation = Quaternion.Euler(-20f, 0f, 0f);
+            m_world.Host.Frames(1);
             Assert.Empty(SolidSnow.Chunks);
             SnowItem.Give(player, 100);
             Stroke(false);

@@ -109,6 +109,7 @@ namespace SnowDay.Tests
                 Assert.True(frame.transform.position.y < foot.position.y);
             }
             ItemDrop.ItemData trousers = m_player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArmorLeatherLegs"), 1);
+            Assert.Equal("$item_legs_leather", trousers.m_shared.m_name);   // the trousers the shoes are made from stay trousers
             m_player.EquipItem(trousers);
             Assert.Empty(body.GetBoneTransform(HumanBodyBones.LeftFoot).GetComponentsInChildren<MeshFilter>());
             m_player.UnequipItem(trousers);

@@ -14,6 +14,10 @@ namespace SnowDay.Tests
             Inventory inventory = m_world.Host.Player.GetInventory();
             Assert.Equal(10, SnowItem.Give(m_world.Host.Player, 10));
             Assert.Equal(10, inventory.CountItems(SnowItem.NameToken));
+            // the game's Stone, which Snow is made from, stays Stone
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 10);
+            Assert.Equal(10, inventory.CountItems(SnowItem.NameToken));
+            inventory.RemoveItem("$item_stone", 10);
             // 32 slots of 50: only what fits goes in.
             Assert.Equal(32 * 50 - 10, SnowItem.Give(m_world.Host.Player, 5000));
             Assert.Equal(0, SnowItem.Give(m_world.Host.Player, 1));

@@ -65,6 +65,15 @@ namespace SnowDay.Tests
             finally { Wading.SlowdownPercent.Value = 100f; Wading.ExtraSlowdown.Value = 25f; }
             Assert.Equal(p.m_speed, p.transform.position.x - start.x, 1);
             Assert.InRange(slowed, 0.5f * p.m_speed, 0.9f * p.m_speed);
+
+            // a wolf, which the game doesn't slow, is slowed like a player while the player rides it (its own trail left out)
+            Character wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf")).GetComponent<Character>();
+            m_placed.Add(wolf.gameObject);
+            p.Ride(wolf);
+            Wading.CreatureTrails.Value = false;
+            try { Walk(wolf, start + new Vector3(0f, 0f, 8f), Vector3.right, 50); }
+            finally { p.Ride(null); Wading.CreatureTrails.Value = true; }
+            Assert.InRange(wolf.transform.position.x - start.x, 0.5f * p.m_speed, 0.9f * p.m_speed);
         }
 
         [Fact]

@@ -142,7 +142,7 @@ public class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
     public virtual bool IsPlayer() => false;
-    public bool HaveRider() => false;
+    public bool HaveRider() => m_rider != null;
     public bool IsDead() => m_health <= 0f;
     public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public float GetHeight() => GetComponent<CapsuleCollider>() is CapsuleCollider c ? c.height : 1.8f;
@@ -150,7 +150,16 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_currentVel;
     public bool IsOnGround() => m_groundContact;
     public bool IsAttached() => false;
-    public bool IsRiding() => false;
+    public bool IsRiding() => m_mount != null;
+
+    /// <summary>Gets on a creature to ride it (null: gets off).</summary>
+    public void Ride(Character mount)
+    {
+        if (m_mount != null) m_mount.m_rider = null;
+        m_mount = mount;
+        if (mount != null) mount.m_rider = this;
+    }
+    private Character m_rider, m_mount;
     public bool InWater() => false;
     public bool IsSwimming() => false;
     public bool IsDebugFlying() => false;
@@ -164,8 +173,15 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    protected Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    protected Inventory m_inventory;
     protected ItemDrop.ItemData m_rightItem, m_leftItem, m_legItem;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_inventory = new Inventory("Inventory", 8, 4);
+    }
+
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
 

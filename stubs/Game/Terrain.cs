@@ -1,7 +1,7 @@
 // Stand-in for the game's terrain: the world generator (biomes, ground height and the game's own snow
-// mask), heightmaps (one per 64 m zone, a (w+1)² grid of heights and of paint, green = snow), the
-// terrain compiler that keeps a zone's edits in its ZDO, and terrain ops that apply an edit where they
-// are placed. Painting follows the op's radius, strength and exponent.
+// mask), heightmaps (one per 64 m zone, a (w+1)² grid of heights and of paint, green = snow, with the
+// ground's collider on the terrain layer), the terrain compiler that keeps a zone's edits in its ZDO, and
+// terrain ops that apply an edit where they are placed. Painting follows the op's radius, strength and exponent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,12 +62,15 @@ public class Heightmap : MonoBehaviour
     private float[] m_heights;
     private Texture2D m_paintMask;
     private Material m_materialInstance;
+    private MeshCollider m_collider;
 
     public bool IsDistantLod => m_isDistantLod;
 
     private void Awake()
     {
         s_heightmaps.Add(this);
+        gameObject.layer = LayerMask.NameToLayer("terrain");
+        m_collider = gameObject.AddComponent<MeshCollider>();
         Regenerate();
     }
 
@@ -139,11 +142,32 @@ public class Heightmap : MonoBehaviour
         m_heights = m_buildData.m_baseHeights.ToArray();
         m_mask = (Color[])m_buildData.m_baseMask.Clone();
         if (tc != null) tc.ApplyTo(m_heights, m_mask);
+        RebuildCollider();
         if (m_paintMask == null) m_paintMask = new Texture2D(n, n, TextureFormat.RGBA32, false, true) { wrapMode = TextureWrapMode.Clamp };
         m_paintMask.SetPixels(m_mask);
         m_paintMask.Apply();
         if (m_materialInstance == null) m_materialInstance = new Material(Shader.Find("Custom/Heightmap")) { name = "Heightmap (Instance)" };
         m_materialInstance.SetTexture("_ClearedMaskTex", m_paintMask);
+    }
+
+    // The ground's collider: two triangles per grid square, on the heights.
+    private void RebuildCollider()
+    {
+        int n = m_width + 1;
+        Vector3[] vertices = new Vector3[n * n];
+        for (int i = 0; i < vertices.Length; i++) vertices[i] = VertexWorld(i % n, i / n) - transform.position + Vector3.up * m_heights[i];
+        if (m_collider.sharedMesh == null)
+        {
+            List<int> triangles = new List<int>();
+            for (int y = 0; y < m_width; y++)
+                for (int x = 0; x < m_width; x++)
+                {
+                    int i = y * n + x;
+                    triangles.AddRange(new[] { i, i + n, i + 1, i + 1, i + n, i + n + 1 });
+                }
+            m_collider.sharedMesh = new Mesh { name = "Heightmap", triangles = triangles.ToArray() };
+        }
+        m_collider.sharedMesh.vertices = vertices;
     }
 
     /// <summary>Asks for a rebuild: at the end of the frame when delayed, else now.</summary>

@@ -287,7 +287,37 @@ namespace UnityEngine
             c.NewIdentity();
             c.m_go = go;
             if (c is MonoBehaviour b) { b.m_awake = false; b.m_started = false; }
+            for (Type type = GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(c, Own(f.GetValue(c)));
             return c;
+        }
+
+        private static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        /// <summary>As Instantiate does, a copy's plain serializable data (and arrays and lists of data) are its own; objects stay referenced.</summary>
+        private static object Own(object v)
+        {
+            if (v == null || v is Object || v is string) return v;
+            Type t = v.GetType();
+            if (v is Array a && !typeof(Object).IsAssignableFrom(t.GetElementType()))
+            {
+                Array na = (Array)a.Clone();
+                for (int i = 0; i < na.Length; i++) na.SetValue(Own(na.GetValue(i)), i);
+                return na;
+            }
+            if (v is IList l && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && !typeof(Object).IsAssignableFrom(t.GetGenericArguments()[0]))
+            {
+                IList nl = (IList)Activator.CreateInstance(t);
+                foreach (object e in l) nl.Add(Own(e));
+                return nl;
+            }
+            if (!t.IsClass || !t.IsDefined(typeof(SerializableAttribute), false) || t.Assembly == typeof(object).Assembly) return v;
+            object copy = s_memberwiseClone.Invoke(v, null);
+            for (Type k = t; k != null && k != typeof(object); k = k.BaseType)
+                foreach (FieldInfo f in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(copy, Own(f.GetValue(copy)));
+            return copy;
         }
 
         internal void Detach()

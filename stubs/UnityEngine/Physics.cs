@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's physics: colliders answer queries by their world boxes (axis-aligned bounds
-// of their shape under the transform), a ray meets a non-convex mesh collider's triangles, the layers are the game's,
+// of their shape under the transform), a ray or sphere meets a non-convex mesh collider's triangles, the layers are the game's,
 // and the ray, sphere, box and capsule queries test those boxes.
 using System;
 using System.Collections.Generic;
@@ -127,7 +127,6 @@ namespace UnityEngine
         {
             hit = default;
             dir = dir.normalized;
-            if (c is MeshCollider m && !m.convex && m.sharedMesh != null && radius == 0f) return HitMesh(m, origin, dir, max, out hit);
             Bounds b = c.bounds;
             b.Expand(radius * 2f);
             float tMin = 0f, tMax = max;
@@ -145,6 +144,7 @@ namespace UnityEngine
                 tMax = Mathf.Min(tMax, t2);
                 if (tMin > tMax) return false;
             }
+            if (c is MeshCollider m && !m.convex && m.sharedMesh != null) return HitMesh(m, origin, dir, radius, max, out hit);
             if (axis < 0) return false; // starts inside: Unity reports no hit for a ray that begins inside
             Vector3 n = Vector3.zero;
             n[axis] = dir[axis] > 0f ? -1f : 1f;
@@ -152,26 +152,34 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>A ray against a mesh collider's triangles (Möller–Trumbore), the nearest one hit.</summary>
-        private static bool HitMesh(MeshCollider c, Vector3 origin, Vector3 dir, float max, out RaycastHit hit)
+        /// <summary>A ray against a mesh collider's triangles (Möller–Trumbore), the nearest one hit; a sphere meets
+        /// each triangle moved towards it by its radius.</summary>
+        private static bool HitMesh(MeshCollider c, Vector3 origin, Vector3 dir, float radius, float max, out RaycastHit hit)
         {
             hit = default;
-            Vector3[] v = c.sharedMesh.vertices;
-            int[] t = c.sharedMesh.triangles;
-            for (int i = 0; i < v.Length; i++) v[i] = c.transform.TransformPoint(v[i]);
-            float best = max;
+            Vector3[] v = c.sharedMesh.m_vertices;
+            int[] t = c.sharedMesh.m_triangles;
+            // the ray in the mesh's own space: its distances stay the world's
+            Vector3 o = c.transform.InverseTransformPoint(origin), l = c.transform.InverseTransformPoint(origin + dir) - o;
+            float best = max, r = radius * l.magnitude;
+            Vector3 near = Vector3.zero;
             for (int i = 0; i + 2 < t.Length; i += 3)
             {
-                Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, q = Vector3.Cross(dir, e2);
+                Vector3 a = v[t[i]], e1 = v[t[i + 1]] - a, e2 = v[t[i + 2]] - a, q = Vector3.Cross(l, e2), toward = Vector3.Cross(e1, e2);
+                if (Vector3.Dot(toward, l) > 0f) toward = -toward;
+                if (r > 0f) a += toward.normalized * r;
                 float det = Vector3.Dot(e1, q);
                 if (Mathf.Abs(det) < 1e-8f) continue;
-                Vector3 s = origin - a, r = Vector3.Cross(s, e1);
-                float u = Vector3.Dot(s, q) / det, w = Vector3.Dot(dir, r) / det, d = Vector3.Dot(e2, r) / det;
+                Vector3 s = o - a, x = Vector3.Cross(s, e1);
+                float u = Vector3.Dot(s, q) / det, w = Vector3.Dot(l, x) / det, d = Vector3.Dot(e2, x) / det;
                 if (u < 0f || w < 0f || u + w > 1f || d < 0f || d > best) continue;
                 best = d;
-                hit = new RaycastHit { collider = c, distance = d, point = origin + dir * d, normal = Vector3.Cross(e1, e2).normalized };
+                near = toward.normalized;
             }
-            return hit.collider != null;
+            if (near == Vector3.zero) return false;
+            Vector3 n = c.transform.TransformDirection(near);
+            hit = new RaycastHit { collider = c, distance = best, point = origin + dir * best - n * radius, normal = n };
+            return true;
         }
 
         private static RaycastHit[] Cast(Vector3 origin, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q)

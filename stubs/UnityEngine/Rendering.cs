@@ -15,8 +15,8 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        private Vector3[] m_vertices = new Vector3[0];
-        private int[] m_triangles = new int[0];
+        internal Vector3[] m_vertices = new Vector3[0];
+        internal int[] m_triangles = new int[0];
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
