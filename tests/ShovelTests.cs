@@ -63,9 +63,9 @@ namespace SnowDay.Tests
             Controls(Vector3.forward, block: true);
             m_world.Host.Frames(100);
             Controls(Vector3.zero);
-            // the path's two rows of grid points lowered, the snow banked on both sides
-            Assert.True(World.G(At(59.5f, -65.5f)) < before - 0.2f);
-            Assert.True(World.G(At(60.5f, -65.5f)) < before - 0.2f);
+            // the path's two rows of grid points cleared down near the ground, the snow banked on both sides
+            Assert.True(World.G(At(59.5f, -65.5f)) < 0.1f);
+            Assert.True(World.G(At(60.5f, -65.5f)) < 0.1f);
             Assert.True(World.G(At(58.5f, -65.5f)) > before + 0.05f);
             Assert.True(World.G(At(61.5f, -65.5f)) > before + 0.05f);
         }
