@@ -88,8 +88,8 @@ namespace SnowDay
         internal static float Target(float x, float z, float gameG, int level)
         {
             if (gameG <= 0f) return gameG;
-            SnowMath.Rule(Height.Value, Height.Value - SnowMath.HeightOfG(FullFromG), out float top, out float range);
-            float g = Mathf.Lerp(gameG, SnowMath.RemapUntouched(gameG, top, range), level / 50f);
+            SnowMath.Rule(Height.Value, 0f, out float top, out _);
+            float g = Mathf.Lerp(gameG, SnowMath.RemapUntouched(gameG, top, top - gameG), level / 50f);
             if (SnowBuildup.RoofRule && UnderRoof.At(x, z) == RoofState.Roofed) g = gameG;
             if (TreeWells.Active)
             {
@@ -104,7 +104,8 @@ namespace SnowDay
         {
             Vector3 p = hm.transform.position;
             float half = hm.m_width * hm.m_scale * 0.5f;
-            return WorldGenerator.IsDeepnorth(p.x - half, p.z - half) || WorldGenerator.IsDeepnorth(p.x + half, p.z + half);
+            return WorldGenerator.IsDeepnorth(p.x - half, p.z - half) || WorldGenerator.IsDeepnorth(p.x + half, p.z + half)
+                || WorldGenerator.IsDeepnorth(p.x - half, p.z + half) || WorldGenerator.IsDeepnorth(p.x + half, p.z - half);
         }
 
         internal static string Describe()

@@ -21,9 +21,12 @@ namespace SnowDay
             internal bool[] Covered;
             internal RoofState[] States;
             internal int Roofed, Edge;
+            internal long Key;
         }
 
         private static readonly Dictionary<Heightmap, Roofs> s_roofs = new Dictionary<Heightmap, Roofs>();
+        // The published roof states by zone key; never changed once made, so any thread may read it.
+        private static volatile Dictionary<long, RoofState[]> s_states = new Dictionary<long, RoofState[]>();
         private static readonly RaycastHit[] s_up = new RaycastHit[32];
         private static Collider[] s_pieces = new Collider[256];
         private static int s_mask = -1;
@@ -35,13 +38,14 @@ namespace SnowDay
         internal static void Reclassify()
         {
             foreach (KeyValuePair<Heightmap, Roofs> e in s_roofs) Classify(e.Key, e.Value);
+            Publish();
             SnowDepth.Invalidate("Snow under roof edges " + Snow.M(SnowBuildup.RoofEdge.Value), true);
         }
 
         /// <summary>Tests the next loaded Deep North piece of terrain; a change draws the terrain again.</summary>
         internal static void Tick(float dt)
         {
-            foreach (Heightmap gone in s_roofs.Keys.Where(hm => hm == null).ToArray()) s_roofs.Remove(gone);
+            foreach (Heightmap gone in s_roofs.Keys.Where(hm => hm == null).ToArray()) { s_roofs.Remove(gone); Publish(); }
             s_testIn -= dt;
             if (s_testIn > 0f) return;
             s_testIn = TestEvery;
@@ -77,9 +81,10 @@ namespace SnowDay
             }
             bool had = s_roofs.TryGetValue(hm, out Roofs was);
             if (had && was.Covered.SequenceEqual(covered)) return false;
-            Roofs now = new Roofs { Covered = covered };
+            Roofs now = new Roofs { Covered = covered, Key = BuildupMath.Key(BuildupMath.ZoneOf(o.x), BuildupMath.ZoneOf(o.z)) };
             Classify(hm, now);
             s_roofs[hm] = now;
+            Publish();
             s_minuteChanged++;
             return had || now.Roofed + now.Edge > 0;
         }
@@ -121,13 +126,21 @@ namespace SnowDay
                 }
         }
 
-        /// <summary>The roof over the grid point nearest to (x, z) of the loaded terrain: Open where none is known.</summary>
+        // Each piece of terrain's roof states, by the zone it stands on.
+        private static void Publish()
+        {
+            Dictionary<long, RoofState[]> states = new Dictionary<long, RoofState[]>();
+            foreach (Roofs r in s_roofs.Values) states[r.Key] = r.States;
+            s_states = states;
+        }
+
+        /// <summary>The roof over the grid point nearest to (x, z) of the loaded terrain: Open where none is known; any thread may ask.</summary>
         internal static RoofState At(float x, float z)
         {
-            Heightmap hm = Heightmap.FindHeightmap(new Vector3(x, 0f, z));
-            if (hm == null || !s_roofs.TryGetValue(hm, out Roofs roofs)) return RoofState.Open;
-            hm.WorldToVertexMask(new Vector3(x, 0f, z), out int gx, out int gy);
-            return roofs.States[gy * (hm.m_width + 1) + gx];
+            int zx = BuildupMath.ZoneOf(x), zz = BuildupMath.ZoneOf(z);
+            if (!s_states.TryGetValue(BuildupMath.Key(zx, zz), out RoofState[] states)) return RoofState.Open;
+            int gx = (int)(x - BuildupMath.PointWorld(0, zx) + 0.5f), gy = (int)(z - BuildupMath.PointWorld(0, zz) + 0.5f);
+            return states[gy * 65 + gx];
         }
 
         internal static string TakeMinute()

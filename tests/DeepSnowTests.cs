@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -94,6 +95,15 @@ namespace SnowDay.Tests
             Settle();
             Assert.Equal((0.6f + Full) / 2f, World.G(spot), 2);
             Assert.Equal(0.6f, SnowDepth.GameG(spot), 3);
+            // where the game's own snow is thin it stays
+            WorldGenerator.DeepNorthSnow = 0.2f;
+            try
+            {
+                SnowDepth.Invalidate("thin snow");
+                Settle();
+                Assert.Equal(0.2f, World.G(spot), 3);
+            }
+            finally { WorldGenerator.DeepNorthSnow = 0.6f; }
             SnowDepth.On.Value = false;
             try
             {
@@ -113,6 +123,9 @@ namespace SnowDay.Tests
             m_world.Host.Frames(150);
             Settle();
             Assert.Equal(0.6f, World.G(new Vector3(-40.5f, Ground, 40.5f)), 3);
+            // the game's heightmap builder asks the world generator from its own thread
+            Color built = Task.Factory.StartNew(() => { WorldGenerator.instance.GetHeight(-40.5f, 40.5f, out Color m); return m; }, TaskCreationOptions.LongRunning).Result;
+            Assert.Equal(0.6f, built.g, 3);
             Assert.Equal(Full, World.G(new Vector3(-41.5f, Ground, 41.5f)), 3);
             Assert.Equal(Full, World.G(new Vector3(-44.5f, Ground, 40.5f)), 3);
             Assert.StartsWith("under a roof at", UnderRoof.Here(new Vector3(-40.5f, Ground, 40.5f)));

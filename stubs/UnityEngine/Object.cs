@@ -17,6 +17,8 @@ namespace UnityEngine
     {
         private static int s_nextId = 1;
         internal static readonly HashSet<Object> s_live = new HashSet<Object>();
+        // Unity's main thread, the one that made the first object: Unity's objects answer on it only
+        internal static readonly System.Threading.Thread s_main = System.Threading.Thread.CurrentThread;
         private int m_id;
         private string m_name = "";
         internal bool m_destroyed;
@@ -264,7 +266,8 @@ namespace UnityEngine
     {
         internal GameObject m_go;
         public GameObject gameObject => m_go;
-        public Transform transform => m_go.transform;
+        public Transform transform => System.Threading.Thread.CurrentThread == s_main ? m_go.transform
+            : throw new InvalidOperationException("get_transform can only be called from the main thread.");
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; else base.name = value; } }
         public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.tag == t;
