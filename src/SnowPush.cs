@@ -413,10 +413,9 @@ namespace SnowDay
 
             int k = 0;
             int stride = w + 1;
-            bool multi = hm.m_doLateUpdate == 1;
             for (int y = s_snapY0; y <= s_snapY1; y++)
                 for (int x = s_snapX0; x <= s_snapX1; x++, k++)
-                    s_snapG[k] = multi ? mask[y * stride + x].g : hm.GetPaintMask(x, y).g;
+                    s_snapG[k] = Value(hm, mask, mod, y * stride + x, x, y);
             s_snapN = n; s_snapCx = cx; s_snapCy = cy;
             s_snapTc = __instance; s_snapClone = c;
         }

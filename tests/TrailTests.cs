@@ -53,6 +53,21 @@ namespace SnowDay.Tests
         }
 
         [Fact]
+        public void TwoWolvesWalkingInStepBankAllTheSnowTheyTake()
+        {
+            Vector3 start = new Vector3(-10.5f, Ground, 50.5f), mid = start + new Vector3(3f, 0f, 4f);
+            float before = Sum(mid, 10);
+            foreach (float dx in new[] { 0f, 6f })
+            {
+                GameObject wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), start + new Vector3(dx, 0f, 0f), Quaternion.identity);
+                m_placed.Add(wolf);
+                wolf.GetComponent<Character>().SetMoveDir(Vector3.forward);
+            }
+            m_world.Host.Frames(100);
+            Assert.Equal(before, Sum(mid, 10), 1);
+        }
+
+        [Fact]
         public void DeepSnowSlowsAWalkerByTheWadingSetting()
         {
             Player p = m_world.Host.Player;
@@ -86,7 +101,7 @@ namespace SnowDay.Tests
             float trail = World.G(spot);
             Assert.True(trail < 0.3f);
             SnowRefill.Delay.Value = 0f;
-            SnowRefill.Days.Value = 0.1f;   // 120 s of snowfall fills it
+            SnowRefill.Days.Value = 0.1f;   // 180 s of snowfall fills it
             EnvMan.instance.m_debugEnv = "Snow";
             try
             {
@@ -95,6 +110,49 @@ namespace SnowDay.Tests
             }
             finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
             Assert.InRange(World.G(spot), trail + 0.05f, 0.6f);
+        }
+
+        [Fact]
+        public void AnOldTrailFillsBackInWhileAnotherSpotOfItsTerrainKeepsChanging()
+        {
+            Vector3 spot = new Vector3(-85.5f, Ground, 10.5f);
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
+            m_world.Host.Frames(2);
+            float trail = World.G(spot);
+            SnowRefill.Delay.Value = 1f;   // the trail is past it, the steps 40 m away never are
+            SnowRefill.Days.Value = 0.1f;
+            EnvMan.instance.m_debugEnv = "Snow";
+            try
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 60d);
+                for (int i = 0; i < 3; i++)
+                {
+                    // a step 40 m away every 10 s
+                    UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk"), spot + new Vector3(40f, 0f, i), Quaternion.identity);
+                    m_world.Host.Frames(500);
+                }
+            }
+            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+            Assert.True(World.G(spot) > trail + 0.05f);
+        }
+
+        [Fact]
+        public void SnowfallOwedForMoreThanOneStepIsGivenInTheNextSteps()
+        {
+            Vector3 spot = new Vector3(20.5f, Ground, 80.5f);
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
+            m_world.Host.Frames(2);
+            float trail = World.G(spot);
+            SnowRefill.Delay.Value = 0f;
+            SnowRefill.Days.Value = 0.5f;   // a step is at most 90 s of snowfall, 180 s are owed at most
+            EnvMan.instance.m_debugEnv = "Snow";
+            try
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 180d);   // away while it snowed
+                m_world.Host.Frames(2000);
+            }
+            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+            Assert.True(World.G(spot) > trail + 0.11f);   // two full steps of 6 %
         }
 
         private static TerrainComp Paint(Vector3 spot, float strength)
@@ -137,13 +195,19 @@ namespace SnowDay.Tests
         public void SnowSavedBy100IsLoweredOnceWhenItsTerrainLoads()
         {
             Vector3 spot = new Vector3(-40.5f, Ground, -80.5f);
-            TerrainComp tc = Paint(spot, 0.3f);
-            m_world.Host.Frames(1);
+            ZDO saved = Paint(spot, 0.3f).GetComponent<ZNetView>().GetZDO();
+            void Reload()
+            {
+                UnityEngine.Object.Destroy(TerrainComp.FindTerrainCompiler(spot).gameObject);   // the terrain unloads, and loads again from its save
+                m_world.Host.Frames(1);
+                ZNetScene.instance.CreateObjects();
+                m_world.Host.Frames(500);
+            }
+            Reload();   // made by this version, unloaded before SnowDay saved it: kept
             Assert.Equal(0.9f, World.G(spot), 3);
-            UnityEngine.Object.Destroy(tc.gameObject);   // the terrain unloads, and loads again from its save
-            m_world.Host.Frames(1);
-            ZNetScene.instance.CreateObjects();
-            m_world.Host.Frames(400);
+            ZDOMan.instance.DestroyZDO(saved);   // the same snow saved by 1.0.0: a record without the done mark
+            ZDOMan.instance.CreateNewZDO(saved.GetPosition(), saved.GetPrefab()).Set("TCData", saved.GetByteArray("TCData"));
+            Reload();
             Assert.Equal(0.6f, World.G(spot), 3);
             Assert.Contains("1 pieces of terrain done", SnowRefill.OldStatus());
         }
