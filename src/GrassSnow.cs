@@ -30,7 +30,7 @@ namespace SnowDay
             if (SystemInfo.graphicsDeviceType != GraphicsDeviceType.Null) h.PatchAll(typeof(GrassSnow));
         }
 
-        [HarmonyPatch(typeof(ClutterSystem), "IsGrassAt")]
+        [HarmonyPatch(typeof(ClutterSystem), "GetGroundInfo")]
         [HarmonyPostfix]
         private static void LeaveBuriedOut(Vector3 p, ref bool __result)
         {
@@ -43,14 +43,14 @@ namespace SnowDay
         internal static void Summary()
         {
             if (s_minuteHidden > 0)
-                Logs.Info("grass-minute", "Grass: left out at " + s_minuteHidden + " spots under deep snow in the last minute.", 50f);
+                Logs.Info("grass-minute", "Grass: left out " + s_minuteHidden + " times under deep snow in the last minute.", 50f);
             s_minuteHidden = 0;
         }
 
         internal static string Describe() => "grass in snow " + Snow.OnOff(On != null && On.Value);
 
         internal static string Status() => "Grass: grass in deep snow " + Snow.OnOff(On != null && On.Value)
-            + " (left out where the snow is drawn deeper than " + Snow.M(GrassHeight) + "); left out at " + s_hidden
-            + " spots this session.";
+            + " (left out where the snow is drawn deeper than " + Snow.M(GrassHeight) + "); left out " + s_hidden
+            + " times this session.";
     }
 }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SnowDay.Tests
 {
-    [BepInPlugin(OtherMods.HearthBelow, "Hearth Below", "1.2.3")]
+    [BepInPlugin(OtherMods.HearthBelow, OtherMods.HearthBelow, "1.2.3")]
     public sealed class OtherPlugin : BaseUnityPlugin { }
 
     [Collection("world")]
@@ -37,7 +37,7 @@ namespace SnowDay.Tests
             OtherMods.Report();
             Chainloader.PluginInfos.Remove(OtherMods.HearthBelow);
             UnityEngine.Object.DestroyImmediate(other);
-            Assert.Contains(log, l => l.Contains("Hearth Below 1.2.3 found"));
+            Assert.Contains(log, l => l.Contains(" 1.2.3 found; nothing in this version depends on it"));
         }
     }
 }

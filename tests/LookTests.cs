@@ -50,13 +50,11 @@ namespace SnowDay.Tests
         {
             ClutterSystem clutter = ClutterSystem.instance;
             Vector3 spot = new Vector3(-50.5f, WorldGenerator.GroundHeight, 50.5f);
-            Assert.False(clutter.IsGrassAt(spot));
-            GrassSnow.On.Value = false;
-            Assert.True(clutter.IsGrassAt(spot));
-            GrassSnow.On.Value = true;
+            Assert.DoesNotContain(spot, clutter.m_grass);
             Clear(spot, 1.5f);
+            clutter.ResetGrass(spot, 1.5f);
             m_world.Host.Frames(1);
-            Assert.True(clutter.IsGrassAt(spot));
+            Assert.Contains(spot, clutter.m_grass);
         }
     }
 }

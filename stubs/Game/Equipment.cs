@@ -223,14 +223,41 @@ public class Location : MonoBehaviour
     private void OnDestroy() => s_allLocations.Remove(this);
 }
 
-/// <summary>The game's grass; nothing is drawn or held here, so each spot is decided when it is asked about.</summary>
+/// <summary>The game's grass: one spot a metre over the loaded ground, grown where the ground is found when the
+/// system starts, and grown again around ResetGrass's centre once the ground there is rebuilt (at the frame's end).</summary>
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
+    /// <summary>The ground points of the spots that have grass.</summary>
+    public readonly HashSet<Vector3> m_grass = new HashSet<Vector3>();
+    private readonly List<(Vector3, float)> m_resets = new List<(Vector3, float)>();
     private void Awake() => instance = this;
-    public void ResetGrass(Vector3 center, float radius) { }
+    private void Start() { foreach (Heightmap h in Heightmap.GetAllHeightmaps()) Grow(h.transform.position, h.m_width * h.m_scale * 0.5f); }
+    public void ResetGrass(Vector3 center, float radius) => m_resets.Add((center, radius));
 
-    /// <summary>Whether grass grows at a spot: on any loaded ground.</summary>
+    private void LateUpdate()
+    {
+        foreach ((Vector3 center, float radius) in m_resets) Grow(center, radius);
+        m_resets.Clear();
+    }
+
+    private void Grow(Vector3 center, float radius)
+    {
+        for (float x = Mathf.Floor(center.x - radius) + 0.5f; x < center.x + radius; x++)
+            for (float z = Mathf.Floor(center.z - radius) + 0.5f; z < center.z + radius; z++)
+                if (GetGroundInfo(new Vector3(x, 0f, z), out Vector3 point, out _, out _, out _)) m_grass.Add(point);
+                else m_grass.Remove(point);
+    }
+
+    /// <summary>The ground under p: false off the loaded terrain.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public bool IsGrassAt(Vector3 p) => Heightmap.FindHeightmap(p) != null;
+    public bool GetGroundInfo(Vector3 p, out Vector3 point, out Vector3 normal, out Heightmap hmap, out Heightmap.Biome biome)
+    {
+        Heightmap.GetHeight(p, out float height);
+        point = new Vector3(p.x, height, p.z);
+        normal = Vector3.up;
+        hmap = Heightmap.FindHeightmap(p);
+        biome = Heightmap.FindBiome(p);
+        return hmap != null;
+    }
 }
