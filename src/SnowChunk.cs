@@ -14,6 +14,7 @@ namespace SnowDay {
     private uint m_revision;
 
     internal long Key => SnowVoxel.Key(X, Y, Z);
+    internal ZDOID Id => m_view.GetZDO().m_uid;
     internal bool Owned => m_view != null && m_view.IsValid() && m_view.IsOwner();
 
     private void Awake() {

@@ -382,14 +382,19 @@ namespace SnowDay {
     private static void Redraw(SnowChunk chunk, SampleBox box)
       => SnowVoxel.Touched(box, (dx, dy, dz) => s_redraw.Add(SnowVoxel.Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz)));
 
-    // A chunk loaded; a second copy of one (two players made it at once)
-    // gives its snow to the first, and its owner removes it.
+    // A chunk loaded; of two copies of one (two players made it at once)
+    // every game keeps the one of lower ZDO id, which takes the other's snow,
+    // and the other's owner removes the other.
     internal static void Joined(SnowChunk chunk) {
       if (Chunks.TryGetValue(chunk.Key, out SnowChunk had)) {
+        ZDOID a = chunk.Id, b = had.Id;
+        bool first = a.UserID != b.UserID ? a.UserID < b.UserID : a.ID < b.ID;
+        SnowChunk keep = first ? chunk : had, other = first ? had : chunk;
+        Chunks[chunk.Key] = keep;
         var box = new SampleBox();
-        SnowVoxel.Merge(had.D, chunk.D, ref box);
-        Changed(had, box);
-        if (chunk.Owned) ZNetScene.instance.Destroy(chunk.gameObject);
+        SnowVoxel.Merge(keep.D, other.D, ref box);
+        Changed(keep, first ? Whole() : box);
+        if (other.Owned) ZNetScene.instance.Destroy(other.gameObject);
         return;
       }
       Chunks[chunk.Key] = chunk;

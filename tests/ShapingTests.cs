@@ -114,6 +114,24 @@ namespace SnowDay.Tests
         }
 
         [Fact]
+        public void OfTwoCopiesOfAChunkTheLowerIdIsKeptWithBothSnowsAndOursRemoved()
+        {
+            // Another player's copy (the lower id) loads here after ours, made at once in the same chunk.
+            Vector3 c = new Vector3(67f, 34f, -67f), d = c + new Vector3(3f, 0f, 0f);
+            SolidSnow.Do(VolumeOp.Add, c, 1f, 1f, Vector3.up, out int made);
+            ZDO theirs = SolidSnow.Chunks.Values.Single().GetComponent<ZNetView>().GetZDO();
+            theirs.SetOwner(ZDOMan.GetSessionID() + 1);
+            Object.Destroy(SolidSnow.Chunks.Values.Single().gameObject);
+            SolidSnow.Do(VolumeOp.Add, d, 1f, 1f, Vector3.up, out made);
+            ZDO ours = SolidSnow.Chunks.Values.Single().GetComponent<ZNetView>().GetZDO();
+            ZNetScene.instance.CreateObjects();
+            Assert.Same(theirs, SolidSnow.Chunks.Values.Single().GetComponent<ZNetView>().GetZDO());
+            Assert.False(ours.IsValid());
+            Assert.True(SolidSnow.DensityAt(c) >= 128f && SolidSnow.DensityAt(d) >= 128f);
+            RemoveChunks();
+        }
+
+        [Fact]
         public void SolidSnowMeltsInAWarmBiomeAndKeepsInTheDeepNorth()
         {
             Vector3 warm = new Vector3(WorldGenerator.WarmFromX + 100f, 44f, 4f), cold = new Vector3(500f, 44f, -100f);
