@@ -249,8 +249,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => m_keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
         /// <summary>The main key is down and every modifier held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => false;
         public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", m_keys);
         public static KeyboardShortcut Deserialize(string text)
         {

@@ -16,7 +16,6 @@ public static class Utils
         int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return (i >= 0 ? name.Substring(0, i) : name).Trim();
     }
-    public static float DistanceXZ(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 }
 
 public class Game : MonoBehaviour
@@ -34,7 +33,6 @@ public class Character : MonoBehaviour
     private static readonly List<Character> s_characters = new List<Character>();
     public string m_name = "";
     public bool m_flying;
-    public float m_walkSpeed = 2f;
     public float m_speed = 4f;
     public float m_deepSnowSlowMax = 0.5f;
     public float m_deepSnowSlowStartHeight = 0.5f;
@@ -360,10 +358,8 @@ public class Inventory
     public Inventory(string name, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-    public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public int NrOfItems() => m_inventory.Count;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     /// <summary>Adds what fits: onto stacks of the same item, then into empty slots. False when none fits.</summary>
@@ -443,7 +439,6 @@ public class ItemDrop : MonoBehaviour
             public int m_value;
             public float m_armor;
             public float m_armorPerLevel;
-            public float m_equipDuration = 1f;
             public string m_setName = "";
             public int m_setSize;
             public StatusEffect m_setStatusEffect;
@@ -471,9 +466,6 @@ public class ItemDrop : MonoBehaviour
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool showWeight)
             => item.m_shared.m_description + "\n$item_durability: " + Mathf.RoundToInt(item.m_durability) + "/" + Mathf.RoundToInt(item.GetMaxDurability());
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-        public bool IsEquipable() => m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Chest || m_shared.m_itemType == ItemType.Helmet
-            || m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon;
     }
 
     public ItemData m_itemData = new ItemData();

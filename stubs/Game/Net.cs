@@ -97,7 +97,6 @@ public static class ZDOVars
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
     public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
 }
 
 public class ZDO
@@ -136,7 +135,6 @@ public class ZDO
     public string GetString(string name, string fallback = "") => Get(name.GetStableHashCode(), fallback);
     public Vector3 GetVec3(int hash, Vector3 fallback) => Get(hash, fallback);
     public Vector3 GetVec3(string name, Vector3 fallback) => Get(name.GetStableHashCode(), fallback);
-    public Quaternion GetQuaternion(int hash, Quaternion fallback) => Get(hash, fallback);
     public byte[] GetByteArray(int hash, byte[] fallback = null) => Get(hash, fallback);
     public byte[] GetByteArray(string name, byte[] fallback = null) => Get(name.GetStableHashCode(), fallback);
 
@@ -165,7 +163,6 @@ public class ZDO
     public Vector2i GetSector() => ZoneSystem.GetZone(m_position);
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) { m_owner = owner; OwnerRevision++; }
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 }
@@ -187,7 +184,6 @@ public class ZDOMan
 
     public ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
     public static long GetSessionID() => instance != null ? instance.m_sessionID : 0;
-    public long SessionID => m_sessionID;
 
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
@@ -255,14 +251,10 @@ public class ZNet : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => s_isServer;
-    public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
-    public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
     public void SetNetTime(double t) => m_netTime = t;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => s_isServer ? null : m_serverPeer;
-    public long GetUID() => ZDOMan.GetSessionID();
-    public static bool IsSinglePlayer => true;
 }
 
 public class ZRoutedRpc
@@ -333,7 +325,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     private ZDO m_zdo;
     private Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
@@ -380,7 +371,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -406,7 +396,6 @@ public class ZNetScene : MonoBehaviour
     internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
     public ZNetView FindInstance(ZDOID id) => m_instances.FirstOrDefault(kv => kv.Key.m_uid == id).Value;
     public GameObject FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v.gameObject : null;
-    public bool HaveInstance(ZDO zdo) => m_instances.ContainsKey(zdo);
 
     /// <summary>Removes the object and its ZDO.</summary>
     public void Destroy(GameObject go)
@@ -436,10 +425,7 @@ public class ZNetScene : MonoBehaviour
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public const float c_ZoneSize = 64f;
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static Vector2i GetZone(Vector3 p) => new Vector2i(Mathf.FloorToInt((p.x + 32f) / 64f), Mathf.FloorToInt((p.z + 32f) / 64f));
-    public static Vector3 GetZonePos(Vector2i z) => new Vector3(z.x * 64f, 0f, z.y * 64f);
-    public bool IsZoneLoaded(Vector3 p) => Heightmap.FindHeightmap(p) != null;
 }

@@ -33,7 +33,6 @@ public class StaticTarget : MonoBehaviour
 public class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Max = 5, All = 100 }
-    public enum ComfortGroup { None }
 
     [Serializable]
     public class Requirement
@@ -41,9 +40,7 @@ public class Piece : StaticTarget
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public bool m_recover = true;
-        public int GetAmount(int quality) => quality <= 1 ? m_amount : (quality - 1) * m_amountPerLevel;
     }
 
     private static readonly List<Piece> s_allPieces = new List<Piece>();
@@ -59,9 +56,6 @@ public class Piece : StaticTarget
     public bool m_groundPiece;
     public bool m_groundOnly;
     public bool m_canRotate = true;
-    public bool m_cultivatedGroundOnly;
-    public bool m_noInWater;
-    public bool m_notOnWood;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();
@@ -76,7 +70,6 @@ public class Piece : StaticTarget
     private void OnDestroy() => s_allPieces.Remove(this);
 
     public static List<Piece> GetAllPieces() => s_allPieces;
-    public bool IsPlacedByPlayer() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_creator) != 0;
     public void SetCreator(long uid) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
 
     /// <summary>Drops what building it cost, at its place (the hammer's removal does this).</summary>
@@ -95,7 +88,6 @@ public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
-    public bool m_useCategories = true;
 }
 
 public class CraftingStation : MonoBehaviour
@@ -129,7 +121,6 @@ public class EffectList
                 made.Add(UnityEngine.Object.Instantiate(e.m_prefab, pos, rot));
         return made.ToArray();
     }
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
 public class EffectArea : MonoBehaviour
@@ -155,8 +146,6 @@ public class EffectArea : MonoBehaviour
 public class Fireplace : MonoBehaviour
 {
     public string m_name = "Fire";
-    public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
     public GameObject m_snowMelter;
     public float m_snowMeltInterval = 5f;
     private float m_meltTimer;
@@ -196,12 +185,8 @@ public class WearNTear : MonoBehaviour
     public GameObject m_snowBroken;
     public GameObject[] m_fragmentRoots;
     public bool m_autoCreateFragments = true;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_supports = true;
     public Heightmap.Biome m_requiredBiome;
     public EffectList m_destroyedEffect = new EffectList();
-    public EffectList m_hitEffect = new EffectList();
     public List<Renderer> m_nonSolidRenderers = new List<Renderer>();
     private ZNetView m_nview;
     private Piece m_piece;
@@ -233,8 +218,6 @@ public class WearNTear : MonoBehaviour
 
     public float GetHealthPercentage() => m_healthPercentage;
 
-    /// <summary>Support from the ground: the piece's material's most. Pieces resting on others get less by the losses.</summary>
-    public float GetSupport() => m_support;
     public float GetMaxSupport()
     {
         GetMaterialProperties(out float maxSupport, out _, out _, out _);
@@ -256,16 +239,6 @@ public class WearNTear : MonoBehaviour
         }
     }
 
-    /// <summary>Takes damage: the owner lowers the health kept in the ZDO and tells everybody; at zero it breaks.</summary>
-    public void ApplyDamage(float damage)
-    {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        float health = Mathf.Max(0f, m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - damage);
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_nview.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", health);
-        if (health <= 0f) Destroy(null, false);
-    }
-
     /// <summary>Breaks the piece: its destroyed effect, its cost dropped unless blocked, and it goes.</summary>
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
@@ -281,9 +254,7 @@ public class HitData
     public struct DamageModPair
     {
         public int m_type;
-        public int m_modifier;
     }
 
     public float m_damage;
-    public Vector3 m_point;
 }

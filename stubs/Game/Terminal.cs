@@ -11,7 +11,6 @@ public class Terminal : MonoBehaviour
     public List<string> m_chatBuffer = new List<string>();
 
     public static void AddCommand(string name, string help, Action<string[]> run, bool isCheat = false) => s_commands[name.ToLowerInvariant()] = (help, isCheat, run);
-    public static bool HaveCommand(string name) => s_commands.ContainsKey(name.ToLowerInvariant());
 
     /// <summary>Runs a typed line: the command named by its first word gets the other words.</summary>
     public void TryRunCommand(string text)

@@ -329,7 +329,6 @@ public class TerrainOp : MonoBehaviour
 
 public class AnimationCurve
 {
-    public float Evaluate(float t) => t;
 }
 
 /// <summary>A zone's terrain edits: which grid points were changed, their paint, saved in the zone's ZDO.</summary>

@@ -17,7 +17,6 @@ namespace Jotunn.Configs
     public class ConfigurationManagerAttributes
     {
         public bool? IsAdminOnly;
-        public bool? Browsable;
         public int? Order;
     }
 
@@ -141,7 +140,6 @@ namespace Jotunn.Entities
     {
         public abstract string Name { get; }
         public abstract string Help { get; }
-        public virtual bool IsCheat => false;
         public abstract void Run(string[] args);
     }
 
@@ -153,7 +151,6 @@ namespace Jotunn.Entities
             if (!m_texts.TryGetValue(language, out Dictionary<string, string> had)) m_texts[language] = had = new Dictionary<string, string>();
             foreach (KeyValuePair<string, string> kv in texts) had[kv.Key] = kv.Value;
         }
-        public string TryTranslate(string token) => m_texts.TryGetValue("English", out Dictionary<string, string> en) && en.TryGetValue(token.TrimStart('$'), out string t) ? t : token;
     }
 }
 
@@ -280,7 +277,6 @@ namespace Jotunn.Managers
     {
         public static CommandManager Instance { get; } = new CommandManager();
         private readonly List<ConsoleCommand> m_commands = new List<ConsoleCommand>();
-        public List<ConsoleCommand> CustomCommands => m_commands;
         public void AddConsoleCommand(ConsoleCommand command) { m_commands.Add(command); Terminal.AddCommand(command.Name, command.Help, command.Run); }
     }
 
@@ -289,16 +285,12 @@ namespace Jotunn.Managers
         public static LocalizationManager Instance { get; } = new LocalizationManager();
         private readonly CustomLocalization m_localization = new CustomLocalization();
         public CustomLocalization GetLocalization() => m_localization;
-        public string TryTranslate(string token) => m_localization.TryTranslate(token);
     }
 
     public class SynchronizationManager
     {
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
-        public bool PlayerIsAdmin { get; set; } = true;
-        /// <summary>The host's call when a server's settings arrived.</summary>
-        public static void Synchronized(bool initial) => OnConfigurationSynchronized?.Invoke(Instance, new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
@@ -354,7 +346,6 @@ namespace Jotunn.Extensions
 {
     public static class GameObjectExtensions
     {
-        public static bool HasAnyComponent(this GameObject go, params Type[] types) => types.Any(t => go.GetComponent(t) != null);
     }
 }
 

@@ -13,7 +13,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; } = 0.02f;
         public static float unscaledDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         /// <summary>The frames' own clock: each frame takes its step, however long it ran.</summary>
         public static float realtimeSinceStartup { get; private set; }
@@ -37,14 +36,12 @@ namespace UnityEngine
         public static float value => (Next() & 0xFFFFFF) / (float)0x1000000;
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
-        public static Vector2 insideUnitCircle { get { float a = Range(0f, 2f * Mathf.PI), r = Mathf.Sqrt(value); return new Vector2(Mathf.Cos(a) * r, Mathf.Sin(a) * r); } }
     }
 
     public static class Debug
     {
         public static void Log(object m) => Console.WriteLine(m);
         public static void LogWarning(object m) => Console.WriteLine(m);
-        public static void LogError(object m) => Console.WriteLine(m);
     }
 
     public enum KeyCode
@@ -65,13 +62,10 @@ namespace UnityEngine
         public static void Press(KeyCode k, bool down) { if (down) s_held.Add(k); else s_held.Remove(k); }
         public static bool GetKey(KeyCode k) => s_held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => s_held.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => false;
-        public static Vector3 mousePosition { get; set; }
     }
 
     public static class Application
     {
-        public static bool isBatchMode => false;
         public static string version => "0.0";
     }
 
@@ -105,8 +99,6 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
         public Vector2 pivot { get; set; }
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
     }
 }
 

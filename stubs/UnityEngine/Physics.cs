@@ -62,11 +62,8 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 velocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public float mass { get; set; } = 1f;
     }
 
     public class PhysicsMaterial : Object { }
@@ -78,7 +75,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public struct LayerMask
@@ -109,7 +105,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
         public const int DefaultRaycastLayers = -5;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> All(int mask, QueryTriggerInteraction q)
             => Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
@@ -119,7 +114,6 @@ namespace UnityEngine
         {
             if (ignore) s_ignored.Add((a, b)); else s_ignored.Remove((a, b));
         }
-        public static bool GetIgnoreCollision(Collider a, Collider b) => s_ignored.Contains((a, b)) || s_ignored.Contains((b, a));
         public static bool GetIgnoreLayerCollision(int a, int b) => false;
 
         /// <summary>A ray (a sphere when radius > 0) against one collider's world box.</summary>
@@ -209,8 +203,6 @@ namespace UnityEngine
             => Raycast(origin, dir, out hit, max, mask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Ray ray, out RaycastHit hit, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers)
             => Raycast(ray.origin, ray.direction, out hit, max, mask);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 dir, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(origin, 0f, dir, max, mask, q);
         public static int RaycastNonAlloc(Vector3 origin, Vector3 dir, RaycastHit[] results, float max = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(origin, 0f, dir, max, mask, q), results);
         public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -230,8 +222,6 @@ namespace UnityEngine
             => Fill(All(mask, q).Where(c => c.bounds.Intersects(area)).ToArray(), results);
         public static int OverlapSphereNonAlloc(Vector3 p, float r, Collider[] results, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(All(mask, q).Where(c => c.bounds.SqrDistance(p) <= r * r).ToArray(), results);
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => All(mask, q).Where(c => c.bounds.SqrDistance(p) <= r * r).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 centre, Vector3 halfExtents, Collider[] results, Quaternion rot, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             Bounds box = new Bounds(centre, Vector3.zero);

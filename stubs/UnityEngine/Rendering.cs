@@ -69,14 +69,11 @@ namespace UnityEngine
         }
         public static Shader Find(string name) => s_live.OfType<Shader>().FirstOrDefault(s => s.name == name) ?? new Shader { name = name };
         public static bool IsKeywordEnabled(string k) => s_keywords.Contains(k);
-        public static void EnableKeyword(string k) => s_keywords.Add(k);
         public static void DisableKeyword(string k) => s_keywords.Remove(k);
-        public void AddProperty(string name, ShaderPropertyType type) => m_props.Add((name, type));
         public int GetPropertyCount() => m_props.Count;
         public string GetPropertyName(int i) => m_props[i].name;
         public ShaderPropertyType GetPropertyType(int i) => m_props[i].type;
         public Vector2 GetPropertyRangeLimits(int i) => new Vector2(0f, 1f);
-        public int FindPropertyIndex(string name) => m_props.FindIndex(p => p.name == name);
     }
 
     public class Material : Object
@@ -100,7 +97,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public string[] shaderKeywords { get => m_keywords.ToArray(); set => m_keywords = new HashSet<string>(value); }
         public bool HasProperty(string n) => HasProperty(Shader.PropertyToID(n));
         public bool HasProperty(int id) => m_floats.ContainsKey(id) || m_colors.ContainsKey(id) || m_textures.ContainsKey(id)
@@ -121,7 +117,6 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) => SetTexture(Shader.PropertyToID(n), t);
         public void SetTexture(int id, Texture t) => m_textures[id] = t;
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
-        public void EnableKeyword(string k) => m_keywords.Add(k);
         public void DisableKeyword(string k) => m_keywords.Remove(k);
     }
 
@@ -158,10 +153,7 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels32(Color32[] p) => m_pixels = (Color32[])p.Clone();
-        public Color[] GetPixels() => m_pixels.Select(p => (Color)p).ToArray();
         public void SetPixels(Color[] p) => m_pixels = p.Select(c => (Color32)c).ToArray();
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color c) => m_pixels[y * width + x] = c;
         public NativeArray<T> GetPixelData<T>(int mip) where T : struct => new NativeArray<T>((T[])(object)m_pixels);
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
         public void Reinitialize(int w, int h) { width = w; height = h; m_pixels = new Color32[w * h]; }
@@ -218,7 +210,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
     }
 
     public class MeshFilter : Component
@@ -227,27 +218,15 @@ namespace UnityEngine
         public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
-    public struct LOD
-    {
-        public float screenRelativeTransitionHeight;
-        public Renderer[] renderers;
-        public LOD(float height, Renderer[] renderers) { screenRelativeTransitionHeight = height; this.renderers = renderers; }
-    }
-
     public class LODGroup : Component
     {
-        private LOD[] m_lods = new LOD[0];
         public bool enabled { get; set; } = true;
-        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
-        public void SetLODs(LOD[] lods) => m_lods = (LOD[])lods.Clone();
         public void RecalculateBounds() { }
     }
 
     public class Camera : Behaviour
     {
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float fieldOfView { get; set; } = 60f;
         public static Camera main => FindObjectOfType<Camera>();
     }
 
@@ -285,6 +264,5 @@ namespace Unity.Collections
         public int Length => m_array.Length;
         public T this[int i] { get => m_array[i]; set => m_array[i] = value; }
         public T[] ToArray() => (T[])m_array.Clone();
-        public void CopyTo(T[] dest) => Array.Copy(m_array, dest, m_array.Length);
     }
 }
