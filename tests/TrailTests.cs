@@ -101,23 +101,35 @@ namespace SnowDay.Tests
             Assert.True(World.G(start + new Vector3(0f, 0f, 4f)) < 0.55f);
         }
 
+        // Digs a trail at the spot and gives back its snow.
+        private float Trail(Vector3 spot)
+        {
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
+            m_world.Host.Frames(2);
+            return World.G(spot);
+        }
+
+        // Runs while it snows with these refill settings, and puts them back.
+        private static void Snowing(float delay, float days, Action run)
+        {
+            SnowRefill.Delay.Value = delay;
+            SnowRefill.Days.Value = days;
+            EnvMan.instance.m_debugEnv = "Snow";
+            try { run(); }
+            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+        }
+
         [Fact]
         public void ATrailFillsBackInWhileItSnows()
         {
             Vector3 spot = new Vector3(70.5f, Ground, -70.5f);
-            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
-            m_world.Host.Frames(2);
-            float trail = World.G(spot);
+            float trail = Trail(spot);
             Assert.True(trail < 0.3f);
-            SnowRefill.Delay.Value = 0f;
-            SnowRefill.Days.Value = 0.1f;   // 180 s of snowfall fills it
-            EnvMan.instance.m_debugEnv = "Snow";
-            try
+            Snowing(0f, 0.1f, () =>   // 180 s of snowfall fills it
             {
                 ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 24d);
                 m_world.Host.Frames(1600);
-            }
-            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+            });
             Assert.InRange(World.G(spot), trail + 0.05f, 0.6f);
         }
 
@@ -125,13 +137,8 @@ namespace SnowDay.Tests
         public void AnOldTrailFillsBackInWhileAnotherSpotOfItsTerrainKeepsChanging()
         {
             Vector3 spot = new Vector3(-85.5f, Ground, 10.5f);
-            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
-            m_world.Host.Frames(2);
-            float trail = World.G(spot);
-            SnowRefill.Delay.Value = 1f;   // the trail is past it, the steps 40 m away never are
-            SnowRefill.Days.Value = 0.1f;
-            EnvMan.instance.m_debugEnv = "Snow";
-            try
+            float trail = Trail(spot);
+            Snowing(1f, 0.1f, () =>   // a minute's delay: the trail is past it, the steps 40 m away never are
             {
                 ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 60d);
                 for (int i = 0; i < 3; i++)
@@ -140,8 +147,7 @@ namespace SnowDay.Tests
                     UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk"), spot + new Vector3(40f, 0f, i), Quaternion.identity);
                     m_world.Host.Frames(500);
                 }
-            }
-            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+            });
             Assert.True(World.G(spot) > trail + 0.05f);
         }
 
@@ -149,18 +155,12 @@ namespace SnowDay.Tests
         public void SnowfallOwedForMoreThanOneStepIsGivenInTheNextSteps()
         {
             Vector3 spot = new Vector3(20.5f, Ground, 80.5f);
-            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("snow_walk_huge"), spot, Quaternion.identity);
-            m_world.Host.Frames(2);
-            float trail = World.G(spot);
-            SnowRefill.Delay.Value = 0f;
-            SnowRefill.Days.Value = 0.5f;   // a step is at most 90 s of snowfall, 180 s are owed at most
-            EnvMan.instance.m_debugEnv = "Snow";
-            try
+            float trail = Trail(spot);
+            Snowing(0f, 0.5f, () =>   // a step is at most 90 s of snowfall, 180 s are owed at most
             {
                 ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 180d);   // away while it snowed
                 m_world.Host.Frames(2000);
-            }
-            finally { EnvMan.instance.m_debugEnv = ""; SnowRefill.Delay.Value = 10f; SnowRefill.Days.Value = 1f; }
+            });
             Assert.True(World.G(spot) > trail + 0.11f);   // two full steps of 6 %
         }
 
