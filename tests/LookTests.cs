@@ -52,7 +52,6 @@ namespace SnowDay.Tests
             Vector3 spot = new Vector3(-50.5f, WorldGenerator.GroundHeight, 50.5f);
             Assert.DoesNotContain(spot, clutter.m_grass);
             Clear(spot, 1.5f);
-            clutter.ResetGrass(spot, 1.5f);
             m_world.Host.Frames(1);
             Assert.Contains(spot, clutter.m_grass);
         }

@@ -415,6 +415,7 @@ public class TerrainComp : MonoBehaviour
         m_lastOpRadius = modifier.GetRadius();
         Save(true);
         m_hmap.Poke(true);
+        if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(pos, modifier.GetRadius());
     }
 
     private void Paint(Vector3 pos, TerrainOp.Settings s)
