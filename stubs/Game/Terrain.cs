@@ -415,7 +415,7 @@ public class TerrainComp : MonoBehaviour
         m_lastOpRadius = modifier.GetRadius();
         Save(true);
         m_hmap.Poke(true);
-        if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(pos, modifier.GetRadius());
+        if (ClutterSystem.instance != null) ClutterSystem.instance.ResetGrass(pos, m_lastOpRadius);
     }
 
     private void Paint(Vector3 pos, TerrainOp.Settings s)
