@@ -162,7 +162,7 @@ internal sealed class PlowPose : MonoBehaviour
             Vector3 tipW = rh.TransformPoint(rig.TipInHand);
             Logs.Info("pose-check", $"Plow pose: {p.GetPlayerName()}'s Snow Shovel blade drawn {Snow.M(Vector3.Dot(tipW - feet, fwd))} in front of the feet, " +
                 $"{Snow.M(tipW.y - feet.y)} above them (wanted {Snow.M(BladeAhead)} and {Snow.M(BladeUp)}), right hand " +
-                $"{Snow.M(Vector3.Distance(rh.position, handP - to * (gripNow - rh.position)))} from where it was sent; the animation hadn't redrawn the spine in " +
+                $"{Snow.M(Vector3.Distance(rh.position, handP))} from where it was sent; the animation hadn't redrawn the spine in " +
                 $"{rig.SpineKept} of these 30 frames.", 120f);
         }
     }

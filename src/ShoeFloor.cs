@@ -132,7 +132,9 @@ namespace SnowDay
         internal static void Forget()
         {
             if (s_go != null) UnityEngine.Object.Destroy(s_go);
+            if (s_mesh != null) UnityEngine.Object.Destroy(s_mesh);
             s_go = null;
+            s_mesh = null;
             Col = null;
             s_cx = int.MinValue;
             s_any = false;

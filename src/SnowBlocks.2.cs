@@ -240,7 +240,7 @@ namespace SnowDay
                 Material material = renderer.sharedMaterial;
                 if (!material)
                     continue;
-                if (wear && ReferenceEquals(renderer, wear.m_snow))
+                if (wear && ReferenceEquals(renderer.gameObject, wear.m_snow))
                 {
                     if (!s_cap)
                         s_cap = material;

@@ -4,9 +4,9 @@
  * the flake material and applies the Harmony patches in Patches, Configure feeds in the step
  * settings, and Uninstall removes the patches and destroys the shared particle objects. Each
  * patched step runs a prefix, then a postfix on the material lookup, then a finalizer. The prefix
- * saves the surface index and arms a static flag, the postfix overrides the index and emits a
- * puff, and the finalizer restores the index and disarms the flag. All state is static and shared
- * by every player and enemy.
+ * arms a static flag, the postfix keeps the game's own index, overrides it and emits a puff, and
+ * the finalizer puts the game's index back when it was overridden and disarms the flag. All state
+ * is static and shared by every player and enemy.
  */
 using System;
 using GameNetcodeStuff;
@@ -59,6 +59,12 @@ public static class SnowSteps
     /// </summary>
     private static bool inPlayerStep;
     private static bool inMaskedStep;
+    /// <summary>
+    /// The index the game's own lookup chose in this step, kept by the postfix that overrides it so
+    /// the finalizer can put it back; -1 when this step was not overridden.
+    /// </summary>
+    private static int playerGameIndex = -1;
+    private static int maskedGameIndex = -1;
 
     public static void Install(AssetBundle bundle)
     {
@@ -303,29 +309,13 @@ public static class SnowSteps
         renderer.receiveShadows = false;
     }
 
-    /// <summary>
-    /// Holds what the PlayFootstepSound prefix saves so its finalizer can put both values back.
-    /// </summary>
-    private struct PlayerStepState
-    {
-        public int SurfaceIndex;
-        public bool StandingOnTerrain;
-    }
-
     [HarmonyPatch]
     private static class Patches
     {
         [HarmonyPatch(typeof(PlayerControllerB), "PlayFootstepSound")]
         [HarmonyPrefix]
-        private static void PlayerStepPrefix(PlayerControllerB __instance, bool ___standingOnTerrain, out PlayerStepState __state)
+        private static void PlayerStepPrefix(PlayerControllerB __instance)
         {
-            // Saves the player's surface index and terrain flag before anything in the step can
-            // change them.
-            __state = new PlayerStepState
-            {
-                SurfaceIndex = __instance.currentFootstepSurfaceIndex,
-                StandingOnTerrain = ___standingOnTerrain
-            };
             // Arms the override only outdoors, meaning neither inside the factory nor in the ship
             // room.
             inPlayerStep = ActiveForSteps && !__instance.isInsideFactory && !__instance.isInHangarShipRoom;
@@ -350,7 +340,8 @@ public static class SnowSteps
                 return;
 
             // Overriding the index makes the rest of this step use the snow surface, and the
-            // finalizer restores it afterwards.
+            // finalizer puts the game's own index back afterwards.
+            playerGameIndex = __instance.currentFootstepSurfaceIndex;
             __instance.currentFootstepSurfaceIndex = snowIndex;
             // The owner knows its own sprint state; for other players it is read from the body
             // animator's current state tag.
@@ -361,14 +352,15 @@ public static class SnowSteps
 
         [HarmonyPatch(typeof(PlayerControllerB), "PlayFootstepSound")]
         [HarmonyFinalizer]
-        private static Exception? PlayerStepFinalizer(Exception? __exception, PlayerControllerB __instance,
-            PlayerStepState __state, ref bool ___standingOnTerrain)
+        private static Exception? PlayerStepFinalizer(Exception? __exception, PlayerControllerB __instance)
         {
-            // Runs even when the step throws. Restoring the index and terrain flag keeps the snow
-            // override from leaking into later lookups, and the exception is passed on unchanged.
+            // Runs even when the step throws. Putting the game's own index back keeps the snow
+            // override from leaking into later lookups; a step that was not overridden keeps what
+            // the game set, and the exception is passed on unchanged.
             inPlayerStep = false;
-            __instance.currentFootstepSurfaceIndex = __state.SurfaceIndex;
-            ___standingOnTerrain = __state.StandingOnTerrain;
+            if (playerGameIndex >= 0)
+                __instance.currentFootstepSurfaceIndex = playerGameIndex;
+            playerGameIndex = -1;
             return __exception;
         }
 
@@ -416,9 +408,8 @@ public static class SnowSteps
 
         [HarmonyPatch(typeof(MaskedPlayerEnemy), "PlayFootstepSound")]
         [HarmonyPrefix]
-        private static void MaskedStepPrefix(MaskedPlayerEnemy __instance, int ___currentFootstepSurfaceIndex, out int __state)
+        private static void MaskedStepPrefix(MaskedPlayerEnemy __instance)
         {
-            __state = ___currentFootstepSurfaceIndex;
             // Masked enemies are overridden only while outside.
             inMaskedStep = ActiveForSteps && __instance.isOutside;
         }
@@ -438,21 +429,23 @@ public static class SnowSteps
             if (!TrySampleStepCover(__instance.transform.position, round!, out RaycastHit hit, out float cover))
                 return;
 
-            // Written through the injected field reference; the finalizer restores it after the
-            // step.
+            // Written through the injected field reference; the finalizer puts the game's own index
+            // back after the step.
+            maskedGameIndex = ___currentFootstepSurfaceIndex;
             ___currentFootstepSurfaceIndex = snowIndex;
             EmitPuff(hit.point, hit.normal, cover, ___sprinting, false, false);
         }
 
         [HarmonyPatch(typeof(MaskedPlayerEnemy), "PlayFootstepSound")]
         [HarmonyFinalizer]
-        private static Exception? MaskedStepFinalizer(Exception? __exception, ref int ___currentFootstepSurfaceIndex,
-            int __state)
+        private static Exception? MaskedStepFinalizer(Exception? __exception, ref int ___currentFootstepSurfaceIndex)
         {
-            // Clears the flag and restores the surface index after every masked step, including
-            // one that throws.
+            // Clears the flag and puts the game's own surface index back after every overridden
+            // masked step, including one that throws.
             inMaskedStep = false;
-            ___currentFootstepSurfaceIndex = __state;
+            if (maskedGameIndex >= 0)
+                ___currentFootstepSurfaceIndex = maskedGameIndex;
+            maskedGameIndex = -1;
             return __exception;
         }
     }

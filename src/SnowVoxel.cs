@@ -808,7 +808,7 @@ namespace SnowDay
             {
                 if (!ReadVar(blob, ref p, out uint header)) { problem = "cut short at sample " + i; Array.Clear(d, 0, Count); return false; }
                 int len = (int)(header >> 1);
-                if (len <= 0 || i + len > Count) { problem = "bad run at sample " + i; Array.Clear(d, 0, Count); return false; }
+                if (len <= 0 || len > Count - i) { problem = "bad run at sample " + i; Array.Clear(d, 0, Count); return false; }
                 if ((header & 1) == 0)
                 {
                     if (p >= blob.Length) { problem = "cut short at sample " + i; Array.Clear(d, 0, Count); return false; }

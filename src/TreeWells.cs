@@ -151,8 +151,8 @@ namespace SnowDay
             float now = Time.time;
             for (int j = -1; j <= 1; j++)
                 for (int i = -1; i <= 1; i++)
-                    // The terrain's own zone and those of its neighbours that lie in the Deep North.
-                    if ((i != 0 || j != 0) && !NorthIn(zx0 + i, zz0 + j)) continue;
+                    // The terrain's own zone and its neighbours, those that lie in the Deep North.
+                    if (!NorthIn(zx0 + i, zz0 + j)) continue;
                     else
                     {
                         if (!s_zones.TryGetValue(BuildupMath.Key(zx0 + i, zz0 + j), out var z)) return false;

@@ -323,9 +323,8 @@ internal sealed class ChristmasDecor : IDisposable
         // light.
         DoorWrap nearest = null, second = null;
         float best = 18f * 18f, next = best;
-        // Spill-light candidates are collected only when the quality setting is something other
-        // than HighEnd.
-        bool tier = Settings.Quality.Value != Quality.HighEnd;
+        // Spill-light candidates are collected only when the quality setting is HighEnd.
+        bool tier = Settings.Quality.Value == Quality.HighEnd;
         foreach (Face face in faces.Values)
         {
             if (!face.Root || !face.Entrance) continue;
