@@ -1,388 +1,1010 @@
-// Snow blocks: packed-snow blocks you can build with, which melt near heat.
-// Each costs four snow per cubic metre and, like ice, holds up overhangs and domes.
-//
-// What each part built here has to do:
-//   - its shape is a real mesh, not a scaled cube: a wedge slopes 45 degrees and an arch has a
-//     round opening. The arch's collision is made of box-like strips under its curve, so the
-//     doorway stays open.
-//   - it snaps at the corners of its box and at the middle of its long edges
-//   - it melts near fires and other heat, and slowly anywhere outside the Deep North and the Mountains
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace SnowDay
 {
-    // ---- pure geometry and timing, no engine ----
-
-    // One type of block: its prefab, texts, cost key, shape, size and build categories.
-    internal sealed class BlockSpec
+    /// <summary>
+    /// Snow blocks: six pieces in the hammer's Deep North tab — a block (1 m), a half snow block, a
+    /// snow wall (2 x 1 m), a snow floor (2 x 2 m), a snow slope (a 45 degree wedge) and a snow arch
+    /// (2 m wide, for doorways) — for snow caves and igloos, each its own prefab under its own name.
+    /// Each is a copy of the game's ice cube with its own mesh, collider and snap points, and while
+    /// Keep ice support is on it holds weight with the game's own ice values, whatever other mods
+    /// set for ice.
+    /// </summary>
+    internal static class SnowBlocks
     {
-        internal readonly string Prefab, Key, Name, Description, CostKey;
-        internal readonly BlockShape Shape;
-        internal readonly float X, Y, Z; // x across and y up in metres, z deep. A wedge's z is the run of its slope.
-        internal readonly string[] Usage;
+        internal const string Section = "6 - Snow blocks";
 
-        internal BlockSpec(string prefab, string key, string name, string description, string costKey, BlockShape shape, float x, float y, float z, params string[] usage)
+        /// <summary>
+        /// The piece every snow piece is copied from: the game's ice cube.
+        /// </summary>
+        internal const string BasePiece = "piece_icecube";
+
+        /// <summary>
+        /// The snow lantern, whose packed-snow material is the first choice for the blocks' look.
+        /// </summary>
+        internal const string Lantern = "piece_snowlantern";
+
+        internal const float IceMax = 1000f;
+        internal const float IceMin = 100f;
+        internal const float IceAcross = 0.3333333f;
+        internal const float IceUp = 0.125f;
+
+        private const string NoSupport = ": snow blocks never fall, even in mid-air, and other pieces resting only on snow blocks get no support and fall (AzuWearNTearPatches does this to ice; Snow blocks keep ice support on prevents it)";
+
+        internal static ConfigEntry<bool>
+            Enabled,
+            NeedWorkbench,
+            KeepIceSupport;
+
+        internal static ConfigEntry<float> Health;
+
+        internal static readonly ConfigEntry<int>[] Costs = new ConfigEntry<int>[SnowBlockMath.Blocks.Length];
+
+        /// <summary>
+        /// How the blocks look: auto (the snow lantern's packed snow, else the snow on the ice cube),
+        /// "ice" (the game's ice painted white), or the name of any material in the game.
+        /// </summary>
+        internal static ConfigEntry<string> Look;
+
+        internal static readonly GameObject[] Prefabs = new GameObject[SnowBlockMath.Blocks.Length];
+
+        internal static readonly HashSet<WearNTear> s_snowWear = new HashSet<WearNTear>(new ByReference());
+
+        private static readonly string[] AutoLooks = { "snowlantern_mat", "snow_flat" };
+        private static readonly Mesh[] s_meshes = new Mesh[SnowBlockMath.Blocks.Length];
+        private static readonly HashSet<string> s_firstPlaced = new HashSet<string>();
+
+        private static Material s_ice;
+        private static Material s_cap;
+        private static Material s_tinted;
+        private static Material s_current;
+        private static string s_sessionLook;
+        private static string s_lookName = "not chosen yet";
+        private static string s_lookWhy = "the pieces are made when the game's prefabs load";
+        private static string s_lastRules;
+        private static bool s_reported;
+        private static int s_made;
+        private static int s_placed;
+        private static AccessTools.FieldRef<WearNTear, float> s_healthShare;
+        private static bool s_healthShareLooked;
+        private static bool s_supportPatched;
+        private static bool s_bypass;
+        private static int s_supportSet;
+        private static MethodInfo s_matProps;
+
+        internal static void Bind(ConfigFile cfg)
         {
-            Prefab = prefab; Key = key; Name = name; Description = description;
-            CostKey = costKey; Shape = shape; X = x; Y = y; Z = z; Usage = usage;
+            Enabled = cfg.Bind(Section, "Snow blocks", true, SnowDayPlugin.Host(
+                "Adds six snow pieces to the hammer's Deep North tab for snow caves and igloos: Snow block (1 m), Half snow block, Snow wall (2 x 1 m), Snow floor (2 x 2 m), Snow slope (a 45 degree wedge) and Snow arch (2 m wide, for doorways). They cost Snow from the Snow Shovel, hold weight like the game's ice (overhangs and domes), can be placed in deep snow, and give all their Snow back when you take them down with the hammer. They melt near heat and outside the cold biomes (see 7 - Melting). Off: they can't be built; snow blocks already built stay.", null));
+            NeedWorkbench = cfg.Bind(Section, "Snow blocks need a workbench", false, SnowDayPlugin.Host(
+                "On: snow pieces can only be built near a workbench, like most building pieces. Off: they can be built anywhere.", null));
+            Health = cfg.Bind(Section, "Snow block health", IceMin, SnowDayPlugin.Host(
+                "Health of every snow piece at full strength (the game's ice cube has 10, so one hit broke a snow block). Hits wear it down as for any piece; melting still takes a full block away in its melt time (see 7 - Melting), and repairing it with the hammer packs it full again. Applies to all six snow pieces, those already built too (when they load or the setting changes).",
+                new AcceptableValueRange<float>(1f, 10000f)));
+            KeepIceSupport = cfg.Bind(Section, "Snow blocks keep ice support", true, SnowDayPlugin.Host(
+                "On: snow pieces always hold weight with the game's own ice values (max support 1000, min 100, loss 0.125 a metre up, 0.333 across), whatever other mods set for ice. AzuWearNTearPatches gives ice no support at all (with Structural Integrity Control on or off), so snow blocks would float in mid-air and pieces resting on them would break. Other pieces and the game's own ice blocks keep what other mods give them. Off: snow pieces get whatever the game and other mods give ice.", null));
+            BindCost(cfg, 0, "Snow block cost");
+            BindCost(cfg, 1, "Half block cost");
+            BindCost(cfg, 2, "Snow wall cost");
+            BindCost(cfg, 3, "Snow floor cost");
+            BindCost(cfg, 4, "Snow slope cost");
+            BindCost(cfg, 5, "Snow arch cost");
+            Look = cfg.Bind(Section, "Snow block look", "auto", SnowDayPlugin.Mine(
+                "How snow blocks look on your screen (nothing else changes). auto: the game's packed snow from its snow lantern, or if that can't be used, the snow that lies on top of the game's ice cube and on roofs. ice: the game's ice painted white. Or the name of any material in the game, for example snow_flat, snow, snow_rooftop, snowlump or snow_wall. Try them in game with the console command 'snowday blocks look <name>' (until you quit), then put the one you like here.", null));
         }
 
-        // A wedge is half its block, an arch is the block minus its half-round opening.
-        internal float Volume
+        internal static void Apply(Harmony harmony)
         {
-            get
+            Dictionary<string, string> tokens = new Dictionary<string, string>();
+            foreach (BlockSpec spec in SnowBlockMath.Blocks)
             {
-                if (Shape == BlockShape.Wedge) return X * Y * Z / 2f;
-                if (Shape == BlockShape.Arch) return X * Y * Z - (float)Math.PI * (X / 2f) * SnowBlockMath.ArchOpening / 2f * Z;
-                return X * Y * Z;
+                tokens["piece_sylero_sd_" + spec.Key] = spec.Name;
+                tokens["piece_sylero_sd_" + spec.Key + "_description"] = spec.Description;
             }
-        }
+            CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
+            localization.AddTranslation("English", tokens);
 
-        // Four snow per cubic metre, never below one.
-        internal int DefaultCost { get { return Math.Max(1, (int)Math.Round(Volume * SnowBlockMath.SnowPerCubicMetre)); } }
+            PrefabManager.OnVanillaPrefabsAvailable += Add;
+            PieceManager.OnPiecesRegistered += Registered;
+            SynchronizationManager.OnConfigurationSynchronized += (s, e) => ApplyRules();
+            Enabled.SettingChanged += (s, e) => ApplyRules();
+            NeedWorkbench.SettingChanged += (s, e) => ApplyRules();
+            Health.SettingChanged += (s, e) => ApplyRules();
+            KeepIceSupport.SettingChanged += (s, e) => SupportChanged();
+            foreach (ConfigEntry<int> cost in Costs)
+                cost.SettingChanged += (s, e) => ApplyRules();
 
-        // How far heat has to reach: half the block's longest horizontal side.
-        internal float HeatReach { get { return Math.Max(X, Z) / 2f; } }
-    }
-
-    internal static class SnowBlockMath
-    {
-        internal const float SnowPerCubicMetre = 4f;
-
-        // Height of the round opening under an arch.
-        internal const float ArchOpening = 1f;
-        // Segments of the arch's curve in its mesh.
-        internal const int ArchSegments = 24;
-        // Collider strips under the arch's curve.
-        internal const int ArchColliderStrips = 12;
-
-        // Tail of every block's description.
-        private const string Melts = " Melts near fires and other heat, and slowly anywhere outside the Deep North and the Mountains.";
-
-        // Melted health is written in steps of a fortieth of the maximum.
-        internal const int WriteSteps = 40;
-
-        // Heat beats the biome; a known warm biome melts slowly.
-        internal static Warmth Decide(bool nearHeat, bool biomeKnown, bool biomeCold)
-        {
-            if (nearHeat) return Warmth.Heat;
-            return (biomeKnown && !biomeCold) ? Warmth.WarmBiome : Warmth.None;
-        }
-
-        // How fast a block of a given health melts, or zero where nothing melts it.
-        internal static float MeltPerSecond(Warmth w, float maxHealth, float heatSeconds, float warmSeconds)
-        {
-            if (w == Warmth.None || maxHealth <= 0f) return 0f;
-            float seconds = w == Warmth.Heat ? heatSeconds : warmSeconds;
-            return seconds > 0f ? maxHealth / seconds : 0f;
-        }
-
-        // How much melts this check, with the elapsed time capped at maxElapsed.
-        internal static float MeltStep(float perSecond, float elapsed, float maxElapsed)
-        {
-            if (perSecond <= 0f || elapsed <= 0f) return 0f;
-            return perSecond * Math.Min(elapsed, Math.Max(0f, maxElapsed));
-        }
-
-        // How much must be owed before a write happens at all: a fortieth of the maximum health.
-        internal static float WriteQuantum(float maxHealth) { return Math.Max(0.0001f, maxHealth / WriteSteps); }
-
-        internal enum MeltAction { None, Write, Remove }
-
-        // One tick against one block. Melt owed but not yet written is kept in pending and written
-        // once a whole step is owed; the block is removed when its health would reach zero.
-        internal static MeltAction MeltCheck(float perSecond, float elapsed, float maxElapsed,
-            float health, float maxHealth, ref float pending, out float left)
-        {
-            left = health;
-            if (perSecond <= 0f) return MeltAction.None;
-            pending += MeltStep(perSecond, elapsed, maxElapsed);
-            if (health - pending <= 0.0001f)
+            try
             {
-                left = 0f;
-                return MeltAction.Remove;
+                harmony.PatchAll(typeof(SnowBlocks));
+                s_supportPatched = true;
             }
-            if (pending < WriteQuantum(maxHealth)) return MeltAction.None;
-            left = health - pending;
-            pending = 0f;
-            return MeltAction.Write;
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-support-patch",
+                    "Snow blocks: keeping ice support couldn't be set up (" + ex.Message +
+                    "), so snow pieces get whatever the game and other mods give ice.", 60f);
+            }
+
+            Look.SettingChanged += (s, e) =>
+            {
+                s_sessionLook = null;
+                ChooseLook();
+                int painted = ApplyLook();
+                Logs.Always("Snow blocks: look is now " + s_lookName + " (" + s_lookWhy + "), on " +
+                    painted + " loaded blocks.");
+            };
         }
 
-        // Quarters melted, 0 to 4, rounded down.
-        internal static int Quarter(float health, float maxHealth)
+        private static void BindCost(ConfigFile cfg, int i, string key)
         {
-            if (maxHealth <= 0f) return 4;
-            float gone = 1f - Math.Max(0f, Math.Min(1f, health / maxHealth));
-            return Math.Min(4, (int)Math.Floor(gone * 4f + 0.0001f));
+            BlockSpec spec = SnowBlockMath.Blocks[i];
+            if (key != spec.CostKey)
+                SnowDayPlugin.Log?.LogWarning("Snow blocks: cost setting " + key + " is bound for " +
+                    spec.Name + " (" + spec.CostKey + ").");
+            Costs[i] = cfg.Bind(Section, key, spec.DefaultCost, SnowDayPlugin.Host(
+                "Snow needed to build one " + spec.Name + " (" + Size(spec) +
+                "). Taking it down with the hammer gives it all back. The defaults are 4 Snow for each cubic metre of snow in the piece.",
+                new AcceptableValueRange<int>(1, 100)));
         }
 
-        // Biome names separated by commas, semicolons, spaces or bars, trimmed and de-duplicated
-        // ignoring case. Keeps empties out.
-        internal static List<string> BiomeNames(string text)
+        internal static string Size(BlockSpec s)
         {
-            var names = new List<string>();
-            foreach (string part in (text ?? "").Split(new[] { ',', ';', ' ', '|' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string n = part.Trim();
-                if (n.Length > 0 && !names.Exists(x => string.Equals(x, n, StringComparison.OrdinalIgnoreCase))) names.Add(n);
-            }
-            return names;
+            return Snow.F(s.X, "0.##") + " x " + Snow.F(s.Y, "0.##") + " x " + Snow.F(s.Z, "0.##") + " m" +
+                (s.Shape == BlockShape.Wedge ? " wedge" : s.Shape == BlockShape.Arch ? " arch" : "");
         }
 
-        // Durations for the log lines: seconds (whole numbers, unit attached), minutes and hours to one decimal.
-        internal static string Duration(float seconds)
+        private static void Add()
         {
-            if (seconds <= 0f) return "never";
-            if (seconds < 600f) return Math.Round(seconds).ToString(System.Globalization.CultureInfo.InvariantCulture) + " s";
-            if (seconds < 7200f) return Math.Round(seconds / 60f, 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + " min";
-            return Math.Round(seconds / 3600f, 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + " h";
-        }
-
-        // ----- meshes ------------------------------------------------------------------------------
-
-        internal sealed class MeshData
-        {
-            internal readonly List<float> P = new List<float>(), N = new List<float>(), UV = new List<float>();
-            internal readonly List<int> T = new List<int>();
-            internal int Count { get { return P.Count / 3; } }
-            internal int Vertex(float x, float y, float z, float nx, float ny, float nz, float u, float v)
+            PrefabManager.OnVanillaPrefabsAvailable -= Add;
+            try
             {
-                P.Add(x); P.Add(y); P.Add(z); N.Add(nx); N.Add(ny); N.Add(nz); UV.Add(u); UV.Add(v);
-                return Count - 1;
-            }
-            // (nx, ny, nz) is the way the surface must face. The cross product decides, swapping
-            // two indices when it faces the other way.
-            internal void Tri(int a, int b, int c, float nx, float ny, float nz)
-            {
-                var e = Cross(a, b, c);
-                if (e[0] * nx + e[1] * ny + e[2] * nz < 0f) { int s = b; b = c; c = s; }
-                T.Add(a); T.Add(b); T.Add(c);
-            }
-            internal float[] Cross(int a, int b, int c)
-            {
-                float ax = P[b * 3] - P[a * 3], ay = P[b * 3 + 1] - P[a * 3 + 1], az = P[b * 3 + 2] - P[a * 3 + 2];
-                float bx = P[c * 3] - P[a * 3], by = P[c * 3 + 1] - P[a * 3 + 1], bz = P[c * 3 + 2] - P[a * 3 + 2];
-                return new[] { ay * bz - az * by, az * bx - ax * bz, ax * by - ay * bx };
-            }
-            // A flat quad as two triangles with its own four vertices.
-            internal void Quad(float[] p0, float[] p1, float[] p2, float[] p3, float nx, float ny, float nz)
-            {
-                int a = Flat(p0, nx, ny, nz), b = Flat(p1, nx, ny, nz), c = Flat(p2, nx, ny, nz), d = Flat(p3, nx, ny, nz);
-                Tri(a, b, c, nx, ny, nz);
-                Tri(a, c, d, nx, ny, nz);
-            }
-            // One flat triangle with its own three vertices.
-            internal void Triangle(float[] p0, float[] p1, float[] p2, float nx, float ny, float nz)
-            {
-                Tri(Flat(p0, nx, ny, nz), Flat(p1, nx, ny, nz), Flat(p2, nx, ny, nz), nx, ny, nz);
-            }
-            private int Flat(float[] p, float nx, float ny, float nz)
-            {
-                float ax = Math.Abs(nx), ay = Math.Abs(ny), az = Math.Abs(nz);
-                float u, v;
-                if (ax >= ay && ax >= az) { u = p[2]; v = p[1]; }
-                else if (ay >= az) { u = p[0]; v = p[2]; }
-                else { u = p[0]; v = p[1]; }
-                return Vertex(p[0], p[1], p[2], nx, ny, nz, u, v);
-            }
-        }
-
-        private static float[] V(float x, float y, float z) { return new[] { x, y, z }; }
-
-        // A plain box: 24 vertices, every face its own.
-        internal static MeshData BoxMesh(float x, float y, float z)
-        {
-            float hx = x / 2f, hz = z / 2f;
-            var m = new MeshData();
-            m.Quad(V(-hx, 0, -hz), V(hx, 0, -hz), V(hx, 0, hz), V(-hx, 0, hz), 0, -1, 0);
-            m.Quad(V(-hx, y, -hz), V(hx, y, -hz), V(hx, y, hz), V(-hx, y, hz), 0, 1, 0);
-            m.Quad(V(-hx, 0, -hz), V(hx, 0, -hz), V(hx, y, -hz), V(-hx, y, -hz), 0, 0, -1);
-            m.Quad(V(-hx, 0, hz), V(hx, 0, hz), V(hx, y, hz), V(-hx, y, hz), 0, 0, 1);
-            m.Quad(V(-hx, 0, -hz), V(-hx, 0, hz), V(-hx, y, hz), V(-hx, y, -hz), -1, 0, 0);
-            m.Quad(V(hx, 0, -hz), V(hx, 0, hz), V(hx, y, hz), V(hx, y, -hz), 1, 0, 0);
-            return m;
-        }
-
-        // A ramp: flat underside, an upright back, two triangular ends on the x=+-x/2 planes and
-        // one sloped face. Front edge at y=0, back edge at y.
-        internal static MeshData WedgeMesh(float x, float y, float z)
-        {
-            float hx = x / 2f, hz = z / 2f;
-            var m = new MeshData();
-            m.Quad(V(-hx, 0, -hz), V(hx, 0, -hz), V(hx, 0, hz), V(-hx, 0, hz), 0f, -1f, 0f);
-            m.Quad(V(-hx, 0, hz), V(hx, 0, hz), V(hx, y, hz), V(-hx, y, hz), 0f, 0f, 1f);
-            float len = (float)Math.Sqrt(z * z + y * y);
-            float ny = z / len, nz = -y / len;
-            // u runs across the slope, v along it from the front edge to the back edge.
-            int d0 = m.Vertex(-hx, 0, -hz, 0, ny, nz, -hx, 0);
-            int d1 = m.Vertex(hx, 0, -hz, 0, ny, nz, hx, 0);
-            int d2 = m.Vertex(hx, y, hz, 0, ny, nz, hx, len);
-            int d3 = m.Vertex(-hx, y, hz, 0, ny, nz, -hx, len);
-            m.Tri(d0, d1, d2, 0f, ny, nz);
-            m.Tri(d0, d2, d3, 0f, ny, nz);
-            m.Triangle(V(-hx, 0, -hz), V(-hx, 0, hz), V(-hx, y, hz), -1f, 0f, 0f);
-            m.Triangle(V(hx, 0, -hz), V(hx, 0, hz), V(hx, y, hz), 1f, 0f, 0f);
-            return m;
-        }
-
-        // Point i of count on the opening's curve: half an ellipse x wide and ArchOpening high,
-        // t=0 at +x/2 on the ground, t=PI at -x/2 on the ground.
-        internal static void ArchPoint(float x, int i, int count, out float px, out float py)
-        {
-            double t = Math.PI * i / count;
-            px = (float)(x / 2f * Math.Cos(t));
-            py = (float)(ArchOpening * Math.Sin(t));
-            if (i == 0 || i == count) py = 0f; // pin both ends to the ground
-        }
-
-        // An arch: front and back faces that follow the opening, a flat top and flat sides, and
-        // the curved underside of the opening.
-        internal static MeshData ArchMesh(float x, float y, float z)
-        {
-            float hx = x / 2f, hz = z / 2f;
-            var m = new MeshData();
-            int n = ArchSegments;
-            for (int i = 0; i < n; i++)
-            {
-                float x0, y0, x1, y1;
-                ArchPoint(x, i, n, out x0, out y0);
-                ArchPoint(x, i + 1, n, out x1, out y1);
-                m.Quad(V(x0, y0, hz), V(x1, y1, hz), V(x1, y, hz), V(x0, y, hz), 0, 0, 1);
-                m.Quad(V(x0, y0, -hz), V(x1, y1, -hz), V(x1, y, -hz), V(x0, y, -hz), 0, 0, -1);
-            }
-            m.Quad(V(-hx, y, -hz), V(hx, y, -hz), V(hx, y, hz), V(-hx, y, hz), 0, 1, 0);
-            m.Quad(V(hx, 0, -hz), V(hx, 0, hz), V(hx, y, hz), V(hx, y, -hz), 1, 0, 0);
-            m.Quad(V(-hx, 0, -hz), V(-hx, 0, hz), V(-hx, y, hz), V(-hx, y, -hz), -1, 0, 0);
-            // The underside of the opening: u runs along the curve, v across the depth.
-            float u0 = hx, v0 = ArchOpening, u1 = 0f, v1 = 0f, u2 = 0f;
-            int prev0 = -1, prev1 = -1;
-            for (int i = 0; i <= n; i++)
-            {
-                float px, py;
-                ArchPoint(x, i, n, out px, out py);
-                if (i > 0) u2 += (float)Math.Sqrt((px - u1) * (px - u1) + (py - v1) * (py - v1));
-                // Normals point into the opening, away from the snow.
-                float nx = -px / (u0 * u0), ny = -py / (v0 * v0);
-                float nlen = (float)Math.Sqrt(nx * nx + ny * ny);
-                if (nlen < 1e-6f) { nx = 0f; ny = -1f; nlen = 1f; } // no direction: point down
-                nx /= nlen; ny /= nlen;
-                int a0 = m.Vertex(px, py, hz, nx, ny, 0, u2, hz);
-                int a1 = m.Vertex(px, py, -hz, nx, ny, 0, u2, -hz);
-                if (i > 0)
+                if (!PrefabManager.Instance.GetPrefab(BasePiece))
                 {
-                    float tx = (m.N[a0 * 3] + m.N[prev0 * 3]) / 2f, ty = (m.N[a0 * 3 + 1] + m.N[prev0 * 3 + 1]) / 2f;
-                    m.Tri(prev0, a0, a1, tx, ty, 0);
-                    m.Tri(prev0, a1, prev1, tx, ty, 0);
+                    Logs.Warn("blocks-base",
+                        "Snow blocks: the game's ice cube (piece_icecube) wasn't found, so there are no snow blocks.", 10f);
+                    return;
                 }
-                prev0 = a0; prev1 = a1;
-                u1 = px; v1 = py;
-            }
-            return m;
-        }
-
-        // Collider strips for the arch: one eight-corner block per segment of the curve, from the
-        // curve up to the top, the full depth.
-        internal static List<float[]> ArchHulls(float x, float y, float z)
-        {
-            float h = z / 2f;
-            var h1 = new List<float[]>();
-            int n = ArchColliderStrips;
-            for (int i = 0; i < n; i++)
-            {
-                float x0, y0, x1, y1;
-                ArchPoint(x, i, n, out x0, out y0);
-                ArchPoint(x, i + 1, n, out x1, out y1);
-                h1.Add(new float[] { x0, y0, -h, x1, y1, -h, x1, y, -h, x0, y, -h,
-                    x0, y0, h, x1, y1, h, x1, y, h, x0, y, h });
-            }
-            return h1;
-        }
-
-        // A mesh of one eight-corner block: six quad faces, each two triangles wound to face away
-        // from the block's centre.
-        internal static MeshData HullMesh(float[] c)
-        {
-            var m = new MeshData();
-            float hx = 0, hy = 0, hz = 0;
-            for (int i = 0; i < 8; i++) { hx += c[i * 3] / 8f; hy += c[i * 3 + 1] / 8f; hz += c[i * 3 + 2] / 8f; }
-            for (int i = 0; i < 8; i++) m.Vertex(c[i * 3], c[i * 3 + 1], c[i * 3 + 2], 0, 0, 0, 0, 0);
-            foreach (var f in HullFaces)
-            {
-                float cx = 0, cy = 0, cz = 0;
-                foreach (int i in f) { cx += c[i * 3] / 4f; cy += c[i * 3 + 1] / 4f; cz += c[i * 3 + 2] / 4f; }
-                m.Tri(f[0], f[1], f[2], cx - hx, cy - hy, cz - hz);
-                m.Tri(f[0], f[2], f[3], cx - hx, cy - hy, cz - hz);
-            }
-            return m;
-        }
-
-        // The six faces of an eight-corner block, as corner indices.
-        internal static readonly int[][] HullFaces =
-        {
-            new[] { 0, 1, 2, 3 }, new[] { 4, 5, 6, 7 }, new[] { 0, 1, 5, 4 },
-            new[] { 1, 2, 6, 5 }, new[] { 2, 3, 7, 6 }, new[] { 3, 0, 4, 7 }
-        };
-
-        // ---- the shapes -----------------------------------------------------------------------------
-        //
-        // Six blocks: a full and a half block, a wall, a floor slab, a 45 degree slope and an arch.
-        internal static readonly BlockSpec[] Blocks =
-        {
-            new BlockSpec("sylero_sd_SnowBlock", "snowblock", "Snow block", "A block of packed snow, 1 m on each side. Like ice it holds up overhangs and domes, for snow caves and igloos." + Melts, "Snow block cost", BlockShape.Box, 1f, 1f, 1f, "Building", "Wall"),
-            new BlockSpec("sylero_sd_SnowHalfBlock", "snowhalfblock", "Half snow block", "Half a snow block: 1 m wide and deep, half a metre high." + Melts, "Half block cost", BlockShape.Box, 1f, 0.5f, 1f, "Building", "Wall"),
-            new BlockSpec("sylero_sd_SnowWall", "snowwall", "Snow wall", "A wall of packed snow, 2 m wide, 1 m high and half a metre thick." + Melts, "Snow wall cost", BlockShape.Box, 2f, 1f, 0.5f, "Building", "Wall"),
-            new BlockSpec("sylero_sd_SnowFloor", "snowfloor", "Snow floor", "A slab of packed snow, 2 x 2 m and a quarter of a metre thick, for floors and roofs." + Melts, "Snow floor cost", BlockShape.Box, 2f, 0.25f, 2f, "Building", "Floor", "Roof"),
-            new BlockSpec("sylero_sd_SnowSlope", "snowslope", "Snow slope", "A 45 degree wedge of packed snow, 1 m on each side, rising away from you: ramps and roof edges." + Melts, "Snow slope cost", BlockShape.Wedge, 1f, 1f, 1f, "Building", "Roof"),
-            new BlockSpec("sylero_sd_SnowArch", "snowarch", "Snow arch", "A snow arch 2 m wide and 1.5 m high with a round opening underneath: set it between two columns of blocks for a doorway." + Melts, "Snow arch cost", BlockShape.Arch, 2f, 1.5f, 1f, "Building", "Architecture"),
-        };
-
-        // Snap points for one block, in its local space: the eight corners of its box, plus the
-        // middle of each edge at least 2 m long, except along the bottom of an arch, where its
-        // opening is. A slope has its four base corners and the two top corners at its back.
-        internal static List<float[]> SnapPoints(BlockSpec s)
-        {
-            float hx = s.X / 2f, hz = s.Z / 2f, top = s.Y;
-            var p = new List<float[]>();
-            if (s.Shape == BlockShape.Wedge)
-            {
-                p.Add(V(-hx, 0, -hz));
-                p.Add(V(hx, 0, -hz));
-                p.Add(V(hx, 0, hz));
-                p.Add(V(-hx, 0, hz));
-                p.Add(V(-hx, top, hz));
-                p.Add(V(hx, top, hz));
-                return p;
-            }
-            foreach (float y in new float[] { 0, top })
-                foreach (float sx in new[] { -hx, hx })
-                    foreach (float sz in new[] { -hz, hz })
+                for (int i = 0; i < SnowBlockMath.Blocks.Length; i++)
+                {
+                    BlockSpec spec = SnowBlockMath.Blocks[i];
+                    try
                     {
-                        p.Add(V(sx, y, sz));
+                        PieceConfig config = new PieceConfig
+                        {
+                            Name = "$piece_sylero_sd_" + spec.Key,
+                            Description = "$piece_sylero_sd_" + spec.Key + "_description",
+                            PieceTable = PieceTables.Hammer,
+                            Category = PieceCategories.DeepNorth,
+                            Usage = spec.Usage,
+                            Enabled = Enabled.Value
+                        };
+                        CustomPiece piece = new CustomPiece(spec.Prefab, BasePiece, config);
+                        if (!piece.PiecePrefab || !piece.Piece)
+                        {
+                            Logs.Warn("blocks-make", "Snow blocks: the copy of the ice cube for " + spec.Name +
+                                " didn't work, so it can't be built.", 10f);
+                            continue;
+                        }
+                        Reshape(piece.PiecePrefab, spec, i);
+                        if (!s_current)
+                            ChooseLook();
+                        Paint(piece.PiecePrefab);
+                        string iconWhy;
+                        piece.Piece.m_icon = Icon(piece.PiecePrefab, out iconWhy);
+                        Prefabs[i] = piece.PiecePrefab;
+                        WearNTear wear = piece.PiecePrefab.GetComponent<WearNTear>();
+                        if (wear)
+                            s_snowWear.Add(wear);
+                        ApplyRule(i, SnowDrop(), NeedWorkbench.Value ? Workbench() : null);
+                        PieceManager.Instance.AddPiece(piece);
+                        s_made++;
+                        Logs.Always("Snow blocks: " + spec.Prefab + " (" + spec.Name + ", " + Size(spec) + ", " +
+                            Costs[i].Value + " Snow" +
+                            (wear ? ", " + wear.m_materialType + " support, health " + Snow.F(wear.m_health, "0") : "") +
+                            ", icon " + iconWhy + ") made for the hammer's Deep North tab.");
                     }
-            foreach (float y in new float[] { 0, top })
-            {
-                if (s.X >= 1.99f && (s.Shape != BlockShape.Arch || y != 0f))
-                {
-                    p.Add(V(0, y, -hz));
-                    p.Add(V(0, y, hz));
+                    catch (Exception ex)
+                    {
+                        Logs.Warn("blocks-make", "Snow blocks: making " + spec.Name +
+                            " failed, so it can't be built: " + ex, 10f);
+                    }
                 }
-                if (s.Z >= 1.99f)
-                {
-                    p.Add(V(-hx, y, 0));
-                    p.Add(V(hx, y, 0));
-                }
+                Logs.Always("Snow blocks: " + s_made + " of " + SnowBlockMath.Blocks.Length +
+                    " snow pieces made; look " + s_lookName + " (" + s_lookWhy + ").");
             }
-            return p;
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-make", "Snow blocks: making the snow pieces failed: " + ex, 10f);
+            }
         }
 
+        private static void Reshape(GameObject prefab, BlockSpec s, int kind)
+        {
+            Piece piece = prefab.GetComponent<Piece>();
+            WearNTear wear = prefab.GetComponent<WearNTear>();
+
+            foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
+            {
+                Material material = renderer.sharedMaterial;
+                if (!material)
+                    continue;
+                if (wear && ReferenceEquals(renderer.gameObject, wear.m_snow))
+                {
+                    if (!s_cap)
+                        s_cap = material;
+                }
+                else if (!s_ice)
+                    s_ice = material;
+            }
+
+            int layer = -1;
+            foreach (Collider collider in prefab.GetComponentsInChildren<Collider>(true))
+            {
+                if (collider && !collider.isTrigger)
+                {
+                    layer = collider.gameObject.layer;
+                    break;
+                }
+            }
+            if (layer < 0)
+                layer = LayerMask.NameToLayer("piece");
+            if (layer < 0)
+                layer = prefab.layer;
+
+            foreach (LODGroup lod in prefab.GetComponentsInChildren<LODGroup>(true))
+                UnityEngine.Object.DestroyImmediate(lod);
+            foreach (Collider collider in prefab.GetComponents<Collider>())
+                UnityEngine.Object.DestroyImmediate(collider);
+            foreach (Renderer renderer in prefab.GetComponents<Renderer>())
+                UnityEngine.Object.DestroyImmediate(renderer);
+            foreach (MeshFilter filter in prefab.GetComponents<MeshFilter>())
+                UnityEngine.Object.DestroyImmediate(filter);
+            for (int i = prefab.transform.childCount - 1; i >= 0; i--)
+                UnityEngine.Object.DestroyImmediate(prefab.transform.GetChild(i).gameObject);
+
+            Mesh mesh = MeshOf(kind, s);
+            GameObject model = new GameObject("model") { layer = layer };
+            model.transform.SetParent(prefab.transform, false);
+            model.AddComponent<MeshFilter>().sharedMesh = mesh;
+            model.AddComponent<MeshRenderer>();
+
+            GameObject colliders = new GameObject("collider") { layer = layer };
+            colliders.transform.SetParent(prefab.transform, false);
+            if (s.Shape == BlockShape.Box)
+            {
+                BoxCollider box = colliders.AddComponent<BoxCollider>();
+                box.size = new Vector3(s.X, s.Y, s.Z);
+                box.center = new Vector3(0f, s.Y / 2f, 0f);
+            }
+            else if (s.Shape == BlockShape.Wedge)
+            {
+                MeshCollider wedge = colliders.AddComponent<MeshCollider>();
+                wedge.sharedMesh = mesh;
+                wedge.convex = true;
+            }
+            else
+            {
+                int hullIndex = 0;
+                foreach (float[] hull in SnowBlockMath.ArchHulls(s.X, s.Y, s.Z))
+                {
+                    MeshCollider part = colliders.AddComponent<MeshCollider>();
+                    part.sharedMesh = ToMesh(SnowBlockMath.HullMesh(hull), s.Prefab + "_hull" + hullIndex++);
+                    part.convex = true;
+                }
+            }
+
+            foreach (float[] point in SnowBlockMath.SnapPoints(s))
+            {
+                GameObject snap = new GameObject("_snappoint") { tag = "snappoint", layer = layer };
+                snap.transform.SetParent(prefab.transform, false);
+                snap.transform.localPosition = new Vector3(point[0], point[1], point[2]);
+                snap.SetActive(false);
+            }
+
+            if (wear)
+            {
+                wear.m_new = model;
+                wear.m_worn = model;
+                wear.m_broken = model;
+                wear.m_wet = null;
+                wear.m_snow = null;
+                wear.m_snowWorn = null;
+                wear.m_snowBroken = null;
+                wear.m_fragmentRoots = new GameObject[0];
+                wear.m_autoCreateFragments = false;
+                wear.m_nonSolidRenderers?.Clear();
+                wear.m_materialType = WearNTear.MaterialType.Ice;
+                wear.m_requiredBiome = Heightmap.Biome.None;
+            }
+            if (piece)
+            {
+                piece.m_allowedInDeepSnow = true;
+                piece.m_onlyInBiome = Heightmap.Biome.None;
+                piece.m_groundPiece = false;
+                piece.m_groundOnly = false;
+                piece.m_canRotate = true;
+            }
+            (prefab.GetComponent<SnowBlock>() ?? prefab.AddComponent<SnowBlock>()).m_kind = kind;
+        }
+
+        private static Mesh MeshOf(int kind, BlockSpec s)
+        {
+            if (s_meshes[kind])
+                return s_meshes[kind];
+            SnowBlockMath.MeshData data = s.Shape == BlockShape.Wedge ? SnowBlockMath.WedgeMesh(s.X, s.Y, s.Z)
+                : s.Shape == BlockShape.Arch ? SnowBlockMath.ArchMesh(s.X, s.Y, s.Z)
+                : SnowBlockMath.BoxMesh(s.X, s.Y, s.Z);
+            Mesh mesh = ToMesh(data, s.Prefab + "_mesh");
+            mesh.RecalculateTangents();
+            return s_meshes[kind] = mesh;
+        }
+
+        private static Mesh ToMesh(SnowBlockMath.MeshData d, string name)
+        {
+            int count = d.Count;
+            Vector3[] vertices = new Vector3[count];
+            Vector3[] normals = new Vector3[count];
+            Vector2[] uvs = new Vector2[count];
+            for (int i = 0; i < count; i++)
+            {
+                vertices[i] = new Vector3(d.P[i * 3], d.P[i * 3 + 1], d.P[i * 3 + 2]);
+                normals[i] = new Vector3(d.N[i * 3], d.N[i * 3 + 1], d.N[i * 3 + 2]);
+                uvs[i] = new Vector2(d.UV[i * 2], d.UV[i * 2 + 1]);
+            }
+            Mesh mesh = new Mesh();
+            mesh.name = name;
+            mesh.vertices = vertices;
+            mesh.normals = normals;
+            mesh.uv = uvs;
+            mesh.triangles = d.T.ToArray();
+            mesh.RecalculateBounds();
+            return mesh;
+        }
+
+        private static Sprite Icon(GameObject prefab, out string why)
+        {
+            try
+            {
+                Sprite rendered = RenderManager.Instance.Render(new RenderManager.RenderRequest(prefab)
+                {
+                    Rotation = RenderManager.IsometricRotation,
+                    Width = 128,
+                    Height = 128
+                });
+                if (rendered)
+                {
+                    why = "rendered";
+                    return rendered;
+                }
+                why = "not rendered (nothing to see)";
+            }
+            catch (Exception ex)
+            {
+                why = "not rendered (" + ex.GetType().Name + ": " + ex.Message + ")";
+            }
+
+            Sprite snowIcon = null;
+            try
+            {
+                ItemDrop snow = SnowItem.Prefab ? SnowItem.Prefab.GetComponent<ItemDrop>() : null;
+                Sprite[] icons = snow ? snow.m_itemData.m_shared.m_icons : null;
+                if (icons != null && icons.Length != 0)
+                    snowIcon = icons[0];
+            }
+            catch (Exception)
+            {
+            }
+            if (snowIcon)
+            {
+                why += ", the Snow picture instead";
+                return snowIcon;
+            }
+            why += ", a blank picture instead";
+            Texture2D white = Texture2D.whiteTexture;
+            return Sprite.Create(white, new Rect(0f, 0f, white.width, white.height), new Vector2(0.5f, 0.5f));
+        }
+
+        private static void ChooseLook()
+        {
+            s_current = Pick(s_sessionLook ?? Look.Value, out s_lookName, out s_lookWhy);
+        }
+
+        private static Material Pick(string wanted, out string name, out string why)
+        {
+            string look = (wanted ?? "").Trim();
+            if (look.Equals("ice", StringComparison.OrdinalIgnoreCase))
+            {
+                Material tinted = Tinted();
+                name = "ice";
+                why = "the game's ice painted white" +
+                    (tinted ? ", " + Describe(tinted) : ", but there was no ice material either");
+                return tinted;
+            }
+            if (look.Length > 0 && !look.Equals("auto", StringComparison.OrdinalIgnoreCase))
+            {
+                string from;
+                Material chosen = Find(look, out from);
+                if (chosen)
+                {
+                    name = chosen.name;
+                    string problem = Unusable(chosen);
+                    why = "as set: " + from + ", " + Describe(chosen) + (problem != null ? "; note: it " + problem : "");
+                    return chosen;
+                }
+                Logs.Warn("look-missing", "Snow blocks: there is no material called " + look +
+                    " in the game, so the look is auto.", 60f);
+            }
+
+            List<string> skipped = new List<string>();
+            foreach (string candidate in AutoLooks)
+            {
+                string from;
+                Material material = Find(candidate, out from);
+                string problem = Unusable(material);
+                if (problem == null)
+                {
+                    name = candidate;
+                    why = "auto: " + from + ", " + Describe(material) +
+                        (skipped.Count > 0 ? "; skipped " + string.Join(", ", skipped.ToArray()) : "");
+                    return material;
+                }
+                skipped.Add(candidate + " (" + problem + ")");
+            }
+            Material fallback = Tinted();
+            name = "ice";
+            why = "auto: skipped " + string.Join(", ", skipped.ToArray()) + ", so the game's ice painted white" +
+                (fallback ? ", " + Describe(fallback) : "");
+            return fallback;
+        }
+
+        private static Material Find(string name, out string from)
+        {
+            from = "the game's material " + name;
+            if (name.Equals("snowlantern_mat", StringComparison.OrdinalIgnoreCase))
+            {
+                from = "the packed snow of the game's snow lantern (piece_snowlantern)";
+                GameObject lantern = PrefabManager.Instance.GetPrefab(Lantern);
+                if (lantern)
+                {
+                    foreach (Renderer renderer in lantern.GetComponentsInChildren<Renderer>(true))
+                    {
+                        foreach (Material material in renderer.sharedMaterials)
+                        {
+                            if (material && BaseName(material.name).Equals("snowlantern_mat", StringComparison.OrdinalIgnoreCase))
+                                return material;
+                        }
+                    }
+                }
+            }
+            if (name.Equals("snow_flat", StringComparison.OrdinalIgnoreCase) && s_cap &&
+                BaseName(s_cap.name).Equals("snow_flat", StringComparison.OrdinalIgnoreCase))
+            {
+                from = "the snow on top of the game's ice cube (its roof snow)";
+                return s_cap;
+            }
+            try
+            {
+                return PrefabManager.Cache.GetPrefab<Material>(name);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static string BaseName(string n)
+        {
+            return (n ?? "").Replace(" (Instance)", "").Trim();
+        }
+
+        private static string Unusable(Material m)
+        {
+            if (!m)
+                return "not found";
+            if (!m.shader)
+                return "has no shader";
+            if (m.renderQueue >= 2500)
+                return "is see-through (render queue " + m.renderQueue + ")";
+            if (m.IsKeywordEnabled("_EMISSION") && m.HasProperty("_EmissionColor") &&
+                m.GetColor("_EmissionColor").maxColorComponent > 0.05f)
+                return "glows";
+            return null;
+        }
+
+        private static string Describe(Material m)
+        {
+            if (!m)
+                return "none";
+            return "shader " + (m.shader ? m.shader.name : "none") + ", render queue " + m.renderQueue;
+        }
+
+        private static Material Tinted()
+        {
+            if (s_tinted)
+                return s_tinted;
+            if (!s_ice)
+                return null;
+            Material tinted = new Material(s_ice) { name = "sylero_sd_snow_ice" };
+            if (tinted.HasProperty("_Color"))
+                tinted.color = new Color(0.94f, 0.96f, 1f, 1f);
+            if (tinted.HasProperty("_Glossiness"))
+                tinted.SetFloat("_Glossiness", 0.15f);
+            if (tinted.HasProperty("_Smoothness"))
+                tinted.SetFloat("_Smoothness", 0.15f);
+            if (tinted.HasProperty("_Metallic"))
+                tinted.SetFloat("_Metallic", 0f);
+            if (tinted.renderQueue >= 2500)
+            {
+                if (tinted.HasProperty("_SrcBlend"))
+                    tinted.SetInt("_SrcBlend", 1);
+                if (tinted.HasProperty("_DstBlend"))
+                    tinted.SetInt("_DstBlend", 0);
+                if (tinted.HasProperty("_ZWrite"))
+                    tinted.SetInt("_ZWrite", 1);
+                tinted.DisableKeyword("_ALPHABLEND_ON");
+                tinted.DisableKeyword("_ALPHAPREMULTIPLY_ON");
+                tinted.renderQueue = 2000;
+            }
+            return s_tinted = tinted;
+        }
+
+        private static void Paint(GameObject go)
+        {
+            if (!go || !s_current)
+                return;
+            foreach (MeshRenderer renderer in go.GetComponentsInChildren<MeshRenderer>(true))
+                renderer.sharedMaterial = s_current;
+        }
+
+        private static int ApplyLook()
+        {
+            foreach (GameObject prefab in Prefabs)
+                Paint(prefab);
+            int painted = 0;
+            foreach (SnowBlock block in SnowBlock.s_all)
+            {
+                if (block)
+                {
+                    Paint(block.gameObject);
+                    painted++;
+                }
+            }
+            return painted;
+        }
+
+        /// <summary>The snow the blocks are made from.</summary>
+        private static ItemDrop SnowDrop()
+        {
+            ItemDrop snow = SnowItem.Prefab ? SnowItem.Prefab.GetComponent<ItemDrop>() : null;
+            if (!snow && ObjectDB.instance)
+            {
+                GameObject item = ObjectDB.instance.GetItemPrefab("sylero_sd_Snow");
+                snow = item ? item.GetComponent<ItemDrop>() : null;
+            }
+            return snow;
+        }
+
+        /// <summary>The game's workbench, when builds near one are required.</summary>
+        private static CraftingStation Workbench()
+        {
+            GameObject bench = PrefabManager.Instance.GetPrefab("piece_workbench");
+            CraftingStation station = bench ? bench.GetComponent<CraftingStation>() : null;
+            if (!station)
+                Logs.Warn("blocks-bench",
+                    "Snow blocks: the game's workbench wasn't found, so snow pieces need none.", 60f);
+            return station;
+        }
+
+        private static void ApplyRule(int i, ItemDrop snow, CraftingStation bench)
+        {
+            Piece piece = Prefabs[i] ? Prefabs[i].GetComponent<Piece>() : null;
+            if (!piece)
+                return;
+            piece.m_enabled = Enabled.Value && snow;
+            piece.m_resources = snow
+                ? new[]
+                {
+                    new Piece.Requirement
+                    {
+                        m_resItem = snow,
+                        m_amount = Costs[i].Value,
+                        m_amountPerLevel = 0,
+                        m_recover = true
+                    }
+                }
+                : new Piece.Requirement[0];
+            piece.m_craftingStation = bench;
+            WearNTear wear = Prefabs[i].GetComponent<WearNTear>();
+            if (wear)
+                wear.m_health = Health.Value;
+        }
+
+        internal static void ApplyRules()
+        {
+            try
+            {
+                if (s_made == 0)
+                    return;
+                ItemDrop snow = SnowDrop();
+                CraftingStation bench = NeedWorkbench.Value ? Workbench() : null;
+                for (int i = 0; i < Prefabs.Length; i++)
+                    ApplyRule(i, snow, bench);
+                int healed = HealthOnLoaded();
+                string rules = (Enabled.Value
+                        ? snow ? "buildable" : "NOT buildable: there is no Snow item"
+                        : "not buildable (Snow blocks is off)") +
+                    ", costs " + string.Join("/", Costs.Select(c => c.Value.ToString()).ToArray()) +
+                    " Snow (block/half/wall/floor/slope/arch), " +
+                    (bench ? "near a workbench" : "no workbench needed") +
+                    ", health " + Snow.F(Health.Value, "0.#") + " (the game's ice cube: 10)";
+                if (healed > 0)
+                    Logs.Info("blocks-health", "Snow blocks: " + healed + " loaded snow blocks now have " +
+                        Snow.F(Health.Value, "0.#") + " health at full strength" +
+                        (Game.m_worldLevel > 0 ? " (more with the world level, as every piece)" : "") + ".", 10f);
+                if (rules != s_lastRules)
+                {
+                    s_lastRules = rules;
+                    if (!snow)
+                        Logs.Warn("blocks-nosnow", "Snow blocks: " + rules + ".", 60f);
+                    else
+                        Logs.Always("Snow blocks: " + rules + ".");
+                }
+            }
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-rules", "Snow blocks: applying the costs failed: " + ex.Message, 60f);
+            }
+        }
+
+        private static int HealthOnLoaded()
+        {
+            int changed = 0;
+            float health = Health.Value;
+            if (Game.m_worldLevel > 0 && Game.instance)
+                health += Game.m_worldLevel * Game.instance.m_worldLevelPieceHPMultiplier * health;
+            foreach (SnowBlock block in SnowBlock.s_all)
+            {
+                WearNTear wear = block ? block.m_wear : null;
+                if (!wear || !block.m_nview || !block.m_nview.IsValid() ||
+                    Mathf.Abs(wear.m_health - health) < 0.001f)
+                    continue;
+                wear.m_health = health;
+                float current = block.m_nview.GetZDO().GetFloat(ZDOVars.s_health, health);
+                if (HealthShare() != null)
+                    s_healthShare(wear) = Mathf.Clamp01(current / health);
+                changed++;
+            }
+            return changed;
+        }
+
+        private static AccessTools.FieldRef<WearNTear, float> HealthShare()
+        {
+            if (s_healthShareLooked)
+                return s_healthShare;
+            s_healthShareLooked = true;
+            try
+            {
+                s_healthShare = AccessTools.FieldRefAccess<WearNTear, float>("m_healthPercentage");
+            }
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-health-share", "Snow blocks: the game's health share of a piece wasn't found (" +
+                    ex.Message + "); loaded blocks show their new health once they are hit, melted or repaired.", 60f);
+            }
+            return s_healthShare;
+        }
+
+        [HarmonyPatch(typeof(WearNTear), "GetMaterialProperties")]
+        [HarmonyPostfix]
+        [HarmonyPriority(Priority.Last)]
+        private static void AfterMaterialProperties(WearNTear __instance, ref float maxSupport, ref float minSupport,
+            ref float horizontalLoss, ref float verticalLoss)
+        {
+            if (s_bypass || ReferenceEquals(__instance, null) ||
+                __instance.m_materialType != WearNTear.MaterialType.Ice ||
+                KeepIceSupport == null || !KeepIceSupport.Value)
+                return;
+            if (!s_snowWear.Contains(__instance))
+            {
+                SnowBlock block;
+                if (!__instance || !__instance.TryGetComponent(out block))
+                    return;
+            }
+            maxSupport = IceMax;
+            minSupport = IceMin;
+            horizontalLoss = IceAcross;
+            verticalLoss = IceUp;
+            s_supportSet++;
+        }
+
+        private static bool SupportOf(bool ours, out float max, out float min, out float across, out float up, out string error)
+        {
+            max = min = across = up = 0f;
+            error = null;
+            WearNTear wear = Prefabs.Where(p => p != null)
+                .Select(p => p.GetComponent<WearNTear>())
+                .FirstOrDefault(x => x != null);
+            if (!wear)
+            {
+                error = "no snow piece made";
+                return false;
+            }
+            bool bypass = s_bypass;
+            s_bypass = !ours;
+            try
+            {
+                if (s_matProps == null)
+                    s_matProps = AccessTools.Method(typeof(WearNTear), "GetMaterialProperties");
+                object[] args = new object[4];
+                s_matProps.Invoke(wear, args);
+                max = (float)args[0];
+                min = (float)args[1];
+                across = (float)args[2];
+                up = (float)args[3];
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                error = inner.GetType().Name + ": " + inner.Message;
+                return false;
+            }
+            finally
+            {
+                s_bypass = bypass;
+            }
+        }
+
+        private static bool IsIce(float max, float min, float across, float up)
+        {
+            return Mathf.Approximately(max, IceMax) && Mathf.Approximately(min, IceMin) &&
+                Mathf.Abs(across - IceAcross) < 0.0001f && Mathf.Approximately(up, IceUp);
+        }
+
+        private static string Values(float max, float min, float across, float up)
+        {
+            return "max " + Snow.F(max, "0.##") + ", min " + Snow.F(min, "0.##") + ", loss " +
+                Snow.F(up, "0.###") + " a metre up, " + Snow.F(across, "0.###") + " across";
+        }
+
+        private static string Patchers()
+        {
+            try
+            {
+                if (s_matProps == null)
+                    s_matProps = AccessTools.Method(typeof(WearNTear), "GetMaterialProperties");
+                Patches patches = Harmony.GetPatchInfo(s_matProps);
+                if (patches == null)
+                    return "";
+                string[] owners = patches.Owners.Where(o => o != "sylero.SnowDay").Distinct().ToArray();
+                return owners.Length != 0 ? " (patched by " + string.Join(", ", owners) + ")" : "";
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        internal static string SupportText(out bool none)
+        {
+            none = false;
+            float max, min, across, up;
+            string error;
+            if (!SupportOf(true, out max, out min, out across, out up, out error))
+                return "Snow blocks: support not known (" + error + ")";
+            none = max <= 0f || max < min;
+            bool ice = IsIce(max, min, across, up);
+            string text = "Snow blocks: snow pieces get support " + Values(max, min, across, up) +
+                (ice ? " (the game's own Ice values)" : " (not the game's own Ice: 1000, 100, 0.125, 0.333)") +
+                "; Snow blocks keep ice support is " + (KeepIceSupport.Value ? "on" : "off") +
+                (s_supportPatched ? "" : " but couldn't be set up");
+            float otherMax, otherMin, otherAcross, otherUp;
+            string otherError;
+            if (SupportOf(false, out otherMax, out otherMin, out otherAcross, out otherUp, out otherError))
+            {
+                if (IsIce(otherMax, otherMin, otherAcross, otherUp))
+                    text += ". No other mod changes ice's support";
+                else
+                    text += ". Another mod changes ice's support" + Patchers() + " to " +
+                        Values(otherMax, otherMin, otherAcross, otherUp) +
+                        (KeepIceSupport.Value && s_supportPatched
+                            ? "; that stays for the game's own ice blocks and other ice pieces, not for snow pieces"
+                            : "; snow pieces get that too");
+            }
+            if (none)
+                text += NoSupport;
+            return text;
+        }
+
+        private static void SupportChanged()
+        {
+            int cleared = 0;
+            int refilled = 0;
+            try
+            {
+                MethodInfo clear = AccessTools.Method(typeof(WearNTear), "ClearCachedSupport");
+                MethodInfo getMax = AccessTools.Method(typeof(WearNTear), "GetMaxSupport");
+                AccessTools.FieldRef<WearNTear, float> support = AccessTools.FieldRefAccess<WearNTear, float>("m_support");
+                foreach (SnowBlock block in SnowBlock.s_all)
+                {
+                    if (!block || !block.m_wear || clear == null)
+                        continue;
+                    if (getMax != null && block.m_nview && block.m_nview.IsValid() && block.m_nview.IsOwner())
+                    {
+                        float full = (float)getMax.Invoke(block.m_wear, null);
+                        support(block.m_wear) = full;
+                        block.m_nview.GetZDO().Set(ZDOVars.s_support, full);
+                        refilled++;
+                    }
+                    clear.Invoke(block.m_wear, null);
+                    cleared++;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-support-clear",
+                    "Snow blocks: making loaded blocks work out their support again failed: " + ex.Message, 60f);
+            }
+            if (s_made == 0)
+                return;
+            bool none;
+            string text = SupportText(out none) + " (" + cleared + " loaded blocks look again, " + refilled +
+                " of them run by this game start from full support)";
+            if (none)
+            {
+                Logs.Warn("blocks-support", text + ".", 60f);
+                return;
+            }
+            Logs.Always(text + ".");
+        }
+
+        private static void Registered()
+        {
+            ApplyRules();
+            if (s_reported || s_made == 0)
+                return;
+            s_reported = true;
+            try
+            {
+                PieceTable table = PieceManager.Instance.GetPieceTable(PieceTables.Hammer);
+                int listed = table ? Prefabs.Count(p => p != null && table.m_pieces.Contains(p)) : 0;
+                Piece first = Prefabs.Where(p => p != null).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+                Logs.Always("Snow blocks: " + listed + " of " + s_made + " snow pieces are in the hammer's list" +
+                    (first ? ", tab " + first.m_category : "") +
+                    (!table ? " (the hammer's piece table wasn't found)" : "") + ".");
+                bool none;
+                string text = SupportText(out none);
+                if (none)
+                    Logs.Warn("blocks-support", text + ".", 60f);
+                else
+                    Logs.Always(text + ".");
+            }
+            catch (Exception ex)
+            {
+                Logs.Warn("blocks-reg", "Snow blocks: checking the hammer's list failed: " + ex.Message, 60f);
+            }
+        }
+
+        internal static void Placed(SnowBlock b)
+        {
+            s_placed++;
+            if (!b || b.m_spec == null)
+                return;
+            string key = "block-first-" + b.m_spec.Prefab;
+            if (!s_firstPlaced.Add(key))
+                return;
+            Vector3 centre = b.Centre;
+            string why;
+            Warmth warmth = Melting.WarmthAt(centre, b.m_spec.HeatReach, out why);
+            Logs.Once(key, "Snow blocks: first " + b.m_spec.Name + " placed this session, at " + Snow.Pos(centre) +
+                " height " + Snow.M(b.transform.position.y) + ": " + Melting.Fate(warmth, why) + ".");
+        }
+
+        internal static BlockSpec SpecOf(GameObject go)
+        {
+            string name = Utils.GetPrefabName(go);
+            return SnowBlockMath.Blocks.FirstOrDefault(s => s.Prefab == name);
+        }
+
+        internal static IEnumerable<string> Command(string sub, string arg)
+        {
+            List<string> lines = new List<string>();
+            if ((sub ?? "").Equals("look", StringComparison.OrdinalIgnoreCase))
+            {
+                if (string.IsNullOrEmpty(arg))
+                {
+                    lines.Add("Snow blocks look like " + s_lookName + " (" + s_lookWhy + ").");
+                    SortedDictionary<string, string> found = new SortedDictionary<string, string>();
+                    foreach (Material material in Resources.FindObjectsOfTypeAll<Material>())
+                    {
+                        string name = material ? BaseName(material.name) : "";
+                        string lower = name.ToLowerInvariant();
+                        if (name.Length == 0 || found.ContainsKey(name))
+                            continue;
+                        if (lower.Contains("snow") || lower.Contains("ice") || lower.Contains("frost"))
+                        {
+                            string problem = Unusable(material);
+                            found[name] = Describe(material) + (problem != null ? ", " + problem : "");
+                            if (found.Count >= 40)
+                                break;
+                        }
+                    }
+                    lines.Add("Snow, ice and frost materials loaded now: " +
+                        (found.Count == 0
+                            ? "none"
+                            : string.Join("; ", found.Select(kv => kv.Key + " (" + kv.Value + ")").ToArray())) + ".");
+                    lines.Add("Try one: snowday blocks look <name>, or auto, or ice.");
+                    return lines;
+                }
+                s_sessionLook = arg.Trim();
+                ChooseLook();
+                int painted = ApplyLook();
+                lines.Add("Snow blocks now look like " + s_lookName + " (" + s_lookWhy + "), on " + painted +
+                    " loaded blocks, until you quit. To keep it, set Snow block look = " + s_sessionLook +
+                    " in 6 - Snow blocks.");
+                return lines;
+            }
+
+            foreach (string line in Status())
+                lines.Add(line);
+            int[] byKind = new int[SnowBlockMath.Blocks.Length];
+            int owned = 0;
+            foreach (SnowBlock block in SnowBlock.s_all)
+            {
+                if (!block || !block.m_nview || !block.m_nview.IsValid())
+                    continue;
+                if (block.m_kind >= 0 && block.m_kind < byKind.Length)
+                    byKind[block.m_kind]++;
+                if (block.m_nview.IsOwner())
+                    owned++;
+            }
+            lines.Add("Loaded snow blocks: " + string.Join(", ",
+                    SnowBlockMath.Blocks.Select((s, i) => s.Name + " " + byKind[i]).ToArray()) +
+                "; " + owned + " owned by this game.");
+            bool none;
+            lines.Add(SupportText(out none) + "; set on " + s_supportSet + " support checks this session.");
+            foreach (string line in Melting.Status())
+                lines.Add(line);
+            lines.Add("Also: snowday blocks look [auto|ice|<material name>].");
+            return lines;
+        }
+
+        /// <summary>The snow blocks' status lines for the console.</summary>
+        internal static IEnumerable<string> Status()
+        {
+            yield return "snow blocks " + Snow.OnOff(Enabled.Value) +
+                " (" + s_made + " pieces, health " + Snow.F(Health.Value, "0.#") +
+                ", ice support " + (KeepIceSupport.Value ? "kept" : "as other mods set it") +
+                ", look " + s_lookName + (NeedWorkbench.Value ? ", near a workbench" : "") + ")";
+            yield return "Snow blocks: costs " + string.Join("/",
+                    Costs.Select(c => c.Value.ToString()).ToArray()) +
+                " Snow (block/half/wall/floor/slope/arch); " + s_placed + " placed this session; " +
+                SnowBlock.s_all.Count + " loaded; look: " + s_lookWhy + ".";
+        }
+
+        private sealed class ByReference : IEqualityComparer<WearNTear>
+        {
+            public bool Equals(WearNTear a, WearNTear b)
+            {
+                return ReferenceEquals(a, b);
+            }
+
+            public int GetHashCode(WearNTear w)
+            {
+                return RuntimeHelpers.GetHashCode(w);
+            }
+        }
     }
 }
