@@ -6,19 +6,19 @@ namespace SnowDay
 {
     internal static class SnowMath
     {
-        // §2.1 — the snow model's own floor and roof. Nothing outside this
+        // The snow model's own floor and roof. Nothing outside this
         // range changes.
         internal const float MinHeight = 0.1f;
         internal const float MaxHeight = 2.1f;
 
-        // §4.4 — the clearing puddle's flat core and the shape of its falloff.
+        // The clearing puddle's flat core and the shape of its falloff.
         internal const float ClearRim = 1f;
         internal const float ClearExp = 0.5f;
 
-        // §7 — the clearing sizes a patch may use, in metres, smallest first.
+        // The clearing sizes a patch may use, in metres, smallest first.
         internal static readonly float[] ClearSizes = { 1f, 1.5f, 2f, 2.5f, 3f, 4f, 5f };
 
-        // §4 — the height parametrisation: maps a height in metres into 0–1.
+        // The height parametrisation: maps a height in metres into 0–1.
         internal static float GOfHeight(float h)
         {
             return Clamp01((h - MinHeight) / (MaxHeight - MinHeight));
@@ -28,7 +28,7 @@ namespace SnowDay
         internal static float HeightOfG(float g) =>
             g <= 0.001f ? 0f : MinHeight + (MaxHeight - MinHeight) * Clamp01(g);
 
-        // §7.2 — the feather that hands a patch back to natural snow without a
+        // The feather that hands a patch back to natural snow without a
         // join. A cell at or above vanilla g 0.6 keeps the top; below that the
         // range is taken off gradually, fully by g 0.3.
         internal static float RemapUntouched(float vanillaG, float top, float range)
@@ -37,7 +37,7 @@ namespace SnowDay
             return Clamp01(top - Math.Max(0f, range) * (1f - a));
         }
 
-        // §4.6 — what one fetch settles for one cell: height is clamped into
+        // What one fetch settles for one cell: height is clamped into
         // 0.1–2.1 and variation into 0–2, then both are brought into 0–1.
         internal static void Rule(float height, float variation,
             out float top, out float range)
@@ -46,7 +46,7 @@ namespace SnowDay
             range = Clamp(variation, 0f, 2f) / 2f;
         }
 
-        // §10.1 — 0 on a piece when wading on pieces is off; otherwise the
+        // 0 on a piece when wading on pieces is off; otherwise the
         // slowdown percentage (0–150) as a factor.
         internal static float WadingFactor(bool onPiece, bool noWadingOnPieces,
             float slowdownPercent)
@@ -63,7 +63,7 @@ namespace SnowDay
                 0.5f, ClearSizes[ClearSizes.Length - 1]);
         }
 
-        // §7.1 — the size a patch uses: the smallest step its need fits in, or
+        // The size a patch uses: the smallest step its need fits in, or
         // the largest step when none does.
         internal static int ClearSizeIndex(float needed)
         {
@@ -72,7 +72,7 @@ namespace SnowDay
             return ClearSizes.Length - 1;
         }
 
-        // §7.3 — a puddle's strength from its own radius: ClearDelta at the
+        // A puddle's strength from its own radius: ClearDelta at the
         // centre equals this value.
         internal static float ClearStrength(float r)
         {
@@ -80,14 +80,14 @@ namespace SnowDay
                    (float)Math.Pow(1.0 - r / (r + ClearRim), ClearExp);
         }
 
-        // §7.3 — what a puddle draws at distance d, curved to zero at r+1.
+        // What a puddle draws at distance d, curved to zero at r+1.
         internal static float ClearDelta(float d, float r)
         {
             float over = r + ClearRim;
             return (float)Math.Pow(1f - Clamp01(d / over), ClearExp) * ClearStrength(r);
         }
 
-        // §8.1 — what the roof should do right now. Outside the deep north, in
+        // What the roof should do right now. Outside the deep north, in
         // vanilla mode or without a snow mesh nothing happens; when off or near
         // heat any snow is cleared; an uncovered, not yet full roof is filled
         // on first look or while it snows.
@@ -102,14 +102,14 @@ namespace SnowDay
             return (firstLook || snowing) ? RoofAction.Fill : RoofAction.None;
         }
 
-        // §8.5 — pieces per second over the interval, at least 1 and at most
+        // Pieces per second over the interval, at least 1 and at most
         // most.
         internal static float RoofRate(int pieces, float intervalSeconds, float most = 250f)
         {
             return Math.Min(most, Math.Max(1f, pieces / Math.Max(1f, intervalSeconds)));
         }
 
-        // §9.2 — one shovel hit's snow, in units (INITIAL_DEVELOPMENT.md).
+        // One shovel hit's snow, in units.
         // Ground snow counts only when it is at least minDepth deep; roof snow
         // counts only when roofs are on and the roof is snowy. A strong hit
         // uses the strong amount. 0 is a hit that counts as nothing.
@@ -126,7 +126,7 @@ namespace SnowDay
             return n;
         }
 
-        // §9.5 — a comma-separated list of prefab names, ignoring case and
+        // A comma-separated list of prefab names, ignoring case and
         // surrounding spaces; empty entries are dropped.
         internal static HashSet<string> NameList(string text)
         {
@@ -209,10 +209,10 @@ namespace SnowDay
                 int trow = y * dstride;
                 for (int o = 0; o < m; o++)
                 {
-                    int tdt = o * 4;
-                    int i0 = srow + ix[tdt] * 4, i1 = srow + ix[tdt + 1] * 4;
-                    int i2 = srow + ix[tdt + 2] * 4, i3 = srow + ix[tdt + 3] * 4;
-                    float w0 = w[tdt], w1 = w[tdt + 1], w2 = w[tdt + 2], w3 = w[tdt + 3];
+                    int tap = o * 4;
+                    int i0 = srow + ix[tap] * 4, i1 = srow + ix[tap + 1] * 4;
+                    int i2 = srow + ix[tap + 2] * 4, i3 = srow + ix[tap + 3] * 4;
+                    float w0 = w[tap], w1 = w[tap + 1], w2 = w[tap + 2], w3 = w[tap + 3];
                     int td = trow + o * 4;
                     for (int c = 0; c < 4; c++)
                         tmp[td + c] = src[i0 + c] * w0 + src[i1 + c] * w1
@@ -222,10 +222,10 @@ namespace SnowDay
             // …then y for every destination row, rounded and clamped to bytes.
             for (int y = 0; y < m; y++)
             {
-                int tdt = y * 4;
-                int t0 = ix[tdt] * dstride, t1 = ix[tdt + 1] * dstride;
-                int t2 = ix[tdt + 2] * dstride, t3 = ix[tdt + 3] * dstride;
-                float w0 = w[tdt], w1 = w[tdt + 1], w2 = w[tdt + 2], w3 = w[tdt + 3];
+                int tap = y * 4;
+                int t0 = ix[tap] * dstride, t1 = ix[tap + 1] * dstride;
+                int t2 = ix[tap + 2] * dstride, t3 = ix[tap + 3] * dstride;
+                float w0 = w[tap], w1 = w[tap + 1], w2 = w[tap + 2], w3 = w[tap + 3];
                 int drow = y * dstride;
                 for (int j = 0; j < m * 4; j++)
                 {
