@@ -152,7 +152,7 @@ namespace SnowDay
             double pm = Math.Sqrt(dx * dx + dz * dz);
             double pf = Math.Sqrt(fx * fx + fz * fz);
             if (pm < 1e-4 || pf < 1e-4) return 1f;
-            return (float)((dx * fx + dz * fz) / (pm * pf) < ShovelBehind ? 0f : 1f);
+            return (dx * fx + dz * fz) / (pm * pf) < ShovelBehind ? 0f : 1f;
         }
     }
 }

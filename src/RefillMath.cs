@@ -60,7 +60,7 @@ namespace SnowDay
             if (!modified) return RefillSkip.Full;
             if (!deepNorth || target < NoSnowBelow) return RefillSkip.NoSnowHere;
             if (g >= target - Eps) return RefillSkip.Full;
-            if (keepPaths && (dr > 0.1f || db > 0.1f)) return RefillSkip.Path;
+            if (keepPaths && (dr > PaintLimit || db > PaintLimit)) return RefillSkip.Path;
             if (area != RefillSkip.None) return area;
             if (age < delay) return RefillSkip.Waiting;
             return RefillSkip.None;

@@ -14,7 +14,8 @@ namespace SnowDay
         internal const float Probe = 0.5f;
         // The smallest write a roof takes.
         internal const float WriteStep = 0.05f;
-        internal const float SkyPerSecond = 60f;
+        // A minute, in seconds.
+        internal const float Minute = 60f;
         internal const int SkyPerFrame = 4;
         // A settled answer lives this long, scattered 75% to 125% (KeepFor).
         internal const float SkyKeepSeconds = 120f;
@@ -62,7 +63,7 @@ namespace SnowDay
         // cannot be read; 0 when off.
         internal static float FillSeconds(float days, float dayLengthSec) {
             if (days <= 0f) return 0f;
-            return days * (dayLengthSec >= SkyPerSecond ? dayLengthSec : 1800f);
+            return days * (dayLengthSec >= Minute ? dayLengthSec : 1800f);
         }
 
         // The share of a full roof a stretch of snow makes.
@@ -77,7 +78,7 @@ namespace SnowDay
         }
 
         internal static float MostOwed(float checkSeconds) {
-            return Math.Max(SkyPerSecond, 3f * checkSeconds);
+            return Math.Max(Minute, 3f * checkSeconds);
         }
 
         // What to write of the pending snow: the rest up to 1, else nothing under WriteStep.
@@ -91,11 +92,11 @@ namespace SnowDay
         }
 
         internal static float MinutesToShow(float fillSeconds) {
-            return fillSeconds * Depth / SkyPerSecond;
+            return fillSeconds * Depth / Minute;
         }
 
         internal static float MinutesToFull(float fillSeconds) {
-            return fillSeconds / SkyPerSecond;
+            return fillSeconds / Minute;
         }
 
         // Snow above Depth mapped to 0..1, scaled by the share setting.

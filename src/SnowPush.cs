@@ -198,20 +198,20 @@ namespace SnowDay
                 s_holder.SetActive(false);               // so OnEnable/Awake never run here
                 UnityEngine.Object.DontDestroyOnLoad(s_holder);
 
-                foreach (TerrainOp gop in bases)
+                foreach (TerrainOp baseOp in bases)
                     foreach (PushFrom src in PushMath.Sources)
                     {
-                        string name = PushMath.CloneName(src, gop.gameObject.name);
+                        string name = PushMath.CloneName(src, baseOp.gameObject.name);
                         var go = new GameObject(name);
                         go.transform.SetParent(s_holder.transform, false);
-                        var top = go.AddComponent<TerrainOp>();
-                        top.m_settings = (TerrainOp.Settings)s_memberwiseClone.Invoke(gop.m_settings, null);
-                        top.m_onPlacedEffect = new EffectList();
-                        top.m_spawnOnPlaced = null;
+                        var taggedOp = go.AddComponent<TerrainOp>();
+                        taggedOp.m_settings = (TerrainOp.Settings)s_memberwiseClone.Invoke(baseOp.m_settings, null);
+                        taggedOp.m_onPlacedEffect = new EffectList();
+                        taggedOp.m_spawnOnPlaced = null;
 
-                        var c = new Clone { Source = src, Base = gop.gameObject.name, Name = name, Go = go, Op = top, Hash = od.GetPrefabHash(go) };
+                        var c = new Clone { Source = src, Base = baseOp.gameObject.name, Name = name, Go = go, Op = taggedOp, Hash = od.GetPrefabHash(go) };
                         s_clones[name] = c;
-                        s_bySettings[top.m_settings] = c;
+                        s_bySettings[taggedOp.m_settings] = c;
                         s_byHash[c.Hash] = c;
                     }
 
@@ -317,17 +317,17 @@ namespace SnowDay
             if (On == null || __instance == null) return;
             bool together = CreaturesTogether;
             if (!On.Value && !together) return;          // off with nothing held back: operations as the game has them
-            string b = Utils.GetPrefabName(__instance.gameObject);
-            if (!PushMath.PushBase(b)) return;
+            string baseName = Utils.GetPrefabName(__instance.gameObject);
+            if (!PushMath.PushBase(baseName)) return;
             PushFrom src = PushMath.SourceOf(s_ctx.What, s_ctx.Player, s_ctx.Collects);
-            if (b == "snow_tree") TreeWells.TellTreeOp(__instance.transform.position, src.ToString());
+            if (baseName == "snow_tree") TreeWells.TellTreeOp(__instance.transform.position, src.ToString());
             if (src == PushFrom.None) { s_minCollectSwings++; return; }    // a collect stroke: the game's own rule, untouched
-            if (PushMath.Decide(On.Value, b, src, s_from) == PushFrom.None
+            if (PushMath.Decide(On.Value, baseName, src, s_from) == PushFrom.None
                 && !(together && src == PushFrom.Creatures)) return;
-            if (!s_clones.TryGetValue(PushMath.CloneName(src, b), out Clone c) || !Registered(c))
+            if (!s_clones.TryGetValue(PushMath.CloneName(src, baseName), out Clone c) || !Registered(c))
             {
                 // Tagged copies or their registration missing on this side: leave the game's own rules intact.
-                Logs.Info("push-untagged", "Push aside: " + b + " (" + src + ") has no tagged copy here yet, so the game takes that snow away as usual.", 60f);
+                Logs.Info("push-untagged", "Push aside: " + baseName + " (" + src + ") has no tagged copy here yet, so the game takes that snow away as usual.", 60f);
                 return;
             }
             __instance.gameObject.name = c.Name;
@@ -360,8 +360,8 @@ namespace SnowDay
         private static void BeforeOperation(TerrainComp __instance, Vector3 pos, TerrainOp.Settings modifier)
         {
             s_snapTc = null; s_deferTc = null;
-            TerrainOp.Settings rpcS = s_rpcSettings;
-            Clone rpcC = s_rpcClone;
+            TerrainOp.Settings rpcSettings = s_rpcSettings;
+            Clone rpcClone = s_rpcClone;
             s_rpcSettings = null; s_rpcClone = null;
             if (On == null || __instance == null || modifier == null) return;
             bool together = CreaturesTogether;
@@ -370,14 +370,14 @@ namespace SnowDay
             {
                 // Not the tagged copy's own settings: only the settings just read
                 // from a package naming a tagged copy count.
-                if (rpcC == null) return;
-                if (!ReferenceEquals(modifier, rpcS))
+                if (rpcClone == null) return;
+                if (!ReferenceEquals(modifier, rpcSettings))
                 {
                     s_minUnmatched++;
-                    Logs.Warn("push-unmatched", "Push aside: the tagged op " + rpcC.Name + " reached this game with settings SnowDay can't match (another mod replaced them after reading), so its snow is taken away as in the game.", 60f);
+                    Logs.Warn("push-unmatched", "Push aside: the tagged op " + rpcClone.Name + " reached this game with settings SnowDay can't match (another mod replaced them after reading), so its snow is taken away as in the game.", 60f);
                     return;
                 }
-                c = rpcC;
+                c = rpcClone;
                 s_minByName++; s_totalByName++;
                 Logs.Once("push-byname", "Push aside: another mod (Hearth Below does this) hands the game a copy of each " +
                     "terrain op's settings, so SnowDay knows its tagged ops by their name instead (first: " + c.Name + ").");
@@ -443,9 +443,9 @@ namespace SnowDay
             s_deferTc = null; s_deferSkipped = false;
             if (tc == null || !skipped || !ReferenceEquals(tc, __instance)) return;
             Pending st = PendingFor(tc);
-            float rr = Math.Max(1f, s_deferRadius);      // a point op has no radius
-            st.MinX = Math.Min(st.MinX, s_deferPos.x - rr); st.MaxX = Math.Max(st.MaxX, s_deferPos.x + rr);
-            st.MinZ = Math.Min(st.MinZ, s_deferPos.z - rr); st.MaxZ = Math.Max(st.MaxZ, s_deferPos.z + rr);
+            float radius = Math.Max(1f, s_deferRadius);      // a point op has no radius
+            st.MinX = Math.Min(st.MinX, s_deferPos.x - radius); st.MaxX = Math.Max(st.MaxX, s_deferPos.x + radius);
+            st.MinZ = Math.Min(st.MinZ, s_deferPos.z - radius); st.MaxZ = Math.Max(st.MaxZ, s_deferPos.z + radius);
             s_minDeferred++; s_totalDeferred++;
             if (Logs.Due("push-creature-save", 60f))
                 Logs.Info("push-creature-save", "Creature trails: a creature's step at " + Snow.Pos(s_deferPos)
@@ -483,16 +483,16 @@ namespace SnowDay
 
             Vector3 opWorld = hm.transform.position;
             float scale = hm.m_scale, radius = modifier.m_paintRadius, width = Math.Max(0.5f, BankWidth.Value);
-            float innerM = radius / scale, widthM = width / scale;
-            bool nature = ShovelPlow.ShapesBank(c.Source, c.Base) && rot.x * rot.x + rot.z * rot.z > 0.0001f;
-            bool rotate = !nature && modifier.m_sides && modifier.m_rotation && rot.x * rot.x + rot.z * rot.z > 0.0001f;
+            float innerCells = radius / scale, widthCells = width / scale;
+            bool shovel = ShovelPlow.ShapesBank(c.Source, c.Base) && rot.x * rot.x + rot.z * rot.z > 0.0001f;
+            bool rotate = !shovel && modifier.m_sides && modifier.m_rotation && rot.x * rot.x + rot.z * rot.z > 0.0001f;
 
             byte[] area = AreaFor(tc, hm, w, out bool busy);
             // The terrain's base paint, so the keep-paths rule only counts paint added on top of it.
             Color[] baseMask = SnowTerrain.BuildData(hm)?.m_baseMask;
             if (baseMask != null && baseMask.Length != mask.Length) baseMask = null;
             bool keepPaths = SnowRefill.KeepPaths == null || SnowRefill.KeepPaths.Value;
-            int max = Mathf.CeilToInt(innerM + 2f * widthM) + 1;
+            int max = Mathf.CeilToInt(innerCells + 2f * widthCells) + 1;
             int per = (2 * max + 1) * (2 * max + 1);
             if (s_g1.Length < per)
             {
@@ -506,19 +506,19 @@ namespace SnowDay
                 {
                     float dx = x - s_snapCx, dy = y - s_snapCy;
                     float dist = Mathf.Sqrt(dx * dx + dy * dy);
-                    if (dist <= innerM || dist > innerM + 2f * widthM) continue;   // where the op already changed things, or outside the bank
-                    bool band1 = dist <= innerM + widthM;
+                    if (dist <= innerCells || dist > innerCells + 2f * widthCells) continue;   // where the op already changed things, or outside the bank
+                    bool band1 = dist <= innerCells + widthCells;
                     int i = y * stride + x;
                     float g = Value(hm, mask, mod, i, x, y);
-                    float extra = 0f;
-                    int bad = BankRule(area, busy, baseMask, mask, mod, hm, i, x, y, w, g, keepPaths);
-                    if (bad < 0) extra = nature ? PushMath.ShovelWeight(dx, dy, rot.x, rot.z) : PushMath.Weight(dx, dy, rot.x, rot.z, rotate);
-                    else if (band1) s_reasons[bad]++;
-                    if (band1) { s_g1[n1] = g; s_w1[n1] = extra; s_a1[n1] = 0f; s_i1[n1] = i; n1++; }
-                    else { s_g2[n2] = g; s_w2[n2] = extra; s_a2[n2] = 0f; s_i2[n2] = i; n2++; }
+                    float weight = 0f;
+                    int reason = BankRule(area, busy, baseMask, mask, mod, hm, i, x, y, w, g, keepPaths);
+                    if (reason < 0) weight = shovel ? PushMath.ShovelWeight(dx, dy, rot.x, rot.z) : PushMath.Weight(dx, dy, rot.x, rot.z, rotate);
+                    else if (band1) s_reasons[reason]++;
+                    if (band1) { s_g1[n1] = g; s_w1[n1] = weight; s_a1[n1] = 0f; s_i1[n1] = i; n1++; }
+                    else { s_g2[n2] = g; s_w2[n2] = weight; s_a2[n2] = 0f; s_i2[n2] = i; n2++; }
                 }
             // Share the taken snow out over the bank, spilling what doesn't fit into the ring further out.
-            PushMath.Distribute(delta, s_g1, s_w1, s_a1, n1, s_g2, s_w2, s_a2, n2, 0.25f, 1f, out float banked, out float spilled, out float lost, !rotate);
+            PushMath.Distribute(delta, s_g1, s_w1, s_a1, n1, s_g2, s_w2, s_a2, n2, PushMath.MaxGain, PushMath.Cap, out float banked, out float spilled, out float lost, !rotate);
 
             Pending banks = null;
             int touched = 0; float peak = 0f;
@@ -552,32 +552,32 @@ namespace SnowDay
             for (int i = 0; i < s_reasons.Length; i++) s_minReasons[i] += s_reasons[i];
             s_totalOps++; s_totalPushed += removedM3; s_totalLost += lostM3;
             s_bmOps++; s_bmSpots += touched; s_bmBanked += PushMath.CubicMetres(banked + spilled, scale); s_bmLost += lostM3;
-            s_bmRoof += s_reasons[9]; s_bmVillage += s_reasons[6]; s_bmBuilding += s_reasons[4];
-            if (nature) ShovelPlow.OwnerPushed(removedM3, PushMath.CubicMetres(banked, scale), spilledM3, lostM3, touched);
-            if (Logs.Due(nature ? "push-shovel" : "push", AreaTtl))
-                Logs.Info(nature ? "push-shovel" : "push", "Push aside: " + (nature ? "shovel (plow or shove"
+            s_bmRoof += s_reasons[(int)RefillSkip.Roof]; s_bmVillage += s_reasons[(int)RefillSkip.Location]; s_bmBuilding += s_reasons[(int)RefillSkip.Building];
+            if (shovel) ShovelPlow.OwnerPushed(removedM3, PushMath.CubicMetres(banked, scale), spilledM3, lostM3, touched);
+            if (Logs.Due(shovel ? "push-shovel" : "push", Logs.Every))
+                Logs.Info(shovel ? "push-shovel" : "push", "Push aside: " + (shovel ? "shovel (plow or shove"
                     : c.Source.ToString().ToLowerInvariant() + " (" + c.Base) + ", " + Snow.M(radius) + ") at "
                     + Snow.Pos(centre) + " took " + Snow.F(removedM3, "0.00") + " m³ of snow; " + Snow.F(PushMath.CubicMetres(banked, scale), "0.00")
                     + " m³ went into a bank on " + touched + " spots " + Snow.M(radius) + "–" + Snow.M(radius + width) + " out"
-                    + (nature ? " (ahead and to the sides)" : rotate ? " (to the sides)" : "") + ", up to +" + Snow.F(peak * 200f, "0") + " cm, "
+                    + (shovel ? " (ahead and to the sides)" : rotate ? " (to the sides)" : "") + ", up to +" + Snow.F(peak * 200f, "0") + " cm, "
                     + Snow.F(spilledM3, "0.00") + " m³ spilled further out, " + Snow.F(lostM3, "0.00") + " m³ lost"
                     + ReasonText(s_reasons) + (busy ? "; this piece of terrain has too many building parts to check, so no banks here" : "")
-                    + "; the others see it with this terrain's next save (at most " + Snow.F(SaveInterval.Value, "0.#") + " s).", AreaTtl);
+                    + "; the others see it with this terrain's next save (at most " + Snow.F(SaveInterval.Value, "0.#") + " s).", Logs.Every);
         }
 
         // Why a spot can't take a bank (a reason number), or -1 where it can.
-        private static int BankRule(byte[] area, bool busy, Color[] bas, Color[] mask, bool[] mod, Heightmap hm, int i, int x, int y, int w, float g, bool keepPaths)
+        private static int BankRule(byte[] area, bool busy, Color[] baseMask, Color[] mask, bool[] mod, Heightmap hm, int i, int x, int y, int w, float g, bool keepPaths)
         {
             if (x == 0 || y == 0 || x == w || y == w) return ReasonEdge;      // no neighbours past the edge
-            if (busy) return 4;
+            if (busy) return (int)RefillSkip.Building;
             if (area[i] != 0) return area[i];
             Vector3 o = hm.transform.position;
-            if (!WorldGenerator.IsDeepnorth(RefillMath.PointWorld(x, o.x, hm.m_scale, w), RefillMath.PointWorld(y, o.z, hm.m_scale, w))) return 2;
+            if (!WorldGenerator.IsDeepnorth(RefillMath.PointWorld(x, o.x, hm.m_scale, w), RefillMath.PointWorld(y, o.z, hm.m_scale, w))) return (int)RefillSkip.NoSnowHere;
             if (keepPaths)
             {
                 Color c = mod[i] ? mask[i] : hm.GetPaintMask(x, y);
-                float br = bas != null ? bas[i].r : 0f, bb = bas != null ? bas[i].b : 0f;
-                if (c.r - br > .1f || c.b - bb > .1f) return 3;
+                float br = baseMask != null ? baseMask[i].r : 0f, bb = baseMask != null ? baseMask[i].b : 0f;
+                if (c.r - br > RefillMath.PaintLimit || c.b - bb > RefillMath.PaintLimit) return (int)RefillSkip.Path;
             }
             if (g >= 1f - 1e-4f) return ReasonFull;
             return -1;
@@ -586,13 +586,13 @@ namespace SnowDay
         // The area map for one piece of terrain, rebuilt after AreaTtl seconds.
         private static byte[] AreaFor(TerrainComp tc, Heightmap hm, int w, out bool busy)
         {
-            int stride = (w + 1) * (w + 1);
+            int cells = (w + 1) * (w + 1);
             if (!s_areas.TryGetValue(tc, out AreaCache ca)) s_areas[tc] = ca = new AreaCache();
             float now = Time.time;
-            if (ca.Area == null || ca.Area.Length != stride || now - ca.Built > AreaTtl)
+            if (ca.Area == null || ca.Area.Length != cells || now - ca.Built > AreaTtl)
             {
-                if (ca.Area == null || ca.Area.Length != stride) ca.Area = new byte[stride];
-                else Array.Clear(ca.Area, 0, stride);
+                if (ca.Area == null || ca.Area.Length != cells) ca.Area = new byte[cells];
+                else Array.Clear(ca.Area, 0, cells);
                 Vector3 o = hm.transform.position;
                 float buildingMargin = SnowRefill.BuildingMargin != null ? SnowRefill.BuildingMargin.Value : 2f;
                 float fireMargin = SnowRefill.FireMargin != null ? SnowRefill.FireMargin.Value : 2f;
@@ -635,12 +635,12 @@ namespace SnowDay
         {
             var parts = new List<string>();
             void Add(int i, string name) { if (reasons[i] > 0) parts.Add(reasons[i] + " " + name); }
-            Add(3, "path or paved");
-            Add(4, "building");
-            Add(5, "fire");
-            Add(9, "under a roof");
-            Add(6, "village or ruin ground");
-            Add(2, "outside the Deep North");
+            Add((int)RefillSkip.Path, "path or paved");
+            Add((int)RefillSkip.Building, "building");
+            Add((int)RefillSkip.Fire, "fire");
+            Add((int)RefillSkip.Roof, "under a roof");
+            Add((int)RefillSkip.Location, "village or ruin ground");
+            Add((int)RefillSkip.NoSnowHere, "outside the Deep North");
             Add(ReasonEdge, "terrain edge");
             Add(ReasonFull, "already full");
             return parts.Count == 0 ? "" : " (bank spots left out: " + string.Join(", ", parts.ToArray()) + ")";
@@ -681,8 +681,8 @@ namespace SnowDay
                     case BankSave.Now:
                         s_done.Add(tc);
                         Vector3 mid = new Vector3((st.MinX + st.MaxX) * .5f, tc.transform.position.y, (st.MinZ + st.MaxZ) * .5f);
-                        float rr = .5f * Mathf.Sqrt((st.MaxX - st.MinX) * (st.MaxX - st.MinX) + (st.MaxZ - st.MinZ) * (st.MaxZ - st.MinZ)) + 1.5f;
-                        if (SnowTerrain.Save(tc, mid, rr, "Push aside", !st.Banks))
+                        float radius = .5f * Mathf.Sqrt((st.MaxX - st.MinX) * (st.MaxX - st.MinX) + (st.MaxZ - st.MinZ) * (st.MaxZ - st.MinZ)) + 1.5f;
+                        if (SnowTerrain.Save(tc, mid, radius, "Push aside", !st.Banks))
                         { s_minSaved++; s_totalSaved++; }
                         else if (!st.Banks) s_minDeferredSame++;    // held-back steps with nothing new to save
                         break;
