@@ -50,7 +50,7 @@ namespace SnowDay
             if (Math.Abs(level - s_level) > JumpSteps && s_known)
             {
                 JumpVersion++;
-                Logs.Info("buildup-jump", "Build-up: jumped from step " + s_level + " to " + level + " (" + why + "); changed ground keeps its snow and follows from here.", SaveEvery);
+                Logs.Info("buildup-jump", "Build-up: jumped from step " + s_level + " to " + level + " (" + why + "); changed ground keeps its snow and follows from here.", Logs.Every);
             }
             s_level = level;
         }
@@ -146,7 +146,7 @@ namespace SnowDay
             }
             catch (Exception e)
             {
-                Logs.Warn("buildup-prefab", "Build-up: making the world prefab failed, so the build-up isn't saved with the world: " + e.Message, SaveEvery);
+                Logs.Warn("buildup-prefab", "Build-up: making the world prefab failed, so the build-up isn't saved with the world: " + e.Message, Logs.Every);
             }
         }
 
@@ -351,10 +351,10 @@ namespace SnowDay
             s_lastT = now;
             long spell = (long)now / duration;
             bool snowing = SpellSnows(spell);
-            string env2 = s_spellEnv.TryGetValue(spell, out string name) ? name : "?";
-            bool changed = snowing != s_snowing || env2 != s_env;
+            string envName = s_spellEnv.TryGetValue(spell, out string name) ? name : "?";
+            bool changed = snowing != s_snowing || envName != s_env;
             s_snowing = snowing;
-            s_env = env2;
+            s_env = envName;
             int season = BuildupMath.SeasonIndex(s_season);
             if (snow > 0d && SnowDepth.On.Value)
             {
@@ -372,7 +372,7 @@ namespace SnowDay
             }
             if (changed)
             {
-                Logs.Info("buildup-weather", "Build-up: the Deep North's weather is now '" + env2 + "': "
+                Logs.Info("buildup-weather", "Build-up: the Deep North's weather is now '" + envName + "': "
                     + (snowing ? "it snows, so the snow builds up (" + Describe() + ")." : "no snow falls, so the build-up waits (" + Snow.F(s_amount * 100f, "0.#") + " % so far)."), PublishEvery);
                 if (s_known) Send(0L);
             }
@@ -394,17 +394,17 @@ namespace SnowDay
         internal static ConfigEntryBase FindSeasonEntry(Assembly asm, ConfigFile cfg, out object durations)
         {
             durations = null;
-            ConfigEntryBase fast = null;
+            ConfigEntryBase entry = null;
             System.Type configs = asm?.GetType("Seasonality.Configs");
             if (configs != null)
             {
-                fast = configs.GetField("m_season", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as ConfigEntryBase;
+                entry = configs.GetField("m_season", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) as ConfigEntryBase;
                 durations = configs.GetField("m_durations", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
             }
-            if (fast == null && cfg != null)
+            if (entry == null && cfg != null)
                 foreach (ConfigDefinition def in cfg.Keys)
-                    if (def.Key == "Season" && cfg[def].SettingType.IsEnum) { fast = cfg[def]; break; }
-            return fast;
+                    if (def.Key == "Season" && cfg[def].SettingType.IsEnum) { entry = cfg[def]; break; }
+            return entry;
         }
 
         /// <summary>Length in in-game days per season (winter, fall, spring, summer), read from Seasonality's season length config values; null when they are not there or not in its shape.</summary>
@@ -413,18 +413,18 @@ namespace SnowDay
             System.Collections.IDictionary dict = durations as System.Collections.IDictionary;
             if (dict == null) return null;
             float[] days = new float[4];
-            int asked = 0;
+            int found = 0;
             foreach (System.Collections.DictionaryEntry pair in dict)
             {
                 int i = BuildupMath.SeasonIndex(pair.Key?.ToString());
                 if (i < 0) continue;
-                if (pair.Value is ConfigEntryBase value && value.BoxedValue is Vector3 best)
+                if (pair.Value is ConfigEntryBase value && value.BoxedValue is Vector3 length)
                 {
-                    days[i] = (best.x * 86400f + best.y * 3600f + best.z * 60f) / Math.Max(60f, dayLengthSec);
-                    asked++;
+                    days[i] = (length.x * 86400f + length.y * 3600f + length.z * 60f) / Math.Max(60f, dayLengthSec);
+                    found++;
                 }
             }
-            if (asked != 4) return null;
+            if (found != 4) return null;
             return days;
         }
 
@@ -443,8 +443,8 @@ namespace SnowDay
                     Logs.Once("buildup-noseasons", "Build-up: no Seasonality, so no seasons: the snow builds up at the same speed all year (Build-up time).");
                     return;
                 }
-                PluginInfo d = Chainloader.PluginInfos["RustyMods.Seasonality"];
-                try { s_seasonEntry = FindSeasonEntry(d?.Instance?.GetType().Assembly, d?.Instance?.Config, out s_durations); }
+                PluginInfo plugin = Chainloader.PluginInfos["RustyMods.Seasonality"];
+                try { s_seasonEntry = FindSeasonEntry(plugin?.Instance?.GetType().Assembly, plugin?.Instance?.Config, out s_durations); }
                 catch (Exception e) { Logs.Warn("buildup-season", "Build-up: reading Seasonality's season failed: " + e.Message, 300f); }
                 if (s_seasonEntry == null)
                 {
@@ -459,17 +459,17 @@ namespace SnowDay
                 Logs.Always("Build-up: seasons from Seasonality " + OtherMods.VersionOf("RustyMods.Seasonality") + " (its setting 'Season', Seasonality.Configs.m_season): now "
                     + s_seasonEntry.BoxedValue + "; " + SeasonsText() + ".");
             }
-            string now2 = s_seasonEntry.BoxedValue?.ToString();
-            if (now2 == s_season) return;
+            string season = s_seasonEntry.BoxedValue?.ToString();
+            if (season == s_season) return;
             string was = s_season;
-            s_season = now2;
+            s_season = season;
             if (was == null) return; // the first reading: nothing changed, so no line
             s_spells.Clear();
             s_spellEnv.Clear();
             s_catchSpells.Clear();
             s_reported = false; // the weather list is reported again for the new season
-            int i = BuildupMath.SeasonIndex(now2);
-            Logs.Always("Build-up: the season is now " + now2 + " (Seasonality, was " + was + "): "
+            int i = BuildupMath.SeasonIndex(season);
+            Logs.Always("Build-up: the season is now " + season + " (Seasonality, was " + was + "): "
                 + (i < 0 ? "a season SnowDay doesn't know, so the snow builds up as without seasons" : "while it snows in the Deep North the snow builds up x" + Snow.F(SeasonFactorNow, "0.##") + " (Build-up in " + SeasonNames[i] + ")"
                 + (i == 3 && MeltDays.Value > 0f ? "; summer melts it back towards the game's own over " + Snow.F(MeltDays.Value, "0.#") + " in-game days" : ""))
                 + " (" + Snow.F(s_amount * 100f, "0.#") + " % built up now).");

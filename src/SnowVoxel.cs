@@ -270,9 +270,9 @@ namespace SnowDay
                 case VolumeOp.AddBox:
                 case VolumeOp.AddPile:
                 {
-                    int s2 = Math.Min(s, Cut(floorAbove));
-                    if (s2 == 0) return old;
-                    return old <= s2 ? s2 : old;
+                    int capped = Math.Min(s, Cut(floorAbove));
+                    if (capped == 0) return old;
+                    return old <= capped ? capped : old;
                 }
                 case VolumeOp.Dig:
                 case VolumeOp.Clear:
@@ -293,9 +293,9 @@ namespace SnowDay
                     int cover = PlaneDensity(plane);
                     int sLevel = Math.Min(Math.Min(s, cover), Cut(floorAbove));
                     int lift = Math.Max(255 - s, cover);
-                    int v2 = old < sLevel ? sLevel : old > lift ? lift : old;
-                    if (cover == 0 && v2 < Solid) v2 = 0;
-                    return v2;
+                    int flattened = old < sLevel ? sLevel : old > lift ? lift : old;
+                    if (cover == 0 && flattened < Solid) flattened = 0;
+                    return flattened;
                 }
                 default:
                     return old;
@@ -798,12 +798,12 @@ namespace SnowDay
         {
             cx = cy = cz = 0;
             Array.Clear(d, 0, Count);
-            if (blob == null || blob.Length < 17) { problem = "too short"; return false; }
+            if (blob == null || blob.Length < HeaderBytes) { problem = "too short"; return false; }
             if (blob[0] != 'S' || blob[1] != 'D') { problem = "not snow data"; return false; }
             if (blob[2] != Format) { problem = "format " + blob[2] + " (this version reads " + Format + ")"; return false; }
             if (blob[3] != N || blob[4] != (byte)Math.Round(Voxel * 100d)) { problem = "grid " + blob[3] + " samples of " + blob[4] + " cm"; return false; }
             cx = ReadInt(blob, 5); cy = ReadInt(blob, 9); cz = ReadInt(blob, 13);
-            int p = 17, i = 0;
+            int p = HeaderBytes, i = 0;
             while (i < Count)
             {
                 if (!ReadVar(blob, ref p, out uint header)) { problem = "cut short at sample " + i; Array.Clear(d, 0, Count); return false; }
@@ -837,7 +837,7 @@ namespace SnowDay
                 if (p >= b.Length) return false;
                 byte x = b[p++];
                 v |= (uint)(x & 0x7F) << shift;
-                if ((x & Solid) == 0) return true;
+                if ((x & 0x80) == 0) return true;
             }
             return false;
         }

@@ -64,9 +64,9 @@ namespace SnowDay
             foreach (int change in changes)
             {
                 int i = change & 65535;
-                int lx = i % 16;
-                int ly = i / 256;
-                int lz = i / 16 % 16;
+                int lx = i % SnowVoxel.N;
+                int ly = i / (SnowVoxel.N * SnowVoxel.N);
+                int lz = i / SnowVoxel.N % SnowVoxel.N;
                 int mid = 8;
                 int group = (lx >= mid ? 1 : 0) + (ly >= mid ? 2 : 0) + (lz >= mid ? 4 : 0);
                 List<int> bucket = groups[group];
@@ -81,9 +81,9 @@ namespace SnowDay
             {
                 List<int> bucket = groups[g];
                 if (bucket == null) continue;
-                Vector3 at = new Vector3(cx * 8f + (((g & 1) != 0) ? half : 0f) + pull,
-                    cy * 8f + (((g & 2) != 0) ? half : 0f) + pull,
-                    cz * 8f + (((g & 4) != 0) ? half : 0f) + pull);
+                Vector3 at = new Vector3(cx * SnowVoxel.ChunkSize + (((g & 1) != 0) ? half : 0f) + pull,
+                    cy * SnowVoxel.ChunkSize + (((g & 2) != 0) ? half : 0f) + pull,
+                    cz * SnowVoxel.ChunkSize + (((g & 4) != 0) ? half : 0f) + pull);
                 parts.Add(new KeyValuePair<Vector3, int[]>(at, bucket.ToArray()));
             }
             return parts;
@@ -138,12 +138,12 @@ namespace SnowDay
                 try { blob = pkg.ReadByteArray(); }
                 catch (Exception) { return false; }
                 if (blob == null || blob.Length % 3 != 0
-                    || blob.Length / 3 > 4096) return false;
+                    || blob.Length / 3 > SnowVoxel.Count) return false;
                 changes = new int[blob.Length / 3];
                 for (int n = 0; n < changes.Length; n++)
                 {
                     int id = blob[n * 3] | (blob[n * 3 + 1] << 8);
-                    if (id >= 4096) return false;
+                    if (id >= SnowVoxel.Count) return false;
                     changes[n] = id | (blob[n * 3 + 2] << 16);
                 }
             }
