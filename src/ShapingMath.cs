@@ -331,20 +331,20 @@ namespace SnowDay
             plan.Whole = whole;
             float span;
             float unusedA, unusedB;
-            int reachN, reachE, reachS, reachW;
+            int maxGz, maxGx, minGx, minGz;
             SnowVoxel.Extent(op, r, out span, out unusedA, out unusedB);
-            reachS = (int)Math.Ceiling((c.x - span) / 0.5f);
-            reachE = (int)Math.Floor((c.x + span) / 0.5f);
-            reachW = (int)Math.Ceiling((c.z - span) / 0.5f);
-            reachN = (int)Math.Floor((c.z + span) / 0.5f);
+            minGx = (int)Math.Ceiling((c.x - span) / SnowVoxel.Voxel);
+            maxGx = (int)Math.Floor((c.x + span) / SnowVoxel.Voxel);
+            minGz = (int)Math.Ceiling((c.z - span) / SnowVoxel.Voxel);
+            maxGz = (int)Math.Floor((c.z + span) / SnowVoxel.Voxel);
             Dictionary<long, float> raw = new Dictionary<long, float>();
             Dictionary<long, string> what = new Dictionary<long, string>();
             float greatest = 0f;
             float least = float.MaxValue;
-            for (int gz = reachW; gz <= reachN; gz++)
-            for (int gx = reachS; gx <= reachE; gx++)
+            for (int gz = minGz; gz <= maxGz; gz++)
+            for (int gx = minGx; gx <= maxGx; gx++)
             {
-                float cx = gx * 0.5f, cz = gz * 0.5f;
+                float cx = gx * SnowVoxel.Voxel, cz = gz * SnowVoxel.Voxel;
                 float lo, hi;
                 if (!ColumnSpan(op, cx - c.x, cz - c.z, r, f, out lo, out hi)) continue;
                 float bottom = c.y + lo, top = c.y + hi;
@@ -362,27 +362,27 @@ namespace SnowDay
             if (whole)
             {
                 // Everything falls by the least drop of all columns.
-                foreach (System.Collections.Generic.KeyValuePair<long, string> pin in
+                foreach (System.Collections.Generic.KeyValuePair<long, string> col in
                     new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<long, string>>(what))
-                    if (raw[pin.Key] - least < 1e-4f) Count(plan.Onto, pin.Value);
-                foreach (long fell in new System.Collections.Generic.List<long>(raw.Keys)) raw[fell] = least;
+                    if (raw[col.Key] - least < 1e-4f) Count(plan.Onto, col.Value);
+                foreach (long key in new System.Collections.Generic.List<long>(raw.Keys)) raw[key] = least;
                 greatest = least;
                 plan.Fell = least > 1e-3f ? plan.Columns : 0;
             }
             else
-                foreach (System.Collections.Generic.KeyValuePair<long, float> fell in raw)
-                    if (fell.Value > 1e-3f) { plan.Fell++; Count(plan.Onto, what[fell.Key]); }
+                foreach (System.Collections.Generic.KeyValuePair<long, float> col in raw)
+                    if (col.Value > 1e-3f) { plan.Fell++; Count(plan.Onto, what[col.Key]); }
             plan.Most = greatest;
             plan.Least = least;
-            for (int gz = reachW; gz <= reachN; gz++)
-            for (int gx = reachS; gx <= reachE; gx++)
+            for (int gz = minGz; gz <= maxGz; gz++)
+            for (int gx = minGx; gx <= maxGx; gx++)
             {
                 long at = ColKey(gx, gz);
                 float own;
                 if (raw.TryGetValue(at, out own)) { plan.Cols[at] = own; continue; }
                 // Cells the shape does not reach take the fall of their nearest measured column.
-                float meeting = float.MaxValue;
-                float better = least;
+                float nearestDist = float.MaxValue;
+                float nearestFall = least;
                 if (!whole)
                     for (int dz = -3; dz <= 3; dz++)
                         for (int dx = -3; dx <= 3; dx++)
@@ -390,11 +390,11 @@ namespace SnowDay
                             float v;
                             if (raw.TryGetValue(ColKey(gx + dx, gz + dz), out v))
                             {
-                                int lean = dx * dx + dz * dz;
-                                if (lean < meeting) { meeting = lean; better = v; }
+                                int dist = dx * dx + dz * dz;
+                                if (dist < nearestDist) { nearestDist = dist; nearestFall = v; }
                             }
                         }
-                plan.Cols[at] = better;
+                plan.Cols[at] = nearestFall;
             }
             return plan;
         }
@@ -412,7 +412,7 @@ namespace SnowDay
         internal static float InsideFallen(VolumeOp op, Vector3 p, Vector3 c, float r, Vector3 n, FallPlan fall)
         {
             if (fall == null) return Inside(op, p, c, r, n);
-            int gx = (int)Math.Round(p.x / 0.5f), gz = (int)Math.Round(p.z / 0.5f);
+            int gx = (int)Math.Round(p.x / SnowVoxel.Voxel), gz = (int)Math.Round(p.z / SnowVoxel.Voxel);
             float by = fall.At(gx, gz);
             return Inside(op, new Vector3(p.x, p.y + by, p.z), c, r, n);
         }

@@ -232,7 +232,7 @@ namespace SnowDay {
       Vector3 line = pos - eye;
       float dist = line.magnitude;
       if (dist < 0.05f || dist > 30f) return;
-      if (SolidSnow.DensityAt(pos) >= 128f) {
+      if (SolidSnow.DensityAt(pos) >= SnowVoxel.Solid) {
         Vector3 dir = line / dist;
         float reach = dist;
         while (reach > 0.1f && SolidSnow.DensityAt(eye + dir * reach) >= 107.5f) reach -= 0.1f;
@@ -754,8 +754,8 @@ namespace SnowDay {
         if (surface >= bottom) return bottom;
         best = surface;
       }
-      int ix = Mathf.RoundToInt(x / 0.5f), iz = Mathf.RoundToInt(z / 0.5f);
-      float snow = SolidSnow.SnowTopBelow(ix, iz, top, float.IsNegativeInfinity(best) ? bottom - 64f : best);
+      int ix = Mathf.RoundToInt(x / SnowVoxel.Voxel), iz = Mathf.RoundToInt(z / SnowVoxel.Voxel);
+      float snow = SolidSnow.SnowTopBelow(ix, iz, top, float.IsNegativeInfinity(best) ? bottom - ShapingMath.MostFall : best);
       if (!float.IsNaN(snow)) {
         if (snow >= bottom) {
           what = "solid snow";
@@ -767,7 +767,7 @@ namespace SnowDay {
         }
       }
       float from = top + 0.05f;
-      float length = from - (float.IsNegativeInfinity(best) ? bottom - 64f : best);
+      float length = from - (float.IsNegativeInfinity(best) ? bottom - ShapingMath.MostFall : best);
       int n = Physics.RaycastNonAlloc(new Vector3(x, from, z), Vector3.down, s_downRays, length, s_standMask, QueryTriggerInteraction.Ignore);
       Transform self = Player.m_localPlayer != null ? Player.m_localPlayer.transform.root : null;
       float hit = float.NegativeInfinity;
@@ -910,7 +910,7 @@ namespace SnowDay {
         string bury = "That would bury you: step back or aim further away";
         if (SolidSnow.LiftPlayer.Value) {
           float to = ShapingMath.LiftTo(y => SolidSnow.SolidAfter(st.Op, new Vector3(feet.x, y, feet.z), st.C, st.R, st.Strength, st.N, cols),
-            feet.y, p.GetHeight(), 3f, 0.1f);
+            feet.y, p.GetHeight(), ShapingMath.MostLift, 0.1f);
           if (!float.IsNaN(to) && to - feet.y > 0.01f && Blocked(p, new Vector3(feet.x, to + 0.05f, feet.z))) {
             bury = "No room for you on top of that snow";
           } else if (!float.IsNaN(to)) {
@@ -940,7 +940,7 @@ namespace SnowDay {
         if (Logs.Due("shape-bury-other", 30f)) {
           Logs.Info("shape-bury-other", "Shaping: " + ShapeOpName(st.Op) + " waits: " + who + " would be "
             + Snow.M(ShapingMath.BuryDepth(inside, c.transform.position, c.GetHeight(), r) + r) + " inside the new snow (body radius "
-            + Snow.M(r) + "; more than " + Snow.M(0.25f) + " counts as burying).", 30f);
+            + Snow.M(r) + "; more than " + Snow.M(ShapingMath.CharacterGraze) + " counts as burying).", 30f);
         }
         return true;
       }
@@ -1339,7 +1339,7 @@ namespace SnowDay {
       foreach (KeyValuePair<long, float> col in st.Fall.Cols) {
         int cx = (int)(col.Key >> 32);
         int cz = (int)(uint)(col.Key & 0xFFFFFFFFL);
-        float x = cx * 0.5f, z = cz * 0.5f;
+        float x = cx * SnowVoxel.Voxel, z = cz * SnowVoxel.Voxel;
         float low, high;
         if (!ShapingMath.ColumnSpan(st.Op, x - st.C.x, z - st.C.z, st.R, st.N, out low, out high)) continue;
         index[col.Key] = verts.Count;
