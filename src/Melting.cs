@@ -357,11 +357,11 @@ namespace SnowDay
                 ? "melting on (near heat " + SnowBlockMath.Duration(HeatSeconds.Value)
                   + ", warm places " + SnowBlockMath.Duration(WarmMinutes.Value * 60f) + ", cold " + s_coldText + ")"
                 : "melting off";
-            int checked_ = 0;
+            int owned = 0;
             foreach (SnowBlock b in SnowBlock.s_all)
-                if (b != null && b.m_nview != null && b.m_nview.IsValid() && b.m_nview.IsOwner()) checked_++;
+                if (b != null && b.m_nview != null && b.m_nview.IsValid() && b.m_nview.IsOwner()) owned++;
             yield return "Melting: " + s_removedTotal + " snow blocks melted away this session ("
-                + s_writes + " health updates); " + checked_ + " of " + SnowBlock.s_all.Count
+                + s_writes + " health updates); " + owned + " of " + SnowBlock.s_all.Count
                 + " loaded snow blocks are melted by this game; melted blocks leave "
                 + (Leftover.Value == MeltLeftover.Water ? "a little water" : "nothing") + ".";
             Player p = Player.m_localPlayer;

@@ -263,20 +263,20 @@ namespace SnowDay
             m.Quad(V(hx, 0, -hz), V(hx, 0, hz), V(hx, y, hz), V(hx, y, -hz), 1, 0, 0);
             m.Quad(V(-hx, 0, -hz), V(-hx, 0, hz), V(-hx, y, hz), V(-hx, y, -hz), -1, 0, 0);
             // The underside of the opening: u runs along the curve, v across the depth.
-            float u0 = hx, v0 = ArchOpening, u1 = 0f, v1 = 0f, u2 = 0f;
+            float rx = hx, ry = ArchOpening, lastX = 0f, lastY = 0f, u = 0f;
             int prev0 = -1, prev1 = -1;
             for (int i = 0; i <= n; i++)
             {
                 float px, py;
                 ArchPoint(x, i, n, out px, out py);
-                if (i > 0) u2 += (float)Math.Sqrt((px - u1) * (px - u1) + (py - v1) * (py - v1));
+                if (i > 0) u += (float)Math.Sqrt((px - lastX) * (px - lastX) + (py - lastY) * (py - lastY));
                 // Normals point into the opening, away from the snow.
-                float nx = -px / (u0 * u0), ny = -py / (v0 * v0);
+                float nx = -px / (rx * rx), ny = -py / (ry * ry);
                 float nlen = (float)Math.Sqrt(nx * nx + ny * ny);
                 if (nlen < 1e-6f) { nx = 0f; ny = -1f; nlen = 1f; } // no direction: point down
                 nx /= nlen; ny /= nlen;
-                int a0 = m.Vertex(px, py, hz, nx, ny, 0, u2, hz);
-                int a1 = m.Vertex(px, py, -hz, nx, ny, 0, u2, -hz);
+                int a0 = m.Vertex(px, py, hz, nx, ny, 0, u, hz);
+                int a1 = m.Vertex(px, py, -hz, nx, ny, 0, u, -hz);
                 if (i > 0)
                 {
                     float tx = (m.N[a0 * 3] + m.N[prev0 * 3]) / 2f, ty = (m.N[a0 * 3 + 1] + m.N[prev0 * 3 + 1]) / 2f;
@@ -284,7 +284,7 @@ namespace SnowDay
                     m.Tri(prev0, a1, prev1, tx, ty, 0);
                 }
                 prev0 = a0; prev1 = a1;
-                u1 = px; v1 = py;
+                lastX = px; lastY = py;
             }
             return m;
         }
@@ -294,17 +294,17 @@ namespace SnowDay
         internal static List<float[]> ArchHulls(float x, float y, float z)
         {
             float h = z / 2f;
-            var h1 = new List<float[]>();
+            var hulls = new List<float[]>();
             int n = ArchColliderStrips;
             for (int i = 0; i < n; i++)
             {
                 float x0, y0, x1, y1;
                 ArchPoint(x, i, n, out x0, out y0);
                 ArchPoint(x, i + 1, n, out x1, out y1);
-                h1.Add(new float[] { x0, y0, -h, x1, y1, -h, x1, y, -h, x0, y, -h,
+                hulls.Add(new float[] { x0, y0, -h, x1, y1, -h, x1, y, -h, x0, y, -h,
                     x0, y0, h, x1, y1, h, x1, y, h, x0, y, h });
             }
-            return h1;
+            return hulls;
         }
 
         // A mesh of one eight-corner block: six quad faces, each two triangles wound to face away
