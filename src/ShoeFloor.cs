@@ -19,7 +19,7 @@ namespace SnowDay
         private static int s_cx = int.MinValue;
         private static int s_cz;
 
-        private const int N = 11 * 11;
+        private const int N = ShoeMath.Side * ShoeMath.Side;
         private static readonly Vector3[] s_verts = new Vector3[N];
         private static readonly Vector3[] s_built = new Vector3[N];
         private static readonly float[] s_ground = new float[N];
@@ -27,8 +27,8 @@ namespace SnowDay
         private static readonly float[] s_support = new float[N];
         private static readonly bool[] s_ok = new bool[N];
         private static readonly bool[] s_blocked = new bool[N];
-        private static readonly List<int> s_tris = new List<int>(11 * 11 * 6);
-        private static readonly List<int> s_builtTris = new List<int>(11 * 11 * 6);
+        private static readonly List<int> s_tris = new List<int>(ShoeMath.Side * ShoeMath.Side * 6);
+        private static readonly List<int> s_builtTris = new List<int>(ShoeMath.Side * ShoeMath.Side * 6);
         private static readonly Collider[] s_hits = new Collider[64];
         private static readonly HashSet<int> s_ignoredIds = new HashSet<int>();
         private static readonly List<Collider> s_ignored = new List<Collider>();
@@ -102,7 +102,7 @@ namespace SnowDay
             int layer = Layer();
             if (layer < 0) return false;
             s_go = new GameObject(Name) { layer = layer };
-            var mesh = new Mesh { name = Name }; s_mesh = mesh; s_mesh.MarkDynamic();
+            s_mesh = new Mesh { name = Name }; s_mesh.MarkDynamic();
             Col = s_go.AddComponent<MeshCollider>();
             Col.convex = false;
             Col.enabled = false;
@@ -165,11 +165,11 @@ namespace SnowDay
             // 1. What the snow under the wearer is, at 11 by 11 points at metre spacing.
             float low = float.MaxValue, high = float.MinValue;
             Heightmap last = null;
-            for (int j = 0; j < 11; j++)
-                for (int i = 0; i < 11; i++)
+            for (int j = 0; j < ShoeMath.Side; j++)
+                for (int i = 0; i < ShoeMath.Side; i++)
                 {
                     int idx = ShoeMath.Index(i, j);
-                    int gx = cx + i - 5, gz = cz + j - 5;
+                    int gx = cx + i - ShoeMath.Half, gz = cz + j - ShoeMath.Half;
                     Vector3 at = new Vector3(gx, 0f, gz);
                     // The same patch mostly, so the lookup runs once per patch, not once per cell.
                     Heightmap hm = last != null && Inside(last, at) ? last : Heightmap.FindHeightmap(at);
@@ -192,15 +192,15 @@ namespace SnowDay
             if (high > low)
             {
                 Vector3 boxAt = new Vector3(cx, (low + high) * 0.5f, cz);
-                Vector3 boxSize = new Vector3(11f * 0.5f, (high - low) * 0.5f + 0.6f, 11f * 0.5f);
+                Vector3 boxSize = new Vector3(ShoeMath.Side * 0.5f, (high - low) * 0.5f + 0.6f, ShoeMath.Side * 0.5f);
                 if (Physics.OverlapBoxNonAlloc(boxAt, boxSize, s_hits,
                     Quaternion.identity, s_pieceMask, QueryTriggerInteraction.Ignore) > 0)
                     for (int idx = 0; idx < N; idx++)
                     {
                         if (!s_ok[idx] || s_depth[idx] <= 0f) continue;
-                        int i = idx % 11, j = idx / 11;
+                        int i = idx % ShoeMath.Side, j = idx / ShoeMath.Side;
                         float y = s_ground[idx] + s_depth[idx] + 0.5f;
-                        if (!Physics.Raycast(new Vector3(cx + i - 5, y, cz + j - 5),
+                        if (!Physics.Raycast(new Vector3(cx + i - ShoeMath.Half, y, cz + j - ShoeMath.Half),
                             Vector3.down, y - s_ground[idx] + 0.2f,
                             s_pieceMask, QueryTriggerInteraction.Ignore))
                             continue;
@@ -214,8 +214,8 @@ namespace SnowDay
             s_capped = false;
             for (int idx = 0; idx < N; idx++)
             {
-                int i = idx % 11, j = idx / 11;
-                float x = cx + i - 5, z = cz + j - 5;
+                int i = idx % ShoeMath.Side, j = idx / ShoeMath.Side;
+                float x = cx + i - ShoeMath.Half, z = cz + j - ShoeMath.Half;
                 float across = Mathf.Sqrt((x - me.x) * (x - me.x) + (z - me.z) * (z - me.z));
                 float support = s_ok[idx] && !s_blocked[idx]
                     ? ShoeMath.Support(s_depth[idx], s_ground[idx], me.y, across)

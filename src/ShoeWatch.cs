@@ -200,19 +200,19 @@ internal sealed class ShoeWatch
     {
         List<KeyValuePair<string, string>> lines = new List<KeyValuePair<string, string>>();
         // An empty reason means the shoes hold the wearer up.
-        string between = string.IsNullOrEmpty(w.Why) ? "yes, on the deep snow of the Deep North" : "not now: " + w.Why;
+        string holdsUp = string.IsNullOrEmpty(w.Why) ? "yes, on the deep snow of the Deep North" : "not now: " + w.Why;
 
         if ((due & Due.Start) != 0)
         {
             lines.Add(new KeyValuePair<string, string>("shoe-start", f.Worn
-                ? "Snowshoes: you arrive at " + w.Where + " wearing them (" + w.Item + "); they hold you up: " + between + ". Facts: " + w.Facts + "."
+                ? "Snowshoes: you arrive at " + w.Where + " wearing them (" + w.Item + "); they hold you up: " + holdsUp + ". Facts: " + w.Facts + "."
                 : "Snowshoes: you arrive at " + w.Where + " not wearing them (legs slot: " + ShoeGate.LegsText(w.Legs) + ")."));
         }
 
         if ((due & Due.PutOn) != 0)
         {
             lines.Add(new KeyValuePair<string, string>("shoe-puton",
-                "Snowshoes: put on at " + w.Where + " (" + w.Item + "); they hold you up: " + between + ". Facts: " + w.Facts + "."));
+                "Snowshoes: put on at " + w.Where + " (" + w.Item + "); they hold you up: " + holdsUp + ". Facts: " + w.Facts + "."));
         }
 
         if ((due & Due.TakenOff) != 0)

@@ -352,8 +352,8 @@ namespace SnowDay
                     {
                         m_level = false, m_raise = false, m_smooth = false, m_paintCleared = true,
                         m_paintHeightCheck = false, m_paintType = TerrainModifier.PaintType.Cultivate,
-                        m_paintRadius = 1.1f, m_paintStrength = ShoeMath.StepStrength(ShoeMath.StepDepths[i]),
-                        m_paintExp = 0.5f, m_paintCurve = null, m_rotation = false, m_sides = false,
+                        m_paintRadius = ShoeMath.StepRadius, m_paintStrength = ShoeMath.StepStrength(ShoeMath.StepDepths[i]),
+                        m_paintExp = ShoeMath.StepExp, m_paintCurve = null, m_rotation = false, m_sides = false,
                         m_addMedianMax = 0f, m_centerMultiplicationFactor = 0f, m_pointMultiplicationFactor = 0f, m_halfOffset = false
                     };
                     t.m_onPlacedEffect = new EffectList();
@@ -363,7 +363,7 @@ namespace SnowDay
                 }
                 Logs.Always("Snowshoes: " + s_stepOps.Length + " footprint snow ops made ("
                     + string.Join(", ", ShoeMath.StepDepths.Select(d => Snow.F(d * 100f, "0") + " cm").ToArray())
-                    + " deep, " + Snow.M(1.1f) + " round).");
+                    + " deep, " + Snow.M(ShoeMath.StepRadius) + " round).");
             }
             catch (Exception e)
             {
@@ -510,7 +510,7 @@ namespace SnowDay
                 float dx = pos.x - s_lastPos.x;
                 float dz = pos.z - s_lastPos.z;
                 moved = Mathf.Sqrt(dx * dx + dz * dz);
-                if (moved > 3f) moved = 0f; // a teleport or a jump in position, not a walk
+                if (moved > ShoeMath.MostStep) moved = 0f; // a teleport or a jump in position, not a walk
             }
             s_lastPos = pos;
             s_havePos = true;
@@ -578,7 +578,7 @@ namespace SnowDay
             int i = ShoeMath.StepIndex(TrailDepth.Value);
             if (i < 0) return;
             s_stepWalked += moved;
-            if (s_stepWalked < 1f || now < s_nextStepAt) return;
+            if (s_stepWalked < ShoeMath.StepEvery || now < s_nextStepAt) return;
             s_stepWalked = 0f;
             s_nextStepAt = now + 0.2f;
             GameObject op = EnsureOps() ? s_stepOps[i] : null;

@@ -183,14 +183,14 @@ namespace SnowDay
 
             // standing on a building piece: m_lastGroundTouch is the time since the last ground touch
             bool piece = ___m_lastGroundTouch < 0.3f && OnPiece(___m_lastGroundCollider);
-            bool fold = !piece || !NoWadingOnPieces.Value; // slowdown and trails allowed here
+            bool wadeAllowed = !piece || !NoWadingOnPieces.Value; // slowdown and trails allowed here
 
             // a ridden mount the game doesn't slow gets the player's own slowdown
-            float knee = max;
-            if (mountStep && knee <= 0f) knee = PlayerMax();
+            float baseMax = max;
+            if (mountStep && baseMax <= 0f) baseMax = PlayerMax();
             float factor = SnowMath.WadingFactor(piece, NoWadingOnPieces.Value, SlowdownPercent.Value);
-            float slow = Mathf.Min(knee * factor, Mathf.Max(knee, WalkMath.Cap));
-            float lastSlow = slow;
+            float slow = Mathf.Min(baseMax * factor, Mathf.Max(baseMax, WalkMath.Cap));
+            float useMax = slow;
 
             // the snow's top above the ground under the character, from the heightmap's cultivation
             // mask; deep snow only where it's above the game's slowdown start height
@@ -201,32 +201,32 @@ namespace SnowDay
             if (___m_lastHeightmap != null && (extra || trailer)) patchTop =
                 ___m_lastHeightmap.GetCultivationMask(pos) * character.m_deepSnowSlowMaxHeight;
 
-            bool patch = patchTop > start;
-            float lastGround = -1f;
-            if (extraHere && patch)
+            bool deepSnow = patchTop > start;
+            float totalSlow = -1f;
+            if (extraHere && deepSnow)
             {
                 float under = ___m_lastGroundHeight.y + patchTop - pos.y;
                 float ramp = WalkMath.Ramp(under, start, character.m_deepSnowSlowMaxHeight);
                 float extraSlow = WalkMath.Extra(under, start,
                     (SnowDepth.Height != null ? SnowDepth.Height.Value : 2f), ExtraSlowdown.Value / 100f);
-                if (ramp > 0.0001f && extraSlow > 0f)
+                if (ramp > WalkMath.Tiny && extraSlow > 0f)
                 {
                     // the game's max that gives the total slowdown at this depth
-                    lastSlow = WalkMath.SlowMaxFor(ramp, slow, extraSlow);
-                    lastGround = Math.Min(1f, ramp * lastSlow);
+                    useMax = WalkMath.SlowMaxFor(ramp, slow, extraSlow);
+                    totalSlow = Math.Min(1f, ramp * useMax);
                     if ((object)character == (object)Player.m_localPlayer)
-                    { s_minYou = Math.Max(s_minYou, lastGround); s_minYouExtra = Math.Max(s_minYouExtra, extraSlow); }
-                    else if (mountStep) s_minMount = Math.Max(s_minMount, lastGround);
-                    else s_minCreature = Math.Max(s_minCreature, lastGround);
+                    { s_minYou = Math.Max(s_minYou, totalSlow); s_minYouExtra = Math.Max(s_minYouExtra, extraSlow); }
+                    else if (mountStep) s_minMount = Math.Max(s_minMount, totalSlow);
+                    else s_minCreature = Math.Max(s_minCreature, totalSlow);
                 }
             }
             if (mountStep)
             {
                 s_minMountFrames++;
                 // a mount slowed without the extra: its slowdown for the summary
-                if (lastGround < 0f & patch) s_minMount = Math.Max(s_minMount,
+                if (totalSlow < 0f & deepSnow) s_minMount = Math.Max(s_minMount,
                     Math.Min(1f, Math.Max(0f, WalkMath.Ramp(___m_lastGroundHeight.y + patchTop - pos.y,
-                        start, character.m_deepSnowSlowMaxHeight)) * lastSlow));
+                        start, character.m_deepSnowSlowMaxHeight)) * useMax));
             }
 
             // the trail: the game's own op, or the one given to a kind without one; a step the
@@ -234,17 +234,17 @@ namespace SnowDay
             GameObject op = character.m_deepSnowWalkObj;
             GameObject useOp = null;
             float spacing = 0f;
-            bool found = false;
-            if (!trailer && op != null && max == 0f && lastSlow != 0f) found = true;
-            else if (trailer && fold && patch)
+            bool holdTrail = false;
+            if (!trailer && op != null && max == 0f && useMax != 0f) holdTrail = true;
+            else if (trailer && wadeAllowed && deepSnow)
             {
                 Walker w = WalkerOf(character);
                 if (op == null && w.Op != null) { useOp = w.Op; spacing = w.Spacing; }
                 if ((op ?? useOp) != null)
                 {
                     // the game places a trail only where it slows, so a hair of slowdown
-                    if (lastSlow == 0f)
-                        lastSlow = WalkMath.Tiny;
+                    if (useMax == 0f)
+                        useMax = WalkMath.Tiny;
                     float dist = op != null ? character.m_deepSnowWalkObjDist : spacing;
                     if (Vector3.Distance(s_lastWalkPos(character), pos) > dist &&
                         character.IsOnHeightmap())
@@ -252,7 +252,7 @@ namespace SnowDay
                         float now = Time.time;
                         if (!s_budget.CreatureReady(now, w.Last) || !s_budget.Take(now))
                         {
-                            found = true;
+                            holdTrail = true;
                             if (!w.Waiting) { w.Waiting = true; s_minHeld++; s_totalHeld++; }
                         }
                         else
@@ -269,7 +269,7 @@ namespace SnowDay
             }
 
             // nothing changed: leave the game's update as it is
-            if (lastSlow == max && !found && useOp == null)
+            if (useMax == max && !holdTrail && useOp == null)
             {
                 if (piece && factor == 0f && max != 0f)
                 { s_floorFrames++; LogFloor(character, ___m_lastGroundCollider); }
@@ -280,8 +280,8 @@ namespace SnowDay
             s_walkerMax = max;
             s_walkerObj = op;
             s_walkerDist = character.m_deepSnowWalkObjDist;
-            character.m_deepSnowSlowMax = lastSlow;
-            if (found) character.m_deepSnowWalkObj = null;
+            character.m_deepSnowSlowMax = useMax;
+            if (holdTrail) character.m_deepSnowWalkObj = null;
             else if (useOp != null) { character.m_deepSnowWalkObj = useOp; character.m_deepSnowWalkObjDist = spacing; }
             if (piece && factor == 0f && max != 0f)
             { s_floorFrames++; LogFloor(character, ___m_lastGroundCollider); }
