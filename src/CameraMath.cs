@@ -146,12 +146,12 @@ internal static class CameraMath
         float room, out float lift)
     {
         float d = gameDist;
-        float prevGap = 0f;
+        float worstSlope = 0f;
         float prevS = 0f;
         float prevSlope = 0f;
         // Starting below zero lets the first crossing be placed by interpolation from the eye
         // (distance 0).
-        float prevGo = -LiftSlope;
+        float prevDiff = -LiftSlope;
 
         for (int i = 0; i < n; i++)
         {
@@ -167,21 +167,21 @@ internal static class CameraMath
             float slopeI = gi > 0f && si > 0f ? gi / si : 0f;
             // Slope needed here: the worst of this sample and every sample before it, so it never
             // falls along the ray.
-            float slope = Math.Max(prevGap, slopeI);
+            float slope = Math.Max(worstSlope, slopeI);
             // Slope the lift can give at this distance: LiftSlope, or less where LiftCap or room
             // would be reached first.
-            float go = si > 0f
+            float give = si > 0f
                 ? Math.Min(LiftSlope, Math.Max(0f, Math.Min(LiftCap, room)) / si)
                 : LiftSlope;
-            float diff = slope - go;
+            float diff = slope - give;
 
             if (diff > 0f)
             {
                 // Places the crossing between the previous and this sample where need minus give
                 // passes through zero; with no change between them it sits on the previous sample.
-                float t = diff - prevGo > 1e-6f ? Clamp01(-prevGo / (diff - prevGo)) : 0f;
+                float t = diff - prevDiff > 1e-6f ? Clamp01(-prevDiff / (diff - prevDiff)) : 0f;
                 d = prevS + (si - prevS) * t;
-                float sl = Math.Max(prevGap, prevSlope + (slopeI - prevSlope) * t);
+                float sl = Math.Max(worstSlope, prevSlope + (slopeI - prevSlope) * t);
                 lift = Math.Min(d * sl, LiftRoom(d, room));
 
                 // A solid hit nearer than the crossing wins, and its lift is worked out at that
@@ -194,10 +194,10 @@ internal static class CameraMath
                 return d;
             }
 
-            prevGap = slope;
+            worstSlope = slope;
             prevS = si;
             prevSlope = slopeI;
-            prevGo = diff;
+            prevDiff = diff;
         }
 
         if (solidAt < d)
@@ -207,7 +207,7 @@ internal static class CameraMath
 
         // No crossing: the camera keeps the game's distance and the lift covers the worst slope
         // met on the way.
-        lift = Math.Min(d * prevGap, LiftRoom(d, room));
+        lift = Math.Min(d * worstSlope, LiftRoom(d, room));
 
         return d;
     }

@@ -102,17 +102,17 @@ namespace SnowDay
         internal static int CloseSeam(byte[] own, int n, int dx, int dz, byte[] line, int channel, out int most)
         {
             most = 0;
-            int c = 0;
-            for (int i = SharedCount(n, dx, dz), u = 0; u < i; u++)
+            int changed = 0;
+            for (int count = SharedCount(n, dx, dz), u = 0; u < count; u++)
             {
                 Shared(n, dx, dz, u, out int x, out int y, out _, out _);
                 int o = (y * n + x) * 4 + channel, a = line[u];
                 if (a >= own[o]) continue;
                 if (own[o] - a > most) most = own[o] - a;
                 own[o] = (byte)a;
-                c++;
+                changed++;
             }
-            return c;
+            return changed;
         }
 
         /// <summary>FNV-1a hash of the first <paramref name="count"/> bytes of a line; never zero.</summary>
@@ -131,15 +131,15 @@ namespace SnowDay
         {
             most = 0;
             at = -1;
-            int c = 0;
-            for (int i = SharedCount(n, dx, dz), u = 0; u < i; u++)
+            int differing = 0;
+            for (int count = SharedCount(n, dx, dz), u = 0; u < count; u++)
             {
                 Shared(n, dx, dz, u, out int x, out int y, out _, out _);
                 int d = Math.Abs(own[(y * n + x) * 4 + channel] - line[u]);
-                if (d > tolerance) c++;
+                if (d > tolerance) differing++;
                 if (d > most) { most = d; at = u; }
             }
-            return c;
+            return differing;
         }
 
         // The 4 taps for a sample position s over n texels: outside the texel range the edge texel
@@ -195,15 +195,15 @@ namespace SnowDay
             {
                 int ro0 = gy * n * 4;
                 int tro = gy * m * 4;
-                for (int oy = 0; oy < m; oy++)
+                for (int ox = 0; ox < m; ox++)
                 {
-                    int ti = oy * 4;
+                    int ti = ox * 4;
                     int i0 = ro0 + idx[ti] * 4;
                     int i1 = ro0 + idx[ti + 1] * 4;
                     int i2 = ro0 + idx[ti + 2] * 4;
                     int i3 = ro0 + idx[ti + 3] * 4;
                     float w0 = w[ti], w1 = w[ti + 1], w2 = w[ti + 2], w3 = w[ti + 3];
-                    int to = tro + oy * 4;
+                    int to = tro + ox * 4;
                     for (int c = 0; c < 4; c++)
                         tmp[to + c] = src[i0 + c] * w0 + src[i1 + c] * w1 + src[i2 + c] * w2 + src[i3 + c] * w3;
                 }

@@ -17,8 +17,8 @@ namespace SnowDay
 
         internal static ConfigEntry<bool> Smooth;
         internal static bool On { get { return Smooth != null && Smooth.Value; } }
-        private static readonly float[] s_s = new float[160];
-        private static readonly float[] s_gap = new float[160];
+        private static readonly float[] s_s = new float[CameraMath.MaxSamples];
+        private static readonly float[] s_gap = new float[CameraMath.MaxSamples];
         private static readonly CameraMath.State s_state = new CameraMath.State();
 
         internal static void Bind(ConfigFile cfg)
@@ -50,8 +50,8 @@ namespace SnowDay
         {
             return On
                 ? "on (each player's own): the game's own Deep North snow check is left out and snow never stops the camera " +
-                  "with a jump; the camera is kept " + Snow.M(0.3f) + " above the drawn deep snow and out of solid snow by lifting it (up to " + Snow.M(1.2f) +
-                  ") and only then bringing it closer, eased (in " + Snow.F(15f, "0") + " m/s, back " + Snow.F(2f, "0") + " m/s after " + Snow.F(0.4f, "0.0") + " s); " +
+                  "with a jump; the camera is kept " + Snow.M(CameraMath.Clearance) + " above the drawn deep snow and out of solid snow by lifting it (up to " + Snow.M(CameraMath.LiftCap) +
+                  ") and only then bringing it closer, eased (in " + Snow.F(CameraMath.InSpeed, "0") + " m/s, back " + Snow.F(CameraMath.OutSpeed, "0") + " m/s after " + Snow.F(CameraMath.Hold, "0.0") + " s); " +
                   "the ground, rocks, trees and building pieces stop it as in the game"
                 : "off: the game's own camera, as in 1.4.1 (its Deep North snow check; solid snow stops it like the ground" +
                   (SolidSnow.CameraOutOfSnow != null && SolidSnow.CameraOutOfSnow.Value ? ", and Keep camera out of snow moves it out of solid snow" : "") + ")";
@@ -105,8 +105,8 @@ namespace SnowDay
         private static bool SnowToSkip(int layerMask)
         {
             if (SolidSnow.Chunks.Count > 0 && SolidSnow.SnowLayer >= 0 && (layerMask & (1 << SolidSnow.SnowLayer)) != 0) { return true; }
-            MeshCollider f = ShoeFloor.Col;
-            return f != null && f.enabled && (layerMask & (1 << f.gameObject.layer)) != 0;
+            MeshCollider floor = ShoeFloor.Col;
+            return floor != null && floor.enabled && (layerMask & (1 << floor.gameObject.layer)) != 0;
         }
 
         // Of a cast's hits, the nearest that is neither solid snow nor the snowshoe floor (a sphere's hits that
@@ -149,8 +149,8 @@ namespace SnowDay
         {
             s_rayFrame = Time.frameCount;
             bool fire = ___m_snowDistTarget != 0f;
-            float k = __instance != null ? __instance.m_snowAvoidanceInertia : 0.1f;
-            if (fire) { s_shadow += (___m_snowDistTarget - s_shadow) * k; s_minFired++; s_totalFired++; }
+            float inertia = __instance != null ? __instance.m_snowAvoidanceInertia : 0.1f;
+            if (fire) { s_shadow += (___m_snowDistTarget - s_shadow) * inertia; s_minFired++; s_totalFired++; }
             float would = fire ? s_shadow : distance;
             if (fire != s_gameFired) { s_minToggles++; s_minJump = Math.Max(s_minJump, Math.Abs(would - s_gameWould)); }
             s_gameFired = fire;
@@ -226,7 +226,7 @@ namespace SnowDay
             s_minFrames++;
 
             float worst = float.NegativeInfinity, worstAt = 0f;
-            int zoomer = 0;
+            int samples = 0;
             bool buried = false;
             s_corners.Clear();
             s_lastHm = null;
@@ -243,18 +243,18 @@ namespace SnowDay
                     if (Logs.Due("cam-snow-buried", 30f)) { Logs.Info("cam-snow-buried", "Camera in snow: your eyes are " + Snow.M(ctop - eye.y) + " under the drawn snow's top at "
                             + Snow.Pos(eye) + " (snow deeper than you are tall, or underground), so there is nothing to keep clear: the camera eases back to where the game puts it.", 30f); }
                 }
-                else { zoomer = CameraMath.Gaps(eye.x, eye.y, eye.z, dir.x, dir.y, dir.z, game, s_groundFn, s_depthFn, s_s, s_gap, out worst, out worstAt); }
+                else { samples = CameraMath.Gaps(eye.x, eye.y, eye.z, dir.x, dir.y, dir.z, game, s_groundFn, s_depthFn, s_s, s_gap, out worst, out worstAt); }
             }
 
             float solidAt = solid && !buried ? SolidAt(cam, eye, dir, game) : float.PositiveInfinity;
             bool had = s_state.Dist.Active;
-            float want = CameraMath.FrameDistance(s_state, s_s, s_gap, zoomer, game, solidAt, dt);
+            float want = CameraMath.FrameDistance(s_state, s_s, s_gap, samples, game, solidAt, dt);
             if (!had && s_state.Dist.Active) { s_minStarts++; s_minStartJump = Math.Max(s_minStartJump, game - want); }
             Vector3 P = eye + dir * want;
 
             // The lift, where deep snow asked for one (or one is left over and must still go down).
             float room = worst > 0f || s_state.Lift.Value > 0f ? Room(cam, P) : float.PositiveInfinity;
-            float up = CameraMath.FrameLift(s_state, s_s, s_gap, zoomer, want, room, dt);
+            float up = CameraMath.FrameLift(s_state, s_s, s_gap, samples, want, room, dt);
 
             bool acted = want < game - 0.001f || up > 0.001f;
             Vector3 C = acted ? P + Vector3.up * up : at;
@@ -297,19 +297,19 @@ namespace SnowDay
         private static float SolidAt(GameCamera cam, Vector3 eye, Vector3 dir, float game)
         {
             Masks(cam);
-            float a = float.PositiveInfinity;
+            float nearest = float.PositiveInfinity;
             int n = Physics.SphereCastNonAlloc(eye, cam.m_raycastWidth, dir, s_hits, game, s_pieceMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n && i < s_hits.Length; i++)
             {
                 Collider c = s_hits[i].collider;
                 if (c == null || (s_hits[i].distance <= 0f && s_hits[i].point == Vector3.zero)) { continue; }
-                if (c.GetComponent<SnowChunk>() != null) { a = Math.Min(a, s_hits[i].distance); }
+                if (c.GetComponent<SnowChunk>() != null) { nearest = Math.Min(nearest, s_hits[i].distance); }
             }
-            for (float d = 0.3f; d <= game && d < a; d += 0.25f)
+            for (float d = 0.3f; d <= game && d < nearest; d += 0.25f)
             {
-                if (SolidSnow.DensityAt(eye + dir * d) >= 107.5f) { a = Math.Min(a, Math.Max(0.3f, d - 0.4f)); break; }
+                if (SolidSnow.DensityAt(eye + dir * d) >= 107.5f) { nearest = Math.Min(nearest, Math.Max(0.3f, d - 0.4f)); break; }
             }
-            return a;
+            return nearest;
         }
 
         // The room above a point, up to 1.5 m, against what stops the camera and building pieces (blockers left
@@ -324,8 +324,8 @@ namespace SnowDay
         {
             if (s_roomMask != -1) { return; }
             s_pieceMask = LayerMask.GetMask("piece");
-            int b = LayerMask.NameToLayer("blocker");
-            s_blockerBit = b >= 0 ? 1 << b : 0;
+            int blocker = LayerMask.NameToLayer("blocker");
+            s_blockerBit = blocker >= 0 ? 1 << blocker : 0;
             s_roomMask = (cam.m_blockCameraMask.value | s_pieceMask) & ~s_blockerBit;
         }
 
@@ -335,27 +335,27 @@ namespace SnowDay
         private static float CornerDepth(int ix, int iz) { return Corner(ix, iz).y; }
         private static Vector2 Corner(int ix, int iz)
         {
-            long k = ((long)ix << 32) ^ (uint)iz;
-            if (s_corners.TryGetValue(k, out Vector2 v)) { return v; }
+            long key = ((long)ix << 32) ^ (uint)iz;
+            if (s_corners.TryGetValue(key, out Vector2 v)) { return v; }
             Vector3 at = new Vector3(ix, 0f, iz);
             Heightmap hm = s_lastHm != null && Inside(s_lastHm, at) ? s_lastHm : Heightmap.FindHeightmap(at);
             if (hm != null && hm.IsDistantLod) { hm = null; }
             if (hm != null) { s_lastHm = hm; }
-            float g = float.NaN, depth = 0f;
-            if (hm != null && hm.GetWorldHeight(at, out float v2))
+            float ground = float.NaN, depth = 0f;
+            if (hm != null && hm.GetWorldHeight(at, out float height))
             {
-                g = v2;
+                ground = height;
                 if (hm.GetBiome(at, 0.02f, false) == Heightmap.Biome.DeepNorth) { depth = SnowMath.HeightOfG(hm.GetCultivationMask(at)); }
             }
-            v = new Vector2(g, depth);
-            s_corners[k] = v;
+            v = new Vector2(ground, depth);
+            s_corners[key] = v;
             return v;
         }
         private static bool Inside(Heightmap hm, Vector3 v)
         {
-            Vector3 at = ((Component)hm).transform.position;
-            float r = hm.m_width * hm.m_scale * 0.5f;
-            return Math.Abs(v.x - at.x) <= r && Math.Abs(v.z - at.z) <= r;
+            Vector3 centre = hm.transform.position;
+            float half = hm.m_width * hm.m_scale * 0.5f;
+            return Math.Abs(v.x - centre.x) <= half && Math.Abs(v.z - centre.z) <= half;
         }
 
         // ---- the minute's log ------------------------------------------------------------------------------------
@@ -364,11 +364,11 @@ namespace SnowDay
         {
             if (s_worldLogged) { return; }
             s_worldLogged = true;
-            int m = cam.m_blockCameraMask.value;
+            int mask = cam.m_blockCameraMask.value;
             int pieceL = LayerMask.NameToLayer("piece"), blockerL = LayerMask.NameToLayer("blocker");
-            Logs.Always("Camera in snow: the game's camera stops at " + LayerNames(m)
-                + "; solid snow (layer piece " + pieceL + "): " + (pieceL >= 0 && (m & (1 << pieceL)) != 0 ? "yes" : "no")
-                + ", the snowshoe floor (layer blocker " + blockerL + "): " + (blockerL >= 0 && (m & (1 << blockerL)) != 0 ? "yes" : "no")
+            Logs.Always("Camera in snow: the game's camera stops at " + LayerNames(mask)
+                + "; solid snow (layer piece " + pieceL + "): " + (pieceL >= 0 && (mask & (1 << pieceL)) != 0 ? "yes" : "no")
+                + ", the snowshoe floor (layer blocker " + blockerL + "): " + (blockerL >= 0 && (mask & (1 << blockerL)) != 0 ? "yes" : "no")
                 + ". Its own Deep North snow check tests every " + Snow.M(cam.m_heightCheckDist) + " along the line from your eyes and eases "
                 + Snow.F(cam.m_snowAvoidanceInertia * 100f, "0") + " % a frame; sphere " + Snow.M(cam.m_raycastWidth) + ", near clipping "
                 + Snow.M(cam.m_nearClipPlaneMin) + " to " + Snow.M(cam.m_nearClipPlaneMax)
@@ -379,9 +379,9 @@ namespace SnowDay
 
         private static string LayerNames(int mask)
         {
-            List<string> ns = new List<string>();
-            for (int i = 0; i < 32; i++) { if ((mask & (1 << i)) != 0) { string nm = LayerMask.LayerToName(i); ns.Add(string.IsNullOrEmpty(nm) ? i.ToString() : nm); } }
-            return ns.Count > 0 ? string.Join(", ", ns.ToArray()) : "nothing";
+            List<string> names = new List<string>();
+            for (int i = 0; i < 32; i++) { if ((mask & (1 << i)) != 0) { string name = LayerMask.LayerToName(i); names.Add(string.IsNullOrEmpty(name) ? i.ToString() : name); } }
+            return names.Count > 0 ? string.Join(", ", names.ToArray()) : "nothing";
         }
 
         // Counts what the camera's casts left out and logs it and what SnowDay did this frame, each at most every 10 s.
@@ -401,7 +401,7 @@ namespace SnowDay
             }
             if (!acted || !Logs.Due("cam-snow", 10f)) { return; }
             string what = !float.IsPositiveInfinity(solidAt) && solidAt < game ? "solid snow " + Snow.M(solidAt) + " out along the line" : "";
-            if (worst > 0f) { what += (what.Length > 0 ? " and " : "") + "deep snow " + Snow.M(worst) + " above the line " + Snow.M(worstAt) + " out (with " + Snow.M(0.3f) + " to spare)"; }
+            if (worst > 0f) { what += (what.Length > 0 ? " and " : "") + "deep snow " + Snow.M(worst) + " above the line " + Snow.M(worstAt) + " out (with " + Snow.M(CameraMath.Clearance) + " to spare)"; }
             if (what.Length == 0) { what = "easing back from snow just left behind"; }
             Logs.Info("cam-snow", "Camera in snow at " + Snow.Pos(eye) + ": " + what + "; the game put the camera " + Snow.M(game) + " from your eyes, SnowDay at "
                 + Snow.M(dist) + (lift > 0.001f ? ", lifted " + Snow.M(lift) : "") + " (plan " + Snow.M(s_state.PlanDist) + ", lift " + Snow.M(s_state.PlanLift)
@@ -421,14 +421,14 @@ namespace SnowDay
             float t = Time.realtimeSinceStartup;
             if (t < s_nextMinute) { return; }
             bool first = s_nextMinute == 0f; s_nextMinute = t + 60f;
-            int d = s_state.Dist.Reversals - s_revDist0, u = s_state.Lift.Reversals - s_revLift0;
+            int distTurns = s_state.Dist.Reversals - s_revDist0, liftTurns = s_state.Lift.Reversals - s_revLift0;
             s_revDist0 = s_state.Dist.Reversals; s_revLift0 = s_state.Lift.Reversals;
             if (!first && (s_minActed > 0 || s_minFired > 0 || s_minChunk > 0 || s_minFloor > 0 || s_minBuried > 0))
             {
                 Logs.Info("cam-snow-minute", "Camera in snow, last minute (" + Key + " " + Snow.OnOff(On) + "): "
                     + (On ? "acted in " + s_minActed + " of " + s_minFrames + " frames near snow"
                         + (s_minActed > 0 ? " (brought closer by up to " + Snow.M(s_minZoom) + ", nearest " + Snow.M(s_minClosest) + " from your eyes; lifted up to " + Snow.M(s_minLift)
-                            + "; turned back in after easing out " + d + " times, the lift " + u + " times)" : "")
+                            + "; turned back in after easing out " + distTurns + " times, the lift " + liftTurns + " times)" : "")
                         + ", under the drawn snow in " + s_minUnder + " frames" + (s_minUnder > 0 ? " (by up to " + Snow.M(s_minUnderMost) + ", while easing)" : "")
                         + ", near clipping made small in " + s_minNear + "; " + Snow.F(s_minFrames > 0 ? (float)(s_minMs / s_minFrames) : 0f, "0.000") + " ms a frame; "
                         + (s_minStarts > 0 ? "the snow's limit started " + s_minStarts + " times, its first frame at most " + Snow.M(s_minStartJump) + " in from where the game put the camera; " : "")

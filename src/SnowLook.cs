@@ -65,7 +65,7 @@ namespace SnowDay
         // how far the softening is allowed to raise the snow; Round is uncapped (comparison only)
         private static float Cap(Mode m)
         {
-            return m == Mode.Round ? 1f : 0.05f;
+            return m == Mode.Round ? 1f : LookMath.RaiseCap;
         }
 
         internal static void Bind(ConfigFile cfg)

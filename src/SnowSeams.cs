@@ -69,17 +69,17 @@ internal static class SnowSeams
     {
         float edge = hm.m_width * hm.m_scale;
         Vector3 centre = hm.transform.position + new Vector3(dx * edge, 0f, dz * edge);
-        var n = Heightmap.FindHeightmap(centre);
-        if (n == null || n == hm || n.IsDistantLod || n.m_width != hm.m_width)
+        var other = Heightmap.FindHeightmap(centre);
+        if (other == null || other == hm || other.IsDistantLod || other.m_width != hm.m_width)
         {
             return null;
         }
-        Vector3 p = n.transform.position;
+        Vector3 p = other.transform.position;
         if (Mathf.Abs(p.x - centre.x) > 1f || Mathf.Abs(p.z - centre.z) > 1f)
         {
             return null;
         }
-        return n;
+        return other;
     }
 
     // The edge of nb's mask that it shares with the map on the other side of (dx, dz), read into line; true when the
@@ -91,10 +91,10 @@ internal static class SnowSeams
         {
             return false;
         }
-        NativeArray<Color32> a;
-        try { a = nbMask.GetPixelData<Color32>(0); }
+        NativeArray<Color32> pixels;
+        try { pixels = nbMask.GetPixelData<Color32>(0); }
         catch (Exception) { return false; }
-        if (a.Length < n * n)
+        if (pixels.Length < n * n)
         {
             return false;
         }
@@ -102,7 +102,7 @@ internal static class SnowSeams
         for (int i = 0; i < count; i++)
         {
             LookMath.Shared(n, dx, dz, i, out _, out _, out int nx, out int ny);
-            var c = a[ny * n + nx];
+            var c = pixels[ny * n + nx];
             line[i] = channel == 2 ? c.b : channel == 1 ? c.g : channel == 0 ? c.r : c.a;
         }
         return true;
@@ -124,14 +124,14 @@ internal static class SnowSeams
     {
         int shared = LookMath.SharedCount(n, dx, dz);
         int bad = 0, worst = -1;
-        var worstMm = 0f;
+        var worstDiff = 0f;
         float ha = a.transform.position.y, hb = b.transform.position.y;
         for (int i = 0; i < shared; i++)
         {
             LookMath.Shared(n, dx, dz, i, out int ax, out int ay, out int bx, out int by);
-            float mm = Mathf.Abs((ha + a.GetHeight(ax, ay)) - (hb + b.GetHeight(bx, by)));
-            if (mm > GroundTolerance) { bad++; }
-            if (mm > worstMm) { worstMm = mm; worst = i; }
+            float diff = Mathf.Abs((ha + a.GetHeight(ax, ay)) - (hb + b.GetHeight(bx, by)));
+            if (diff > GroundTolerance) { bad++; }
+            if (diff > worstDiff) { worstDiff = diff; worst = i; }
         }
         if (bad == 0)
         {
@@ -141,9 +141,9 @@ internal static class SnowSeams
         GroundPoints += bad;
         LookMath.Shared(n, dx, dz, worst, out int x, out int y, out int nx, out int ny);
         var w = World(a, x, y);
-        if (worstMm > GroundWorst)
+        if (worstDiff > GroundWorst)
         {
-            GroundWorst = worstMm;
+            GroundWorst = worstDiff;
             GroundWorstAt = w;
         }
         if (s_groundDetails >= GroundDetailFirst || Logs.Enabled is { Value: false })
@@ -172,14 +172,14 @@ internal static class SnowSeams
         {
             return "no terrain changes saved there";
         }
-        bool[] h = s_tcModHeight(tc);
+        bool[] modified = s_tcModHeight(tc);
         int compW = s_tcWidth(tc) + 1;
         int i = y * compW + x;
-        if (h == null || i < 0 || i >= h.Length)
+        if (modified == null || i < 0 || i >= modified.Length)
         {
             return "?";
         }
-        return h[i] ? "changed by a terrain op" : "untouched";
+        return modified[i] ? "changed by a terrain op" : "untouched";
     }
 
     // The world position of hm's point (x, y).
@@ -196,9 +196,9 @@ internal static class SnowSeams
         string at = "";
         if (WorldGenerator.instance != null)
         {
-            WorldGenerator.instance.GetHeight(w.x, w.z, out Color glow);
-            float shade = SnowMath.HeightOfG(glow.g);
-            at = "; untouched snow there would be " + Snow.M(shade);
+            WorldGenerator.instance.GetHeight(w.x, w.z, out Color mask);
+            float untouched = SnowMath.HeightOfG(mask.g);
+            at = "; untouched snow there would be " + Snow.M(untouched);
         }
         return "Seams: crack at " + Snow.Pos(w) + " between the terrain at " + Snow.Pos(a.transform.position)
             + " and at " + Snow.Pos(b.transform.position) + ": the snow there is "
@@ -220,15 +220,15 @@ internal static class SnowSeams
         {
             return "no terrain changes saved there";
         }
-        bool[] t = s_tcModified(tc);
-        Color[] m = s_tcMask(tc);
+        bool[] modified = s_tcModified(tc);
+        Color[] paint = s_tcMask(tc);
         int compW = s_tcWidth(tc) + 1;
         int i = y * compW + x;
-        if (t == null || m == null || i < 0 || i >= t.Length || i >= m.Length)
+        if (modified == null || paint == null || i < 0 || i >= modified.Length || i >= paint.Length)
         {
             return "?";
         }
-        return t[i] ? "changed by a terrain op, saved snow " + Snow.M(SnowMath.HeightOfG(m[i].g)) : "untouched";
+        return modified[i] ? "changed by a terrain op, saved snow " + Snow.M(SnowMath.HeightOfG(paint[i].g)) : "untouched";
     }
 
     // Counts every eligible pair of neighbouring near pieces whose snow masks don't meet along their shared edge (and,
@@ -263,14 +263,14 @@ internal static class SnowSeams
             {
                 s_own = new byte[dim * dim * 4];
             }
-            NativeArray<Color32> nm = nativeMask.GetPixelData<Color32>(0);
-            if (nm.Length < dim * dim)
+            NativeArray<Color32> pixels = nativeMask.GetPixelData<Color32>(0);
+            if (pixels.Length < dim * dim)
             {
                 continue;
             }
             for (int i = 0, j = 0; i < dim * dim; i++, j += 4)
             {
-                var c = nm[i];
+                var c = pixels[i];
                 s_own[j] = c.r;
                 s_own[j + 1] = c.g;
                 s_own[j + 2] = c.b;
@@ -279,37 +279,37 @@ internal static class SnowSeams
             // Each pair once: only the +x and +z edges.
             for (int d = 0; d < 4; d += 2)
             {
-                var n = Neighbour(hm, DX[d], DZ[d]);
-                if (n == null || !eligible(n))
+                var other = Neighbour(hm, DX[d], DZ[d]);
+                if (other == null || !eligible(other))
                 {
                     continue;
                 }
                 var line = Line(dim);
-                if (!FillLine(n, dim, DX[d], DZ[d], line))
+                if (!FillLine(other, dim, DX[d], DZ[d], line))
                 {
                     continue;
                 }
                 Pairs++;
-                Ground(hm, n, dim, DX[d], DZ[d]);
+                Ground(hm, other, dim, DX[d], DZ[d]);
                 int bad = LookMath.Mismatch(s_own, dim, DX[d], DZ[d], line, 1, Tolerance,
-                    out int over, out int k);
+                    out int most, out int at);
                 if (bad == 0)
                 {
                     continue;
                 }
                 BadPairs++;
                 BadPoints += bad;
-                LookMath.Shared(dim, DX[d], DZ[d], k, out int x, out int y, out int nx, out int ny);
+                LookMath.Shared(dim, DX[d], DZ[d], at, out int x, out int y, out int nx, out int ny);
                 var w = World(hm, x, y);
-                if (over > WorstByte)
+                if (most > WorstByte)
                 {
-                    WorstByte = over;
+                    WorstByte = most;
                     WorstAt = w;
                 }
                 if (s_details < DetailFirst && Logs.Enabled is not { Value: false })
                 {
                     s_details++;
-                    SnowDayPlugin.Log?.LogInfo(Detail(hm, n, x, y, nx, ny, s_own[(y * dim + x) * 4 + 1], line[k], bad, w));
+                    SnowDayPlugin.Log?.LogInfo(Detail(hm, other, x, y, nx, ny, s_own[(y * dim + x) * 4 + 1], line[at], bad, w));
                 }
             }
         }
