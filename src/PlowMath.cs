@@ -44,7 +44,7 @@ namespace SnowDay
         {
             double n = Math.Sqrt(fx * fx + fz * fz);
             if (n < 1e-6) return false;
-            return (vx * fx + vz * fz) / n >= 0.3f;
+            return (vx * fx + vz * fz) / n >= MinSpeed;
         }
 
         // Which end of the board goes first: the clearly wider end when the widths differ
@@ -76,9 +76,9 @@ namespace SnowDay
             if (n < 1e-6 || scale <= 0f || far < near) return list;
             float dx = (float)(fx / n), dz = (float)(fz / n);   // along, with the push
             float half = Math.Max(0f, width) * 0.5f + scale * 0.5f;  // the blade's band
-            float far_ = Math.Max(Math.Abs(far), Math.Abs(near)) + half + scale;
-            int i0 = (int)Math.Floor((px - far_ - ox) / scale), i1 = (int)Math.Ceiling((px + far_ - ox) / scale);
-            int j0 = (int)Math.Floor((pz - far_ - oz) / scale), j1 = (int)Math.Ceiling((pz + far_ - oz) / scale);
+            float reach = Math.Max(Math.Abs(far), Math.Abs(near)) + half + scale;
+            int i0 = (int)Math.Floor((px - reach - ox) / scale), i1 = (int)Math.Ceiling((px + reach - ox) / scale);
+            int j0 = (int)Math.Floor((pz - reach - oz) / scale), j1 = (int)Math.Ceiling((pz + reach - oz) / scale);
             for (int j = j0; j <= j1; j++)
                 for (int i = i0; i <= i1; i++)
                 {

@@ -74,10 +74,10 @@ internal sealed class PlowPose : MonoBehaviour
             Player p = players[i];
             if (p == null) continue;
             s_rigs.TryGetValue(p, out Rig? rig);
-            VisEquipment? cached = rig != null ? rig.Vis : p.GetComponent<VisEquipment>();
-            bool wanted = Wanted(p, cached);
+            VisEquipment? vis = rig != null ? rig.Vis : p.GetComponent<VisEquipment>();
+            bool wanted = Wanted(p, vis);
             if (!wanted && rig == null) continue;
-            if (rig == null) { s_rigs[p] = rig = new Rig { P = p, Vis = cached }; s_rigsMade++; }
+            if (rig == null) { s_rigs[p] = rig = new Rig { P = p, Vis = vis }; s_rigsMade++; }
             rig.Weight = Mathf.Clamp01(rig.Weight + (wanted ? dt : -dt) / Blend);
             if (rig.Weight <= 0) continue;
             Pose(rig);
@@ -151,9 +151,9 @@ internal sealed class PlowPose : MonoBehaviour
 
         // The left hand along the shaft below the grip, never farther down than 60% of the shaft.
         Vector3 gripW = rh.TransformPoint(rig.GripInHand);
-        Vector3 shaft2 = rh.TransformPoint(rig.TipInHand) - gripW;
-        if (shaft2.sqrMagnitude < 1e-6f) return;
-        Vector3 handT = gripW + shaft2.normalized * Mathf.Min(LeftDown, reach * .6f);
+        Vector3 shaftW = rh.TransformPoint(rig.TipInHand) - gripW;
+        if (shaftW.sqrMagnitude < 1e-6f) return;
+        Vector3 handT = gripW + shaftW.normalized * Mathf.Min(LeftDown, reach * .6f);
         SolveArm(rig.Left, Vector3.Lerp(rig.Left[2].position, handT, w), -right - fwd * GripAhead + Vector3.down * .5f);
 
         // Logged once per rig: where the blade is held now, and how far the right hand is from where it was sent.
@@ -230,7 +230,7 @@ internal sealed class PlowPose : MonoBehaviour
             { Logs.Info("pose-item", $"Plow pose: {rig.P.GetPlayerName()}'s shovel isn't held by the hand bone ({(it.parent != null ? it.parent.name : "-")}), so only the lean is drawn.", 600f); return false; }
 
         // Every mesh of the item, folded into one bounding box along the item's own axes.
-        Bounds item3 = default; bool any = false; bool readable = true;
+        Bounds box = default; bool any = false; bool readable = true;
         List<KeyValuePair<Mesh, Matrix4x4>> geo = new();
         foreach (Renderer r in item.GetComponentsInChildren<Renderer>(false))
         {
@@ -241,7 +241,7 @@ internal sealed class PlowPose : MonoBehaviour
             for (int i = 0; i < 8; i++)                                      // the mesh's box, transformed corner by corner
             {
                 Vector3 c = m.MultiplyPoint3x4(mesh.bounds.center + Vector3.Scale(mesh.bounds.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)));
-                if (!any) { item3 = new Bounds(c, Vector3.zero); any = true; } else item3.Encapsulate(c);
+                if (!any) { box = new Bounds(c, Vector3.zero); any = true; } else box.Encapsulate(c);
             }
             geo.Add(new KeyValuePair<Mesh, Matrix4x4>(mesh, m));
             if (!mesh.isReadable) readable = false;
@@ -249,9 +249,9 @@ internal sealed class PlowPose : MonoBehaviour
         if (!any) return false;
 
         // The long axis: the axis of the longest dimension.
-        Vector3 ext = item3.size;
+        Vector3 ext = box.size;
         int axis = ext.x >= ext.y && ext.x >= ext.z ? 0 : ext.y >= ext.z ? 1 : 2;
-        float lo = item3.min[axis], hi = item3.max[axis];
+        float lo = box.min[axis], hi = box.max[axis];
         float length = hi - lo;
 
         // How wide the mesh is at each end along the long axis — the blade is the end with the wider face.
@@ -276,16 +276,16 @@ internal sealed class PlowPose : MonoBehaviour
 
         int bladeEnd = PlowMath.BladeEnd(lo, hi, aLo, aHi);
         // The blade's corner: the blade's end on the long axis, the middle of the box on the others.
-        Vector3 c3 = item3.center; c3[axis] = bladeEnd > 0 ? hi : lo;
+        Vector3 corner = box.center; corner[axis] = bladeEnd > 0 ? hi : lo;
         rig.GripInHand = hand.InverseTransformPoint(it.position);            // where the grip sits now, in the hand's frame
-        rig.TipInHand = hand.InverseTransformPoint(it.TransformPoint(c3));
+        rig.TipInHand = hand.InverseTransformPoint(it.TransformPoint(corner));
         rig.Aligned = true; s_measured++;
 
         string ax = "xyz"[axis].ToString();
         Logs.Info("pose-measure", $"Plow pose: {rig.P.GetPlayerName()}'s shovel model ({item.name}, {geo.Count} meshes) is " +
             $"{Snow.F(length * it.lossyScale[axis], "0.00")} m long along its own {ax}, held at {Snow.F(lo, "0.00")} to {Snow.F(hi, "0.00")} from its ends; blade taken as its {(bladeEnd > 0 ? "+" : "-")}{ax} end " +
             $"({(aLo > 0 && aHi > 0 ? $"wider there by its mesh: {Snow.F(bladeEnd > 0 ? aHi : aLo, "0.00")} against {Snow.F(bladeEnd > 0 ? aLo : aHi, "0.00")}" : readable ? "the ends are as wide, so the end farther from the hand" : "its mesh can't be read, so the end farther from the hand")}), " +
-            $"{Snow.M(Vector3.Distance(it.position, it.TransformPoint(c3)))} from the grip.", 600f);
+            $"{Snow.M(Vector3.Distance(it.position, it.TransformPoint(corner)))} from the grip.", 600f);
         return true;
     }
 

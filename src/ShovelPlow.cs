@@ -278,17 +278,17 @@ internal static class ShovelPlow
         Heightmap hm = Heightmap.FindHeightmap(at);
         if (hm == null || f == Vector3.zero) return;
         Grid(hm, out float scale, out float ox, out float oz);
-        PlowMath.Window(at.x, at.z, f.x, f.z, Width.Value, 0.4f, 1.9f, scale, ox, oz, s_spots);
+        PlowMath.Window(at.x, at.z, f.x, f.z, Width.Value, PlowMath.ShoveNear, PlowMath.ShoveFar, scale, ox, oz, s_spots);
         int spots = 0, sent = 0;
         float swept = 0f;
         float vTaken = s_minOwnTaken, vBanked = s_minOwnBanked, vLost = s_minOwnLost, vSpilled = s_minOwnSpilled;
         int gone = 0;
         foreach (PlowMath.Spot sp in s_spots)
         {
-            if (spots >= 16) break;
+            if (spots >= PlowMath.MostShoveOps) break;
             Vector3 gp = new(ox + sp.I * scale, 0f, oz + sp.J * scale);
             float depth = SnowAt(gp);
-            if (depth < 0.03f) { gone++; continue; } // no snow here
+            if (depth < PlowMath.MinG) { gone++; continue; } // no snow here
             // Each spot goes to the game that looks after its ground, as the
             // plow's do.
             if (Send(gp, f, Sending.Shove)) sent++;
@@ -302,7 +302,7 @@ internal static class ShovelPlow
         s_minShoveSnow += swept;
         s_totalSpots += spots;
         s_totalSnow += swept;
-        Logs.Info("shove", "Shove: a swing at " + Snow.Pos(at) + " facing " + Snow.F(Mathf.Atan2(f.x, f.z) * 57.29578f, "0") + "° took the snow of " + spots + " spots on the 1 m snow grid (" + Snow.M(Width.Value) + " wide, " + Snow.F(0.4f, "0.#") + "–" + Snow.F(1.9f, "0.#") + " m in front; about " + Snow.F(swept, "0.0") + " m³ by the snow seen here" + (gone > 0 ? "; " + gone + " spots had no snow" : "") + ") and sent it on; " + (spots == 0 ? "nothing to shove." : sent == spots ? "this game looks after that ground and moved " + Snow.F(s_minOwnTaken - vTaken, "0.0") + " m³: " + Snow.F(s_minOwnBanked - vBanked, "0.0") + " m³ ahead and to the sides, " + Snow.F(s_minOwnSpilled - vSpilled, "0.0") + " m³ further out, " + Snow.F(s_minOwnLost - vLost, "0.0") + " m³ lost (no room)." : sent == 0 ? "another player's game looks after that ground and banks it there." : sent + " of them on ground this game looks after, the rest by another player's game."), 10f);
+        Logs.Info("shove", "Shove: a swing at " + Snow.Pos(at) + " facing " + Snow.F(Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, "0") + "° took the snow of " + spots + " spots on the 1 m snow grid (" + Snow.M(Width.Value) + " wide, " + Snow.F(PlowMath.ShoveNear, "0.#") + "–" + Snow.F(PlowMath.ShoveFar, "0.#") + " m in front; about " + Snow.F(swept, "0.0") + " m³ by the snow seen here" + (gone > 0 ? "; " + gone + " spots had no snow" : "") + ") and sent it on; " + (spots == 0 ? "nothing to shove." : sent == spots ? "this game looks after that ground and moved " + Snow.F(s_minOwnTaken - vTaken, "0.0") + " m³: " + Snow.F(s_minOwnBanked - vBanked, "0.0") + " m³ ahead and to the sides, " + Snow.F(s_minOwnSpilled - vSpilled, "0.0") + " m³ further out, " + Snow.F(s_minOwnLost - vLost, "0.0") + " m³ lost (no room)." : sent == 0 ? "another player's game looks after that ground and banks it there." : sent + " of them on ground this game looks after, the rest by another player's game."), 10f);
     }
 
     internal static void Tick(float dt)
@@ -346,21 +346,21 @@ internal static class ShovelPlow
         s_lastPos = at;
         // Metres advanced along the facing.
         if (advance < 3f) { s_runMetres += advance; s_minMetres += advance; s_totalMetres += advance; } // a frame-long jump is not plowing
-        s_budget = Mathf.Min(10f, s_budget + dt * 20f);
+        s_budget = Mathf.Min(10f, s_budget + dt * PlowMath.MostOpsPerSecond);
         float now = Time.time;
         if (now < s_nextLook || s_budget < 1f) return;
         s_nextLook = now + 0.05f;
         Heightmap hm = Heightmap.FindHeightmap(at);
         if (hm == null) return;
         Grid(hm, out float scale, out float ox, out float oz);
-        PlowMath.Window(at.x, at.z, f.x, f.z, Width.Value, 0.2f, 1.6f, scale, ox, oz, s_spots);
+        PlowMath.Window(at.x, at.z, f.x, f.z, Width.Value, PlowMath.PlowNear, PlowMath.PlowFar, scale, ox, oz, s_spots);
         foreach (PlowMath.Spot spot in s_spots)
         {
             if (s_budget < 1f) break;
             Vector3 gp = new(ox + spot.I * scale, 0f, oz + spot.J * scale);
             long key = ((long)Mathf.FloorToInt(gp.x / scale) << 32) | (uint)Mathf.FloorToInt(gp.z / scale);
             float depth = SnowAt(gp);
-            if (depth < 0.03f) continue; // no snow here
+            if (depth < PlowMath.MinG) continue; // no snow here
             bool seen = s_sent.TryGetValue(key, out Sent last);
             if (seen && !PlowMath.SendAgain(now - last.At, last.Local, depth)) continue;
             if (seen) { s_runAgain++; s_minAgain++; }

@@ -31,7 +31,7 @@ namespace SnowDay
             m_nview = GetComponent<ZNetView>();
             m_piece = GetComponent<Piece>();
             if (m_nview == null || m_nview.GetZDO() == null) { enabled = false; return; }
-            m_nextCheck = Time.time + 5f + UnityEngine.Random.Range(0f, 1f);
+            m_nextCheck = Time.time + SnowmanFaces.FirstCheckAfter + UnityEngine.Random.Range(0f, 1f);
             SnowmanFaces.Loaded.Add(this);
             Apply();
         }
@@ -69,7 +69,7 @@ namespace SnowDay
         {
             float now = Time.time;
             if (now < m_nextCheck) return;
-            m_nextCheck = now + 3f;
+            m_nextCheck = now + SnowmanFaces.CheckEvery;
             if (!m_laidOut && !Apply()) return;                          // the ZDO hasn't arrived; try next tick
             // Only the owner judges; a lost owner just starts the count over.
             if (m_gone || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) { m_misses = 0; return; }
@@ -96,7 +96,7 @@ namespace SnowDay
             if (m_misses < SnowmanMath.Misses)
             {
                 Logs.Info("face-wait",
-                    "Snowmen: the snow " + AnchorName(off) + " of the face at " + Snow.Pos(transform.position) + " looks gone (density " + Snow.F(density[off], "0") + ", the surface is " + Snow.F(127.5f, "0.#") + "); checked again in " + Snow.F(3f, "0") + " s before it falls off.", 30f);
+                    "Snowmen: the snow " + AnchorName(off) + " of the face at " + Snow.Pos(transform.position) + " looks gone (density " + Snow.F(density[off], "0") + ", the surface is " + Snow.F(127.5f, "0.#") + "); checked again in " + Snow.F(SnowmanFaces.CheckEvery, "0") + " s before it falls off.", 30f);
                 return;
             }
             FallOff("the snow " + AnchorName(off) + " is gone (dug away or melted; density " + Snow.F(density[off], "0") + ")");
@@ -254,19 +254,19 @@ namespace SnowDay
         internal static ShapingMath.FallPlan PlanFall(bool square, Vector3[] c, float[] s, Vector3 f, ShapingMath.SupportFn support)
         {
             var plan = new ShapingMath.FallPlan { Whole = true };
-            var ropa = square ? VolumeOp.AddBox : VolumeOp.Add;
+            var op = square ? VolumeOp.AddBox : VolumeOp.Add;
             float minX = float.MaxValue, maxX = float.MinValue, minZ = float.MaxValue, maxZ = float.MinValue;
             for (int i = 0; i < c.Length; i++)
             {
                 float girth, fx, fz;
-                SnowVoxel.Extent(ropa, s[i], out girth, out fx, out fz);
+                SnowVoxel.Extent(op, s[i], out girth, out fx, out fz);
                 minX = Math.Min(minX, c[i].x - girth); maxX = Math.Max(maxX, c[i].x + girth);
                 minZ = Math.Min(minZ, c[i].z - girth); maxZ = Math.Max(maxZ, c[i].z + girth);
             }
             int cx0 = (int)Math.Ceiling(minX / 0.5f), cx1 = (int)Math.Floor(maxX / 0.5f);
             int cz0 = (int)Math.Ceiling(minZ / 0.5f), cz1 = (int)Math.Floor(maxZ / 0.5f);
             var raw = new Dictionary<long, float>();
-            var rawCov = new Dictionary<long, string>();   // what catches each column
+            var caughtBy = new Dictionary<long, string>();   // what catches each column
             float lowest = float.MaxValue;
             for (int vi = cz0; vi <= cz1; vi++) for (int vj = cx0; vj <= cx1; vj++)
             {
@@ -276,14 +276,14 @@ namespace SnowDay
                 float g = support(x, z, lo, hi, out blame);
                 float fall = float.IsNaN(g) ? 0f : Math.Max(0f, Math.Min(64f, lo - g));
                 long k = ShapingMath.ColKey(vj, vi);
-                raw[k] = fall; rawCov[k] = blame;
+                raw[k] = fall; caughtBy[k] = blame;
                 plan.Columns++;
                 lowest = Math.Min(lowest, fall);
             }
             if (plan.Columns == 0) return plan;                  // over nothing at all - nothing to settle
             foreach (var kv in raw) if (kv.Value - lowest < 0.0001f)
             {
-                string name = string.IsNullOrEmpty(rawCov[kv.Key]) ? "nothing" : rawCov[kv.Key];
+                string name = string.IsNullOrEmpty(caughtBy[kv.Key]) ? "nothing" : caughtBy[kv.Key];
                 int n; plan.Onto[name] = plan.Onto.TryGetValue(name, out n) ? n + 1 : 1;
             }
             plan.Least = plan.Most = lowest; plan.Fell = lowest > 0.001f ? plan.Columns : 0;

@@ -86,7 +86,7 @@ namespace SnowDay
                 Logs.Always("Snowmen: face and arms prefab sylero_sd_SnowmanFace made ("
                     + SnowmanFaces.LookInfo + "), on layer piece_nonsolid (the hammer takes it"
                     + " off; nothing rests on it; monsters "
-                    + (((StaticTarget)piece).m_randomTarget || ((StaticTarget)piece).m_primaryTarget
+                    + (piece.m_randomTarget || piece.m_primaryTarget
                         ? "may pick it as a target" : "don't pick it as a target") + ").");
                 Logs.Always("Snowmen: making snowmen was removed in 1.4.1 (Left Shift now places"
                     + " piled-up snow right at the brush). The face and arms prefab"
@@ -144,16 +144,16 @@ namespace SnowDay
                 // The tip is the end away from the leaves; without leaves
                 // to go by, a fixed end of the long axis is taken.
                 GameObject prefab = PrefabManager.Instance.GetPrefab("Carrot");
-                MeshRenderer cropspart = prefab == null ? null
+                MeshRenderer leaves = prefab == null ? null
                     : prefab.GetComponentsInChildren<MeshRenderer>(true).FirstOrDefault(r => r.enabled
                         && SnowmanFaces.ActiveIn(r.transform, prefab.transform)
                         && SnowmanFaces.Leafy(r));
-                Bounds cropsat = cropspart == null ? default
-                    : SnowmanFaces.BoxOf(cropspart, prefab.transform);
-                if (cropspart != null
-                    && Math.Abs(cropsat.center[l.Axis] - l.Box.center[l.Axis]) > 0.0001f)
+                Bounds leavesBox = leaves == null ? default
+                    : SnowmanFaces.BoxOf(leaves, prefab.transform);
+                if (leaves != null
+                    && Math.Abs(leavesBox.center[l.Axis] - l.Box.center[l.Axis]) > 0.0001f)
                 {
-                    l.Tip = cropsat.center[l.Axis] > l.Box.center[l.Axis] ? -1f : 1f;
+                    l.Tip = leavesBox.center[l.Axis] > l.Box.center[l.Axis] ? -1f : 1f;
                     l.From += ", tip away from its leaves";
                 }
                 else
@@ -325,19 +325,19 @@ namespace SnowDay
             Bounds b = l.Box;
             if (eye)
             {
-                float adh = Mathf.Max(0.0001f, Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)));
-                unit.transform.localScale = Vector3.one / adh;
-                unit.transform.localPosition = -b.center / adh;
+                float extent = Mathf.Max(0.0001f, Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)));
+                unit.transform.localScale = Vector3.one / extent;
+                unit.transform.localPosition = -b.center / extent;
             }
             else
             {
-                float adh = Mathf.Max(0.0001f, b.size[l.Axis]);
+                float extent = Mathf.Max(0.0001f, b.size[l.Axis]);
                 Vector3 target = Vector3.zero; target[l.Axis] = l.Tip;
                 Vector3 at = b.center; at[l.Axis] = l.Tip > 0f ? b.min[l.Axis] : b.max[l.Axis];
                 Quaternion q = Quaternion.FromToRotation(target, Vector3.forward);
                 unit.transform.localRotation = q;
-                unit.transform.localScale = Vector3.one / adh;
-                unit.transform.localPosition = -(q * (at / adh));
+                unit.transform.localScale = Vector3.one / extent;
+                unit.transform.localPosition = -(q * (at / extent));
             }
             // The model's own chain of transforms is copied under the unit,
             // so the mesh sits where it did in its prefab.

@@ -111,7 +111,7 @@ namespace SnowDay
             if (s_scanIn <= 0f)
             {
                 s_scanIn = ScanEvery;
-                var p = ((UnityEngine.Component)player).transform.position;
+                var p = player.transform.position;
                 int px = BuildupMath.ZoneOf(p.x), pz = BuildupMath.ZoneOf(p.z);
                 const int G = Reach * 2 + 1;
                 int count = G * G;
@@ -146,7 +146,7 @@ namespace SnowDay
         {
             if (!Active) return true;
             if (hm == null) return false;
-            var p = ((UnityEngine.Component)hm).transform.position;
+            var p = hm.transform.position;
             int zx0 = BuildupMath.ZoneOf(p.x), zz0 = BuildupMath.ZoneOf(p.z);
             float now = Time.time;
             for (int j = -1; j <= 1; j++)
@@ -353,8 +353,8 @@ namespace SnowDay
             if (z != null)
                 for (int j = -1; j <= 1; j++)
                     for (int i = -1; i <= 1; i++)
-                        if (s_zones.TryGetValue(BuildupMath.Key(z.Zx + i, z.Zz + j), out var t))
-                            foreach (var tr in t.Trees)
+                        if (s_zones.TryGetValue(BuildupMath.Key(z.Zx + i, z.Zz + j), out var near))
+                            foreach (var tr in near.Trees)
                             {
                                 float d = Mathf.Sqrt((tr.X - p.x) * (tr.X - p.x) + (tr.Z - p.z) * (tr.Z - p.z));
                                 if (d < best) { best = d; bestName = Name(tr.Kind); }
