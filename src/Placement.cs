@@ -172,8 +172,7 @@ namespace SnowDay
                 string safeMoon = moon ?? "";
                 for (int i = 0; i < safeMoon.Length; i++)
                 {
-                    char c = safeMoon[i];
-                    hash = hash * 31 + c;
+                    hash = hash * 31 + safeMoon[i];
                 }
                 hash = hash * 31 + seed;
                 hash = hash * 31 + Mathf.RoundToInt(location.x * 10f);
@@ -205,93 +204,93 @@ namespace SnowDay
                     cz = dt.TransformVector(Vector3.forward * size.z);
             // The shorter of the box's x and z edges is taken as the doorway's depth, and its
             // flattened direction becomes the opening's normal.
-            Vector3 widthAxis = cx.sqrMagnitude < cz.sqrMagnitude ? cx : cz;
-            Vector3 normal = Vector3.ProjectOnPlane(widthAxis, Vector3.up).normalized;
+            Vector3 depthEdge = cx.sqrMagnitude < cz.sqrMagnitude ? cx : cz;
+            Vector3 normal = Vector3.ProjectOnPlane(depthEdge, Vector3.up).normalized;
             Vector3 toPoint = Vector3.ProjectOnPlane(point.position - c, Vector3.up);
             if (toPoint.sqrMagnitude < 0.01f) toPoint = Vector3.ProjectOnPlane(point.forward, Vector3.up);
             // The normal is turned to point toward the entrance point. If that point sits on the
             // center, the point's own forward direction decides instead.
             if (Vector3.Dot(normal, toPoint) < 0) normal = -normal;
-            Vector3 widthAxis2 = Vector3.Cross(Vector3.up, normal);
+            Vector3 across = Vector3.Cross(Vector3.up, normal);
             // Projecting both horizontal box edges onto the across-axis measures the width
             // correctly even when the box is rotated about the vertical.
-            float columnarWidth = Mathf.Abs(Vector3.Dot(cx, widthAxis2)) +
-                                  Mathf.Abs(Vector3.Dot(cz, widthAxis2));
-            float columnarHeight = Mathf.Abs(cy.y);
+            float width = Mathf.Abs(Vector3.Dot(cx, across)) +
+                          Mathf.Abs(Vector3.Dot(cz, across));
+            float height = Mathf.Abs(cy.y);
             // The box is accepted as the opening if it is 1 to 7 tall and 0.65 to 7 wide, its
             // depth edge is below max(0.85, 0.68 × width), and its up edge is within about 41° of
             // vertical.
-            bool collider = col && columnarHeight > 1f && columnarHeight < 7f && columnarWidth is > 0.65f and < 7f &&
-                            widthAxis.magnitude < Mathf.Max(0.85f, columnarWidth * 0.68f) &&
+            bool collider = col && height > 1f && height < 7f && width is > 0.65f and < 7f &&
+                            depthEdge.magnitude < Mathf.Max(0.85f, width * 0.68f) &&
                             Mathf.Abs(Vector3.Dot(cy.normalized, Vector3.up)) > 0.75f;
             if (!collider)
             {
                 // Without a usable box collider, derive the opening from the entrance point.
                 if (toPoint.sqrMagnitude < 0.02f) return false;
                 normal = toPoint.normalized;
-                widthAxis2 = Vector3.Cross(Vector3.up, normal);
+                across = Vector3.Cross(Vector3.up, normal);
                 // Fallback center: the entrance's horizontal position, 1.4 above the entrance
                 // point, with an assumed 3.2 by 2.9 opening.
                 c = new Vector3(e.transform.position.x, point.position.y + 1.4f, e.transform.position.z);
-                columnarWidth = 3.2f; columnarHeight = 2.9f;
+                width = 3.2f; height = 2.9f;
             }
 
             // All fitting frame meshes within 5 units merge into one box that spans the whole
             // frame.
-            Bounds bb = default; bool any = false;
+            Bounds frameBounds = default; bool any = false;
             foreach (var mesh in frames)
                 if (Nearby(mesh, c, 5f))
                 {
-                    Bounds b = Project(mesh, c, widthAxis2, normal);
-                    if (Fits(b, columnarWidth, columnarHeight)) { if (!any) { bb = b; any = true; } else bb.Encapsulate(b); }
+                    Bounds b = Project(mesh, c, across, normal);
+                    if (Fits(b, width, height)) { if (!any) { frameBounds = b; any = true; } else frameBounds.Encapsulate(b); }
                 }
             Vector3 baseFloor = default; float best = 0;
             Bounds leaf = default;
             foreach (var mesh in leaves)
                 if (Nearby(mesh, c, 5f))
                 {
-                    Bounds b = Project(mesh, c, widthAxis2, normal);
+                    Bounds b = Project(mesh, c, across, normal);
                     // The best leaf is the largest-area fitting one that is at least 0.65 widths
                     // wide.
-                    if (Fits(b, columnarWidth, columnarHeight) && b.size.x >= columnarWidth * 0.65f && b.size.x * b.size.y > best)
+                    if (Fits(b, width, height) && b.size.x >= width * 0.65f && b.size.x * b.size.y > best)
                     { leaf = b; best = b.size.x * b.size.y; }
                 }
             // Frames win if their merged width is at least 0.77 collider widths (1 with the
             // fallback) and below 1.36 widths. For width 2 that means 1.54 to 2.72. The floor goes
             // at the frame's bottom center, on its outward face.
-            if (any && bb.size.x >= (collider ? columnarWidth * 0.77f : 1f) &&
-                bb.size.x < columnarWidth * 1.36f)
+            if (any && frameBounds.size.x >= (collider ? width * 0.77f : 1f) &&
+                frameBounds.size.x < width * 1.36f)
             {
-                baseFloor = c + widthAxis2 * bb.center.x + Vector3.up * bb.min.y + normal * bb.max.z;
-                columnarWidth = bb.size.x; columnarHeight = bb.size.y;
+                baseFloor = c + across * frameBounds.center.x + Vector3.up * frameBounds.min.y + normal * frameBounds.max.z;
+                width = frameBounds.size.x; height = frameBounds.size.y;
             }
             else if (best > 0)
             {
                 // Height comes from the leaf. Width stays the collider's unless the fallback is in
                 // use, in which case it becomes the leaf width plus 0.12. The floor is nudged
                 // outward by 0.08, or by a quarter of the depth edge if that is smaller.
-                columnarHeight = leaf.size.y; if (!collider) columnarWidth = leaf.size.x + 0.12f;
-                baseFloor = c + widthAxis2 * leaf.center.x + Vector3.up * leaf.min.y +
-                            normal * Mathf.Min(0.08f, widthAxis.magnitude * 0.25f);
+                height = leaf.size.y; if (!collider) width = leaf.size.x + 0.12f;
+                baseFloor = c + across * leaf.center.x + Vector3.up * leaf.min.y +
+                            normal * Mathf.Min(0.08f, depthEdge.magnitude * 0.25f);
             }
             else
             {
                 // A zero normal, which happens when the depth edge has no horizontal part, is
                 // rejected here.
                 if (!collider || normal.sqrMagnitude < 0.8f) return false;
-                baseFloor = c - Vector3.up * (columnarHeight * 0.5f);
+                baseFloor = c - Vector3.up * (height * 0.5f);
                 float drop = point.position.y - baseFloor.y;
                 // If the box bottom is within 0.35 of the entrance point's height, the floor snaps
                 // to that point and the height absorbs the change. Example: a bottom 0.2 below the
                 // point raises the floor by 0.2 and cuts the height by 0.2, so the top stays put.
-                if (Mathf.Abs(drop) < 0.35f) { columnarHeight -= drop; baseFloor.y = point.position.y; }
-                baseFloor += normal * Mathf.Min(0.08f, widthAxis.magnitude * 0.25f);
+                if (Mathf.Abs(drop) < 0.35f) { height -= drop; baseFloor.y = point.position.y; }
+                baseFloor += normal * Mathf.Min(0.08f, depthEdge.magnitude * 0.25f);
             }
 
             // Exits also mix in the map seed, while building entrances add a constant; StableSeed
             // then mixes in the moon and position.
             int doorId = unchecked(e.entranceId * 397 + (e.isEntranceToBuilding ? 3 : mapSeed * 31 + 7));
-            site = new DoorSite(baseFloor, normal, columnarWidth, columnarHeight, StableSeed(moon, doorId, e.transform.position));
+            site = new DoorSite(baseFloor, normal, width, height, StableSeed(moon, doorId, e.transform.position));
             return true;
         }
 

@@ -324,7 +324,7 @@ internal sealed class ChristmasDecor : IDisposable
         DoorWrap nearest = null, second = null;
         float best = 18f * 18f, next = best;
         // Spill-light candidates are collected only when the quality setting is HighEnd.
-        bool tier = Settings.Quality.Value == Quality.HighEnd;
+        bool highEnd = Settings.Quality.Value == Quality.HighEnd;
         foreach (Face face in faces.Values)
         {
             if (!face.Root || !face.Entrance) continue;
@@ -333,13 +333,13 @@ internal sealed class ChristmasDecor : IDisposable
             // center or from the entrance when there is no wrap.
             if (((wrap?.Center ?? face.Entrance.transform.position) - eye).sqrMagnitude >= 110 * 110) { if (face.Root.activeSelf) face.Root.SetActive(false); continue; }
             if (!face.Root.activeSelf) face.Root.SetActive(true);
-            if (!tier || wrap == null) continue;
-            float f = ((wrap?.Center ?? face.Entrance.transform.position) - eye).sqrMagnitude;
-            if (f >= next) continue;
+            if (!highEnd || wrap == null) continue;
+            float sqrDistance = ((wrap?.Center ?? face.Entrance.transform.position) - eye).sqrMagnitude;
+            if (sqrDistance >= next) continue;
             // A wrap at 5 m (25) becomes nearest; one at 3 m (9) then demotes it to second with
             // next 25; a third at 4 m (16) replaces only second.
-            if (f < best) { (second, next) = (nearest, best); (nearest, best) = (wrap, f); }
-            else { (second, next) = (wrap, f); }
+            if (sqrDistance < best) { (second, next) = (nearest, best); (nearest, best) = (wrap, sqrDistance); }
+            else { (second, next) = (wrap, sqrDistance); }
         }
 
         // Netcode time is shared across clients; Unity's game clock is not.
@@ -488,7 +488,7 @@ internal sealed class DoorWrap : IDisposable
     /// int.MinValue marks a wrap that has never ticked, so the first Tick always sets the light
     /// intensity.
     /// </summary>
-    int lastFrame = int.MinValue;
+    int lastStep = int.MinValue;
     float phase;
     float height;
     bool dimmed;
@@ -647,10 +647,10 @@ internal sealed class DoorWrap : IDisposable
         int step = Mathf.FloorToInt(time * 12f);
         // Returns unless a new 1/12 s step began or dim changed; times 1.00 and 1.05 both give
         // step 12.
-        if (step == lastFrame && dimmed == dim) return;
-        if (lastFrame == int.MinValue || dimmed != dim)
+        if (step == lastStep && dimmed == dim) return;
+        if (lastStep == int.MinValue || dimmed != dim)
             spillData.SetIntensity(dim ? 290f : 850f, LightUnit.Lumen);
-        lastFrame = step;
+        lastStep = step;
         dimmed = dim;
         // The glint offset cycles once every 1 / 0.18, about 5.6 s, shifted for each wrap by
         // phase.
@@ -755,21 +755,21 @@ internal sealed class DoorWrapMesh
     {
         // For which -1, 0 and 1 and a 1 m door: half-widths 0.598, 0.65 and 0.702; tops at height
         // + 0.174, + 0.212 and + 0.25; bottoms at 0.021, 0.033 and 0.045.
-        float inset = width * 0.5f + 0.15f + which * 0.052f,
-            drop = height + 0.212f + which * 0.038f,
-            peak = 0.021f + (which + 1) * 0.012f;
+        float halfWidth = width * 0.5f + 0.15f + which * 0.052f,
+            top = height + 0.212f + which * 0.038f,
+            bottom = 0.021f + (which + 1) * 0.012f;
         // Bottom left, top left, top right, bottom right; edge n runs from corner n to the next,
         // wrapping round.
         Vector2[] corners = {
-            new(-inset, peak),
-            new(-inset, drop),
-            new(inset, drop),
-            new(inset, peak)
+            new(-halfWidth, bottom),
+            new(-halfWidth, top),
+            new(halfWidth, top),
+            new(halfWidth, bottom)
         };
 
         System.Collections.Generic.List<Vector3> cord = new();
         // Color of the previous bulb, kept across edges so neighbours at corners also differ.
-        int lastFrame = -1;
+        int lastColor = -1;
         // along totals finished edge lengths; phase offsets this strand's wobble and its glint
         // sampling.
         float along = 0f, phase = Between(0f, Mathf.PI * 2f);
@@ -781,7 +781,7 @@ internal sealed class DoorWrapMesh
             float turns = Between(2.1f, 3.3f);
             // The sag keeps the strand at least 4 mm above the door top: for which = -1 the cap is
             // 0.174 - 0.004 = 0.17, below any random draw.
-            float sag = Mathf.Min(Between(0.19f, 0.27f), drop - height - 0.004f);
+            float sag = Mathf.Min(Between(0.19f, 0.27f), top - height - 0.004f);
 
             Vector3 Pose(float f)
             {
@@ -798,10 +798,10 @@ internal sealed class DoorWrapMesh
             }
 
             // About twelve cord points per meter of edge.
-            int extras = Mathf.Max(1, Mathf.CeilToInt(length * 12f));
+            int points = Mathf.Max(1, Mathf.CeilToInt(length * 12f));
             // Points stop just short of the edge end, which is the next edge's first point, so no
             // corner repeats; a 0.6 m edge gets ceil(7.2) = 8 points.
-            for (int n = 0; n < extras; n++) cord.Add(Pose((float)n / extras));
+            for (int n = 0; n < points; n++) cord.Add(Pose((float)n / points));
 
             float stepAlong = Between(0.02f, 0.08f), leftAlong = along;
             // Bulbs stop 22 mm before the edge end; spacing is 83 to 122 mm, and 42% wider along
@@ -809,17 +809,17 @@ internal sealed class DoorWrapMesh
             while (stepAlong < length - 0.022f)
             {
                 // Adjacent bulbs, also across corners, never share a color.
-                int frame = random.Next(8);
+                int color = random.Next(DoorWrap.PaletteSize);
                 // Adding 1 to 7, modulo 8, always lands on a different color.
-                if (frame == lastFrame) frame = (frame + 1 + random.Next(7)) % 8;
-                lastFrame = frame;
+                if (color == lastColor) color = (color + 1 + random.Next(7)) % DoorWrap.PaletteSize;
+                lastColor = color;
                 float size = Between(0.027f, 0.040f) * (edge == 3 ? 0.66f : 1f);
                 // Tilt always has positive up and outward parts, so bulbs lean upward and away
                 // from the wall.
                 Vector3 axis = new Vector3(Between(-0.65f, 0.65f), Between(.28f, 1f), 0.55f).normalized;
                 // u centers the sample in the chosen column; v follows distance along the loop, so
                 // the scrolling glint travels along the strand.
-                Vector2 sample = new((frame + 0.5f) / 8f,
+                Vector2 sample = new((color + 0.5f) / DoorWrap.PaletteSize,
                     (leftAlong + stepAlong) * 0.39f + phase + Between(-0.14f, 0.14f));
                 // The bulb sits 12 mm out from the cord along its own axis.
                 Lens(Pose(stepAlong / length) + axis * 0.012f, axis, size, sample);
