@@ -17,7 +17,7 @@ namespace SnowDay
 
         internal static ConfigEntry<bool> Smooth;
         internal static bool On { get { return Smooth != null && Smooth.Value; } }
-        private static readonly float[] s_s = new float[CameraMath.MaxSamples];
+        private static readonly float[] s_dist = new float[CameraMath.MaxSamples];
         private static readonly float[] s_gap = new float[CameraMath.MaxSamples];
         private static readonly CameraMath.State s_state = new CameraMath.State();
 
@@ -243,18 +243,18 @@ namespace SnowDay
                     if (Logs.Due("cam-snow-buried", 30f)) { Logs.Info("cam-snow-buried", "Camera in snow: your eyes are " + Snow.M(ctop - eye.y) + " under the drawn snow's top at "
                             + Snow.Pos(eye) + " (snow deeper than you are tall, or underground), so there is nothing to keep clear: the camera eases back to where the game puts it.", 30f); }
                 }
-                else { samples = CameraMath.Gaps(eye.x, eye.y, eye.z, dir.x, dir.y, dir.z, game, s_groundFn, s_depthFn, s_s, s_gap, out worst, out worstAt); }
+                else { samples = CameraMath.Gaps(eye.x, eye.y, eye.z, dir.x, dir.y, dir.z, game, s_groundFn, s_depthFn, s_dist, s_gap, out worst, out worstAt); }
             }
 
             float solidAt = solid && !buried ? SolidAt(cam, eye, dir, game) : float.PositiveInfinity;
             bool had = s_state.Dist.Active;
-            float want = CameraMath.FrameDistance(s_state, s_s, s_gap, samples, game, solidAt, dt);
+            float want = CameraMath.FrameDistance(s_state, s_dist, s_gap, samples, game, solidAt, dt);
             if (!had && s_state.Dist.Active) { s_minStarts++; s_minStartJump = Math.Max(s_minStartJump, game - want); }
             Vector3 P = eye + dir * want;
 
             // The lift, where deep snow asked for one (or one is left over and must still go down).
             float room = worst > 0f || s_state.Lift.Value > 0f ? Room(cam, P) : float.PositiveInfinity;
-            float up = CameraMath.FrameLift(s_state, s_s, s_gap, samples, want, room, dt);
+            float up = CameraMath.FrameLift(s_state, s_dist, s_gap, samples, want, room, dt);
 
             bool acted = want < game - 0.001f || up > 0.001f;
             Vector3 C = acted ? P + Vector3.up * up : at;

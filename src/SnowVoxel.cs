@@ -323,22 +323,22 @@ namespace SnowDay
 
             // Where every sample around the box is the same all-air or all-solid value,
             // smoothing changes nothing.
-            bool blurnontrivial = false;
-            for (int ay = y0 - 1; ay <= y1 + 1 && !blurnontrivial; ay++)
+            bool blurChanges = false;
+            for (int ay = y0 - 1; ay <= y1 + 1 && !blurChanges; ay++)
             {
-                for (int az = z0 - 1; az <= z1 + 1 && !blurnontrivial; az++)
+                for (int az = z0 - 1; az <= z1 + 1 && !blurChanges; az++)
                 {
                     for (int ax = x0 - 1; ax <= x1 + 1; ax++)
                     {
                         int v = pad[PIndex(ax, ay, az)];
                         if (v == pad[PIndex(x0, y0, z0)] && (v == 0 || v == 255)) continue;
-                        blurnontrivial = true;
+                        blurChanges = true;
                         break;
                     }
                 }
             }
 
-            if (!blurnontrivial) return new int[0];
+            if (!blurChanges) return new int[0];
 
             if (s_blur0 == null)
             {
@@ -362,7 +362,7 @@ namespace SnowDay
                         blur[PIndex(x, y, z)] = tmp[PIndex(x, y, z - 1)] + 2 * tmp[PIndex(x, y, z)] + tmp[PIndex(x, y, z + 1)];
 
             float weight = Clamp01(strength);
-            var outp = new List<int>();
+            var changes = new List<int>();
             for (int z = z0; z <= z1; z++)
             {
                 float gz = oz + z * Voxel, dz = gz - bz;
@@ -395,11 +395,11 @@ namespace SnowDay
                         }
                         if (v == old) continue;
                         if (v > old) added += v - old; else removed += old - v;
-                        outp.Add(Index(x, y, z) | (v << 16));
+                        changes.Add(Index(x, y, z) | (v << 16));
                     }
                 }
             }
-            return outp.ToArray();
+            return changes.ToArray();
         }
 
         // The larger of the differences to the two neighbours step apart.
@@ -452,8 +452,8 @@ namespace SnowDay
             int x0 = Math.Max(0, (int)Math.Ceiling((bx - sideX - ox) / Voxel)), x1 = Math.Min(N - 1, (int)Math.Floor((bx + sideX - ox) / Voxel));
             int y0 = Math.Max(0, (int)Math.Ceiling((by - downY - mostFall - oy) / Voxel)), y1 = Math.Min(N - 1, (int)Math.Floor((by + upY - oy) / Voxel));
             int z0 = Math.Max(0, (int)Math.Ceiling((bz - sideX - oz) / Voxel)), z1 = Math.Min(N - 1, (int)Math.Floor((bz + sideX - oz) / Voxel));
-            var outp = new List<int>();
-            if (x0 > x1 || y0 > y1 || z0 > z1 || !IsAdd(op)) return outp.ToArray();
+            var changes = new List<int>();
+            if (x0 > x1 || y0 > y1 || z0 > z1 || !IsAdd(op)) return changes.ToArray();
             for (int z = z0; z <= z1; z++)
             {
                 float gz = oz + z * Voxel, dz = gz - bz;
@@ -472,11 +472,11 @@ namespace SnowDay
                         int old = d[i], v = Apply(op, old, s, 0f, float.IsNaN(level) ? float.PositiveInfinity : gy - level);
                         if (v == old) continue;
                         if (v > old) added += v - old; else removed += old - v;
-                        outp.Add(i | (v << 16));
+                        changes.Add(i | (v << 16));
                     }
                 }
             }
-            return outp.ToArray();
+            return changes.ToArray();
         }
 
         // True where the part of the reach sphere above ground over this column lies
